@@ -1,0 +1,29 @@
+namespace WindowTop.Annotations
+{
+#pragma warning disable 1591
+
+    [System.AttributeUsage(System.AttributeTargets.Method)]
+    public sealed class RazorWriteMethodAttribute : System.Attribute
+    {
+    }
+
+    [System.AttributeUsage(System.AttributeTargets.Method)]
+    public sealed class RazorWriteLiteralMethodAttribute : System.Attribute
+    {
+    }
+
+    [System.AttributeUsage(System.AttributeTargets.Method)]
+    public sealed class RazorHelperCommonAttribute : System.Attribute
+    {
+    }
+
+    [System.AttributeUsage(System.AttributeTargets.Property)]
+    public sealed class RazorLayoutAttribute : System.Attribute
+    {
+    }
+    
+    [System.AttributeUsage(System.AttributeTargets.Parameter)]
+    public sealed class RazorWriteMethodParameterAttribute : System.Attribute
+    {
+    }
+}
