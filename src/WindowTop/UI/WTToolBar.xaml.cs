@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using WindowTop.DataUnits;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.Settings.Values;
 using WindowTop.UI.Dialogs.Helpers;
 using WindowTop.UI.Features.ShrinkBox;

@@ -18,7 +18,7 @@ using System.Windows.Media;
 using WindowTop.DataUnits;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using static WindowTop.Helpers.Win32Native;
 using static WindowTop.Helpers.Win32Wrapper;
 

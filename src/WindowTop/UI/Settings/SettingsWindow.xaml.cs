@@ -17,7 +17,7 @@ using System.Windows.Threading;
 using SourceChord.FluentWPF;
 using ModernWpf.Controls;
 using NLog;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.Settings.Values;
 using WindowTop.UI.Settings.Controls;
 using WindowTop.UI.Settings.Views;

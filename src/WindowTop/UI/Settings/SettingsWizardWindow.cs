@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Dialogs;
 using WindowTop.UI.Dialogs.Helpers;
 using WindowTop.UI.Settings.Views.GettingStartedViews;

@@ -6,7 +6,7 @@ using System.Windows.Interop;
 using NLog;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Dialogs.Helpers;
 
 namespace WindowTop.UI.Tray;

@@ -16,10 +16,10 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using WindowTop.Helpers;
-using WindowTop.Helpers.Win32Native;
+using static WindowTop.Helpers.Win32Native;
 using WindowTop.Managers;
 using WindowTop.Managers.AutoMoveManager.Common.Types;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Features.AutoMove;
 using WindowTop.UI.Features.HoverPreview;
 

@@ -9,8 +9,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using WindowTop.DataUnits;
 using WindowTop.Helpers;
-using WindowTop.Settings;
-using WindowTop.Settings.FeaturesType;
+using static WindowTop.Settings;
+using static WindowTop.Settings.FeaturesType;
 using Color = WindowTop.DataUnits.Color;
 
 namespace WindowTop.UI.Features.Anchor

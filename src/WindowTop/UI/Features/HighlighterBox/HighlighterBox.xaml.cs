@@ -4,7 +4,7 @@
  * those settings change and switch the corners between rounded and square.
  */
 using WindowTop.Helpers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using static WindowTop.Helpers.Win32Wrapper;
 
 namespace WindowTop.UI.Features.HighlighterBox

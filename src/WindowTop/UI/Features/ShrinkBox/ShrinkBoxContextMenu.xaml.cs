@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using WindowTop.Helpers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Dialogs.ErrorProblemGenerator;
 using WindowTop.UI.Features.HoverPreview;
 using NLog;

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 
 namespace WindowTop.UI.Features.ShrinkBox
 {

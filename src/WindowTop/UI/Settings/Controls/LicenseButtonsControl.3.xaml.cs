@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Wizards.SetupAdsWizard;
 using WindowTop.UI.Dialogs.Helpers;
 

@@ -7,7 +7,7 @@
  * windows, it also calls a `WindowManager` notification. `Loaded` and `Unloaded` hook the hosting
  * `SettingsWindow`, whose activation closes the anchors configuration window.
  */
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Settings.Views.Windows.FeaturesView;
 using System;
 using System.CodeDom.Compiler;
@@ -16,7 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using NLog;
 using WindowTop.Managers;
-using WindowTop.Settings.FeaturesType;
+using static WindowTop.Settings.FeaturesType;
 using Application = System.Windows.Application;
 
 namespace WindowTop.UI.Settings.Views;

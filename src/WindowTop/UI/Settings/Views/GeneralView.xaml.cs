@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using ModernWpf.Controls;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using Unclassified.TxLib;
 
 namespace WindowTop.UI.Settings.Views

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using NLog;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.Settings.Values;
 using WindowTop.UI.Settings.Controls.HotKeyControl;
 

@@ -16,7 +16,7 @@ using System.Windows.Interop;
 using ModernWpf.Controls;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using Frame = ModernWpf.Controls.Frame;
 using Page = System.Windows.Controls.Page;
 

@@ -7,7 +7,7 @@
  */
 using System.ComponentModel;
 using System.Windows;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.UI.Dialogs;
 using WindowTop.UI.Wizards.AnchorsTipsWizard.Views;
 using Unclassified.TxLib;

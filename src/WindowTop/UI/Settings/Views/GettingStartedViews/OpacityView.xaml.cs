@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using WindowTop.Managers;
 using Unclassified.TxLib;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 
 namespace WindowTop.UI.Settings.Views.GettingStartedViews
 {

@@ -12,7 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WindowTop.DataUnits;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using Color = System.Windows.Media.Color;
 using Window = System.Windows.Window;
 

@@ -5,7 +5,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using Unclassified.TxLib;
 
 namespace WindowTop.UI.Wizards.AnchorsTipsWizard.Views

@@ -2,7 +2,7 @@
  * Final wizard page that turns the anchor tips off as soon as it loads, with a check box that
  * toggles the same setting afterwards.
  */
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using System.Windows;
 using Unclassified.TxLib;
 

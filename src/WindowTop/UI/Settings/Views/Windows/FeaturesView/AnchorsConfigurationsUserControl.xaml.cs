@@ -9,7 +9,7 @@ using ColorPicker;
 using Unclassified.TxLib;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using WindowTop.Settings.Values.Features;
 using WindowTop.UI.Dialogs.Helpers;
 using WindowTop.UI.Features.Anchor;
