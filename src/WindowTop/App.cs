@@ -369,10 +369,10 @@ namespace WindowTop
                 loadingLicenseWindow.Close();
             }
 
-            // Ads mode only writes a log entry in this method.
             if (ActivationManager.IsAdsMode)
             {
                 log.Info("Enabling Ads");
+                await AdsManager.EnableAdsAsync(false);
             }
 
             log.Info("Processing update check flow");
@@ -662,8 +662,8 @@ namespace WindowTop
         private static FatalErrorWindow fatalErrorWindow = null;
 
         /// <summary>
-        /// Decides whether a dispatcher exception counts as handled: false lets it end the app,
-        /// true swallows it. The background thread and the auto-move work are paused while the
+        /// Shows the fatal-error window for an exception and answers whether it was handled, false
+        /// for out-of-memory. The background thread and the auto-move work are paused while the
         /// error window is shown and resumed afterwards, and any failure along the way turns the
         /// result to false.
         /// </summary>
@@ -746,7 +746,6 @@ namespace WindowTop
             catch (Exception e)
             {
                 log.Error($"Failed to open fatal error window. Exception: {e}");
-                // Not handled, so the dispatcher will treat the exception as unhandled.
                 handled = false;
             }
 
@@ -795,12 +794,13 @@ namespace WindowTop
         }
 
         /// <summary>
-        /// Forwards the dispatcher's unhandled exceptions to HandleFatalException and stores its
-        /// verdict in Handled.
+        /// Marks the dispatcher's unhandled exceptions as handled at once, except out-of-memory,
+        /// and then lets HandleFatalException show the error window.
         /// </summary>
-        private async void App_OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        private void App_OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            e.Handled = await HandleFatalException(e.Exception);
+            e.Handled = !(e.Exception is OutOfMemoryException);
+            _ = HandleFatalException(e.Exception);
         }
 
         
@@ -822,7 +822,7 @@ namespace WindowTop
         }
 
         /// <summary>
-        /// Waits up to 5 seconds for OnRunning to end and aborts it otherwise, while holding the
+        /// Waits up to 5 seconds for OnRunning to end and interrupts it otherwise, while holding the
         /// WindowManager.Windows lock through SafeLock. The caller must set Exited or IsAppDisabled
         /// first, or the loop never ends by itself.
         /// </summary>
@@ -843,7 +843,7 @@ namespace WindowTop
 
                             if (!result)
                             {
-                                onRunningThread.Abort();
+                                onRunningThread.Interrupt();
                             }
                         }
 
@@ -866,7 +866,7 @@ namespace WindowTop
                 {
                     StartInfo =
                     {
-                        FileName = Assembly.GetExecutingAssembly().Location,
+                        FileName = Environment.ProcessPath,
                         Arguments = ARG_CMD_APP_ADMIN,
                         UseShellExecute = true,
                         Verb = "runas"
@@ -1148,7 +1148,7 @@ namespace WindowTop
         /// Keeps at most one Pro suggestion dialog, and a second request activates the existing
         /// one. With showDialog false it is only created, for the startup queue.
         /// </summary>
-        public void OpenSuggestProVerDialog(bool showDialog)
+        public void OpenSuggestProVerDialog(bool showDialog = true)
         {
             if(suggestProVerDialog == null)
             {
@@ -1239,12 +1239,15 @@ namespace WindowTop
                 WindowManager.AutoMoveManager.AbortPositioningThread();
             }
 
-            StopMainAppThread();
+            lock (WindowManager.Windows)
+            {
+                StopMainAppThread();
 
-            WindowManager.ClearAllWindows();
-            TrayManager.HideTrayIcon();
+                WindowManager.ClearAllWindows();
+                TrayManager.HideTrayIcon();
 
-            App.Instance.Shutdown();
+                App.Instance.Shutdown();
+            }
         }
 
         /// <summary>
@@ -1456,6 +1459,12 @@ namespace WindowTop
                         }
                     }
 
+                    if (AdsManager.AdsEnabled)
+                    {
+                        AdsManager.DisableAds();
+                        ActivationManager.NotifyAdsEnabled(false);
+                    }
+
                     if (!activationChangedByUser)
                     {
                         if (isActivationStateChanged)
@@ -1482,6 +1491,12 @@ namespace WindowTop
                         watch_Check30DaysTrial != null && watch_Check30DaysTrial.IsRunning)
                     {
                         watch_Check30DaysTrial.Stop();
+                    }
+
+                    if (!ActivationManager.IsAdsMode && AdsManager.AdsEnabled)
+                    {
+                        AdsManager.DisableAds();
+                        ActivationManager.NotifyAdsEnabled(false);
                     }
 
                     if (isActivationStateChanged)

@@ -156,15 +156,18 @@ namespace WindowTop
             {
                 bool includeBetaVersions;
                 string lastUpdateCheckTime;
+                string feedUrl = "http://updates.example/category/stable_versions_win10_2004/feed/";
 
                 public bool IncludeBetaVersions { get => includeBetaVersions; set => SetValue(value, ref includeBetaVersions); }
                 public string LastUpdateCheckTime { get => lastUpdateCheckTime; set => SetValue(value, ref lastUpdateCheckTime); }
+                public string FeedUrl { get => feedUrl; set => SetValue(value, ref feedUrl); }
 
             }
 
             public enum LanguageType
             {
                 Unknown,
+                system = Unknown,
                 English,
                 Chinese,
                 German,
@@ -212,6 +215,7 @@ namespace WindowTop
             public enum ToolbarThemeType
             {
                 DefaultTheme,
+                Default = DefaultTheme,
                 FluentBlue,
                 FluentWhiteGray,
                 FluentGrayFull,
@@ -396,6 +400,22 @@ namespace WindowTop
                     BySize
                 }
 
+                public enum ClickOperationType
+                {
+                    None,
+                    OpenMenu,
+                    MinimizeWindow,
+                    CloseWindow
+                }
+
+                public enum AutoMoveAlgorithmType
+                {
+                    Default,
+                    Auto = Default,
+                    CaptureBased,
+                    IUIABased
+                }
+
                 bool enabled;
                 bool showWindowIcon = true;
                 bool showOnlyWindowIcon = true;
@@ -407,6 +427,10 @@ namespace WindowTop
                 bool dynamicOpacity = true;
                 double minimumOpacity = 0.05;
                 bool showPreviewOnMouseHover = true;
+                ClickOperationType rightClickOperation = ClickOperationType.OpenMenu;
+                ClickOperationType middleClickOperation;
+                AutoMoveAlgorithmType autoMoveAlgorithm;
+                bool showAnchorsTips = true;
 
                 public const int DEFAULT_FONT_SIZE = 17;
                 public const int DEFAULT_ICON_SIZE = 30;
@@ -433,6 +457,10 @@ namespace WindowTop
                 public bool DynamicOpacity { get => dynamicOpacity; set => SetValue(value, ref dynamicOpacity); }
                 public double MinimumOpacity { get => minimumOpacity; set => SetValue(value, ref minimumOpacity); }
                 public bool ShowPreviewOnMouseHover { get => showPreviewOnMouseHover; set => SetValue(value, ref showPreviewOnMouseHover); }
+                public ClickOperationType RightClickOperation { get => rightClickOperation; set => SetValue(value, ref rightClickOperation); }
+                public ClickOperationType MiddleClickOperation { get => middleClickOperation; set => SetValue(value, ref middleClickOperation); }
+                public AutoMoveAlgorithmType AutoMoveAlgorithm { get => autoMoveAlgorithm; set => SetValue(value, ref autoMoveAlgorithm); }
+                public bool ShowAnchorsTips { get => showAnchorsTips; set => SetValue(value, ref showAnchorsTips); }
                 public int TextFontSize { get => textFontSize; set => SetValue(value, ref textFontSize); }
                 public int IconSize { get => iconSize; set => SetValue(value, ref iconSize); }
                 public int MaxWidth { get => maxWidth; set => SetValue(value, ref maxWidth); }
@@ -545,6 +573,7 @@ namespace WindowTop
             bool showSuggestProVerDialog = true;
             bool adsAcceptTermsTerms;
             bool activateByAds;
+            string licenseServerUrl = "https://vendor.example/wp-admin";
 
             public string ComputerId { get => computerId; set => SetValue(value, ref computerId); }
             public string ActivationLastCheckTime { get => activationLastCheckTime; set => SetValue(value, ref activationLastCheckTime); }
@@ -553,6 +582,7 @@ namespace WindowTop
             public bool ShowSuggestProVerDialog { get => showSuggestProVerDialog; set => SetValue(value, ref showSuggestProVerDialog); }
             public bool AdsAcceptTerms { get => adsAcceptTermsTerms; set => SetValue(value, ref adsAcceptTermsTerms); }
             public bool ActivateByAds { get => activateByAds; set => SetValue(value, ref activateByAds); }
+            public string LicenseServerUrl { get => licenseServerUrl; set => SetValue(value, ref licenseServerUrl); }
         }
 
         public class WindowSettingsType

@@ -26,4 +26,15 @@ namespace WindowTop.Annotations
     public sealed class RazorWriteMethodParameterAttribute : System.Attribute
     {
     }
+
+    [System.AttributeUsage(System.AttributeTargets.Method, AllowMultiple = true)]
+    public sealed class ContractAnnotationAttribute : System.Attribute
+    {
+        public ContractAnnotationAttribute(string contract)
+        {
+            Contract = contract;
+        }
+
+        public string Contract { get; }
+    }
 }

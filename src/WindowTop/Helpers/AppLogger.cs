@@ -73,6 +73,12 @@ namespace WindowTop.Helpers
             LastLog = message;
         }
 
+        public void Warn(Exception exception)
+        {
+            log.Warn(exception);
+            LastLog = exception.Message;
+        }
+
         public void Fatal(Exception exception)
         {
             log.Fatal(exception);

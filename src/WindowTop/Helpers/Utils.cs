@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace WindowTop.Helpers
 {
-    public class Utils
+    public static class Utils
     {
         private static readonly AppLogger log = new AppLogger();
 
@@ -66,7 +66,7 @@ namespace WindowTop.Helpers
             return true;
         }
 
-        public static string BitmapToBase64(Bitmap bitmap)
+        public static string BitmapToBase64(this Bitmap bitmap)
         {
             using (var stream = new MemoryStream())
             using (var bmp = new Bitmap(bitmap))

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Windows.ApplicationModel;
-using WindowTop.Common;
 using WindowTop.Helpers.PackageHelper;
 using System.Drawing;
 using System.Drawing.Imaging;

@@ -18,7 +18,7 @@ using NLog;
 
 namespace WindowTop.Helpers
 {
-    public class WpfHelpers
+    public static class WpfHelpers
     {
         private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
@@ -69,13 +69,13 @@ namespace WindowTop.Helpers
         /// at 144 DPI become 150 * 96 / 144 = 100 virtual units, and DpiXConvertToReal turns 100
         /// back into 150.
         /// </summary>
-        public static double DpiXConvertToVirtual(double x) => DpiXConvertToVirtual(x, DpiX);
-        public static double DpiXConvertToReal(double x)    => x * (DpiX / 96.0);
+        public static double DpiXConvertToVirtual(this double x) => DpiXConvertToVirtual(x, DpiX);
+        public static double DpiXConvertToReal(this double x)    => x * (DpiX / 96.0);
 
         public static double DpiYConvertToVirtual(double y, double dpiY) => y * (96.0 / dpiY);        
-        public static double DpiYConvertToVirtual(double y)              => DpiYConvertToVirtual(y, Dpi);
+        public static double DpiYConvertToVirtual(this double y)              => DpiYConvertToVirtual(y, Dpi);
 
-        public static double DpiYConvertToReal(double y) => y * (Dpi / 96.0);
+        public static double DpiYConvertToReal(this double y) => y * (Dpi / 96.0);
 
         /// <summary>
         /// Executes an action in the UI thread

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Threading;
 using WindowTop.DataUnits;
 using WindowTop.Helpers;
-using WindowTop.Http;
 using WindowTop.Managers.AdDealsClient;
 using WindowTop.UI;
 
@@ -50,6 +49,24 @@ namespace WindowTop.Managers
 
         public static async Task EnableAdsAsync(bool autoInstallRuntime, Action onSuccess = null, Action<Exception> onFailure = null, bool forceInstall = false)
         {
+            log.Info("Enabling Ads");
+            try
+            {
+                InitIfNeeded();
+                if (forceInstall)
+                    await WebView2Helper.InstallRuntimeAsyncExp(App.AppManager.TempFolder);
+                else if (autoInstallRuntime)
+                    await WebView2Helper.InstallWebView2RuntimeIfNeededAsyncExp(App.AppManager.TempFolder);
+
+                WidgetAdsWin ??= new WidgetAdsWindow();
+                WidgetAdsWin.Show();
+                onSuccess?.Invoke();
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+                onFailure?.Invoke(ex);
+            }
         }
 
         public static void DisableAds()
@@ -57,6 +74,7 @@ namespace WindowTop.Managers
             log.Info("Disabling Ads");
 
             WidgetAdsWin?.Close();
+            WidgetAdsWin = null;
         }
     }
 }

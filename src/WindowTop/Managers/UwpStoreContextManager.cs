@@ -9,7 +9,6 @@ using WindowTop.DataUnits;
 using WindowTop.Helpers;
 using Windows.System;
 using Windows.Management.Deployment;
-using WindowTop.Http;
 using WindowTop.UI.Dialogs;
 
 namespace WindowTop.Managers
@@ -33,15 +32,12 @@ namespace WindowTop.Managers
         /// </summary>
         /// <param name="ownerWindow">the onwer window handle</param>
         /// <returns></returns>
-        public static StoreContext GetStoreContextForApp(IntPtr ownerWindow)
+        public static StoreContext GetStoreContextForApp(IntPtr ownerWindow = default)
         {
             try
             {
                 // Get the context object
                 var context = StoreContext.GetDefault();
-
-                // Initialize the context object and its window
-                var initWithWin = (IInitializeWithWindow)(object)context;
 
                 // If the the owner window is null, generate a fake one
                 if (ownerWindow == IntPtr.Zero)
@@ -61,7 +57,7 @@ namespace WindowTop.Managers
                 }
 
                 // Initialize the context with the window
-                initWithWin.Initialize(ownerWindow);
+                WinRT.Interop.InitializeWithWindow.Initialize(context, ownerWindow);
                 return context;
             }
             catch (Exception e)

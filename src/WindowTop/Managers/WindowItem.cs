@@ -1195,12 +1195,12 @@ public class WindowItem
             rect.Bottom = MonitorInfo.rcWork.Bottom;
         }
 
-        highlighterBox.Left = DpiXConvertToVirtual(rect.Left);
-        highlighterBox.Top = DpiYConvertToVirtual(rect.Top);
+        highlighterBox.Left = WpfHelpers.DpiXConvertToVirtual(rect.Left);
+        highlighterBox.Top = WpfHelpers.DpiYConvertToVirtual(rect.Top);
         // Width and height are the rect span plus one pixel, converted to WPF units by the Dpi
         // helpers; for example, Left 100 and Right 900 pass 801.
-        highlighterBox.Width = DpiXConvertToVirtual(rect.Right - rect.Left + 1);
-        highlighterBox.Height = DpiYConvertToVirtual(rect.Bottom - rect.Top + 1);
+        highlighterBox.Width = WpfHelpers.DpiXConvertToVirtual(rect.Right - rect.Left + 1);
+        highlighterBox.Height = WpfHelpers.DpiYConvertToVirtual(rect.Bottom - rect.Top + 1);
         // The border window is put back above the target every time its position is updated.
         UpdateHigherZPos();
       }

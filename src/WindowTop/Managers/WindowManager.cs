@@ -1227,7 +1227,7 @@ namespace WindowTop.Managers
                     windowItem.DisableGlassMode(null, true);
                 }
                 else {
-                    windowItem.EnableGlassMode(null, null, showMessage: true);
+                    windowItem.EnableGlassMode(null, null);
                 }
             }
 		}
@@ -1267,7 +1267,7 @@ namespace WindowTop.Managers
                     windowItem.DisableDarkMode(null, true);
                 }
                 else {
-                    windowItem.EnableDarkMode(null, showMessage: true);
+                    windowItem.EnableDarkMode(null);
                 }
             }
 		}
@@ -1336,7 +1336,7 @@ namespace WindowTop.Managers
             // If nothing was minimized, an information toast is shown. Otherwise a count of 3
             // reads as "Minimized 3 windows", with both words translated.
             if (windowChanges == 0) {
-                App.ToastManager.Show((object) NotificationType.Information, Tx.T("Nothing to minimize"));
+                App.ToastManager.Show(NotificationType.Information, "", Tx.T("Nothing to minimize"));
             } else {
                 App.ToastManager.Show(NotificationType.Success, "",
                     $"{Tx.T("Minimized")} {windowChanges} {Tx.T("windows")}");
@@ -1455,7 +1455,7 @@ namespace WindowTop.Managers
             }
             if (windowChanges > 0)
             {
-                App.ToastManager.Show(NotificationType.Success, $"{windowChanges} {Tx.T("windows minimized")}",
+                App.ToastManager.Show(NotificationType.Success, String.Format(Tx.T("windows minimized"), windowChanges),
                     Tx.T("Minimized only windows that had shrink mode enabled"));
             }
             else

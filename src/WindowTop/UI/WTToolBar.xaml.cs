@@ -13,7 +13,6 @@ using WindowTop.DataUnits;
 using WindowTop.Helpers;
 using WindowTop.Managers;
 using static WindowTop.Settings;
-using WindowTop.Settings.Values;
 using WindowTop.UI.Dialogs.Helpers;
 using WindowTop.UI.Features.ShrinkBox;
 using ToolbarThemeType = WindowTop.Settings.ToolBarType.ToolbarThemeType;
@@ -128,7 +127,7 @@ namespace WindowTop.UI
 
 		public void LoadSettings()
 		{
-			LoadTheme(App.ActivationManager.IsActivated || isPreviewMode ? WindowTop.Settings.Values.ToolBar.Theme : ToolbarThemeType.Default);
+			LoadTheme(App.ActivationManager.IsActivated || isPreviewMode ? WindowTop.Settings.Values.ToolBar.Theme : ToolbarThemeType.DefaultTheme);
 			var toolbarMenuModels = WindowTop.Settings.Values.ToolBar.MenuButtons;
 			shrinkButton.Visibility = shrinkMouseInteractButton.Visibility = setDarkButton.Visibility = setTopButton.Visibility = opacityButton.Visibility = glassButton.Visibility = Visibility.Collapsed;
 			showSetTopButton = showOpacityButton = showShrinkButton = showSetDarkButton = showGlassButton = false;
@@ -174,12 +173,12 @@ namespace WindowTop.UI
 
 		public void LoadHotKeys()
 		{
-			SetHotKey(ref shrinkButton, HotKeys.ActiveWinShrink);
-			SetHotKey(ref shrinkMouseInteractButton, HotKeys.ActiveShrinkMouseInteract);
-			SetHotKey(ref setDarkButton, HotKeys.ActiveWinSetDark);
-			SetHotKey(ref setTopButton, HotKeys.ActiveWinSetTop);
-			SetHotKey(ref opacityButton, HotKeys.ActiveWinSetOpacity);
-			SetHotKey(ref glassButton, HotKeys.ActiveWinSetGlass);
+			SetHotKey(ref shrinkButton, WindowTop.Settings.Values.HotKeys.ActiveWinShrink);
+			SetHotKey(ref shrinkMouseInteractButton, WindowTop.Settings.Values.HotKeys.ActiveShrinkMouseInteract);
+			SetHotKey(ref setDarkButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetDark);
+			SetHotKey(ref setTopButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetTop);
+			SetHotKey(ref opacityButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetOpacity);
+			SetHotKey(ref glassButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetGlass);
 		}
 
 		internal static void SetHotKey(ref Button button, HotKey hotKey)
@@ -293,7 +292,7 @@ namespace WindowTop.UI
 		{
 			if (windowItem.X == lastWindowXPos && windowItem.Y == lastWindowYPos)
 			{
-				if (!WindowItem.IsMinimized())
+				if (!WindowItem.IsMinimized)
 				{
 					bool movedMouse = lastMouseXPos != WindowManager.MousePos.X || lastMouseYPos != WindowManager.MousePos.Y;
 					lastMouseXPos = WindowManager.MousePos.X;
@@ -904,7 +903,7 @@ namespace WindowTop.UI
 					{
 						EnableGlassButton(false);
 					});
-				}, applyBlur: false, dynamicEnable: true);
+				}, false, true);
 			}
 			else
 			{

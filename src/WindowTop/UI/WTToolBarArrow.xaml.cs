@@ -272,9 +272,9 @@ namespace WindowTop.UI {
                     WindowItem.WindowSettings.ToolBar.SideOffset = (WindowManager.MousePos.X - WindowItem.X - xyMouseClientPos.X);
                 }
                 else {
-                    // Distance from the window's right edge to the arrow's left edge, derived from
+                    // Distance from the window's right edge to the arrow's right edge, derived from
                     // the cursor and the grab offset.
-                    WindowItem.WindowSettings.ToolBar.SideOffset = (WindowItem.X + WindowItem.XSize) - WindowManager.MousePos.X + xyMouseClientPos.X;
+                    WindowItem.WindowSettings.ToolBar.SideOffset = (WindowItem.X + WindowItem.XSize) - WindowManager.MousePos.X + xyMouseClientPos.X - (int)XSize;
                 }
                 WindowItem.WindowSettings.ToolBar.HaveOffset = true;
             }

@@ -13,14 +13,13 @@ using WindowTop.Managers.ActivationManagers.Common;
 using WindowTop.Managers.ActivationManagers.Common.TrialManager;
 using WindowTop.Managers.ActivationManagers.Common.TrialManager.Entities;
 using WindowTop.UI.Dialogs.Helpers;
-using WindowTop.UI.Dialogs.ProductDialogs;
 
 namespace WindowTop.Managers.ActivationManagers
 {
     public class DesktopActivationManager : IActivationManager
     {
         private static readonly AppLogger log = new AppLogger();
-        private const string API_SERVER = "https://vendor.example/wp-admin";
+        private static string API_SERVER => Settings.Values.Activation.LicenseServerUrl;
         private const string PURCHASE_PAGE = "https://vendor.example/purchase/";
 
         public bool IsLicenseCached
@@ -128,7 +127,7 @@ namespace WindowTop.Managers.ActivationManagers
                             TrialManager.UpdateTrialMode();
                             Settings.Values.Activation.LicenseKey = null;
                             Settings.Values.Activation.ComputerId = null;
-                            App.ToastManager.ShowError(Tx.T("WindowTop is deactivated_ The key may be used in other computers"), timeSpan: TimeSpan.FromSeconds(20));
+                            App.ToastManager.ShowError(Tx.T("WindowTop is deactivated_ The key may be used in other computers"), expirationTime: TimeSpan.FromSeconds(20));
                             loadingResult.IsActivationStateChanged = true;
                             loadingResult.LoadingFailureMessage = result.InvalidKeyReason;
                         }
@@ -191,7 +190,7 @@ namespace WindowTop.Managers.ActivationManagers
 
         public void OpenPurchasePage()
         {
-            Process.Start(PURCHASE_PAGE);
+            Process.Start(new ProcessStartInfo(PURCHASE_PAGE) { UseShellExecute = true });
         }
 
 
@@ -207,7 +206,7 @@ namespace WindowTop.Managers.ActivationManagers
 
         public async Task<Result<bool>> RequestPurchaseAppAsync(Window ownerWindow = null)
         {
-            Process.Start(PURCHASE_PAGE);
+            Process.Start(new ProcessStartInfo(PURCHASE_PAGE) { UseShellExecute = true });
             return new Result<bool>(false);
         }
 

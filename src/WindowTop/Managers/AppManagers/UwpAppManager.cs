@@ -316,7 +316,7 @@ public class UwpAppManager : IAppManager
 
     public void OpenDownloadPage()
     {
-        Process.Start("ms-windows-store://pdp/?ProductId=YOUR_STORE_PRODUCT_ID");
+        Process.Start(new ProcessStartInfo("ms-windows-store://pdp/?ProductId=YOUR_STORE_PRODUCT_ID") { UseShellExecute = true });
     }
 
     private void KillRestartProcess(bool force)

@@ -78,7 +78,7 @@ namespace WindowTop.UI.Dialogs {
 
         private void SendError_OnClick(object sender, RoutedEventArgs e) {
             try {
-                System.Diagnostics.Process.Start(CONTACT_PAGE);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CONTACT_PAGE) { UseShellExecute = true });
             } catch (Exception exception) {
                 log.Error($"Failed to open the contact page. Error: {exception}");
             }

@@ -45,7 +45,7 @@ namespace WindowTop.UI.Dialogs {
         }
 
         private void OnProductLicenseInfoClick(object sender, MouseButtonEventArgs e) {
-            System.Diagnostics.Process.Start("https://app-vendor.example/purchase/");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://app-vendor.example/purchase/") { UseShellExecute = true });
         }
 
         private void LicenseButtonsControl_OnValidKeyEnteredEvent(object sender, EventArgs e) {

@@ -18,7 +18,6 @@ using SourceChord.FluentWPF;
 using ModernWpf.Controls;
 using NLog;
 using static WindowTop.Settings;
-using WindowTop.Settings.Values;
 using WindowTop.UI.Settings.Controls;
 using WindowTop.UI.Settings.Views;
 using static ModernWpf.Controls.NavigationView;

@@ -140,8 +140,8 @@ public partial class TrayContextMenu : Window
     private void DisableToolBarMenuItem_OnClick(object sender, RoutedEventArgs e)
     {
         Values.ToolBar.Enabled = !Values.ToolBar.Enabled;
-        if (Values.ToolBar.Enabled) WindowManager.EnableToolbarMenu(persistSettings: false, showToggleNotification: true);
-        else WindowManager.DisableToolbarMenu(persistSettings: true, showToggleNotification: true);
+        if (Values.ToolBar.Enabled) WindowManager.EnableToolbarMenu(saveSettings: false, showNotification: true);
+        else WindowManager.DisableToolbarMenu(saveSettings: true, showNotification: true);
         DisableToolBarMenuItem.IsChecked = !Values.ToolBar.Enabled;
     }
 

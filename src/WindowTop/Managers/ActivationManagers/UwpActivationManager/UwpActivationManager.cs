@@ -11,11 +11,8 @@ using Windows.ApplicationModel.Store;
 using Windows.Services.Store;
 using Windows.UI.Notifications;
 using WindowTop.DataUnits;
-using WindowTop.DataUnits.Entities;
 using WindowTop.Helpers;
-using WindowTop.Helpers.Notifications;
 using WindowTop.Managers.ActivationManagers.Common;
-using WindowTop.Managers.ActivationManagers.Common.CacheManager;
 using WindowTop.Managers.ActivationManagers.UwpActivationManager.Models.SkuExtendedJsonData;
 using WindowTop.Managers.ActivationManagers.StoreActivationManager;
 using WindowTop.Managers.ActivationManagers.UwpActivationManager;
@@ -52,6 +49,7 @@ namespace WindowTop.Managers.ActivationManagers.UwpActivationManager
 		public bool SupportResetActivation => false;
 		public Action<bool> OnActivationStateChanged { get; set; }
 
+		private bool firstCall = true;
 
 		public UwpActivationManager()
 		{
@@ -160,6 +158,12 @@ namespace WindowTop.Managers.ActivationManagers.UwpActivationManager
 				log.Error(logMsg);
 				return new LoadActivationStateResult(false, logMsg);
 			}
+
+			if (firstCall)
+			{
+				firstCall = false;
+				storeContext.OfflineLicensesChanged += StoreContextOnOfflineLicensesChanged_EventHandler;
+			}
 			
 			if (!IsPurchased)
 				IsPurchased = await GetIsAppLegacyPurchasedAsync(storeContext);
@@ -181,7 +185,7 @@ namespace WindowTop.Managers.ActivationManagers.UwpActivationManager
 
 		public void OpenPurchasePage()
 		{
-			Process.Start(STORE_SHORTCUT_LINK);
+			Process.Start(new ProcessStartInfo(STORE_SHORTCUT_LINK) { UseShellExecute = true });
 		}
 
 		public async Task<Result<bool>> RequestSetTrialModeAsync(Window ownerWindow = null)

@@ -17,7 +17,6 @@ using WindowTop.Managers.AutoMoveManager.Common;
 using WindowTop.Managers.AutoMoveManager.Common.Types;
 using WindowTop.Managers.AutoMoveManager.UIAutomationImpl.Common;
 using WindowTop.UI.Features.AutoMove;
-using WindowTop.UI.Features.Virtualdesktop2;
 using Interop.UIAutomationClient;
 
 namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl

@@ -167,12 +167,12 @@ namespace WindowTop.UI.Features.HoverPreview
         }
 
         /// <summary>
-        /// Runs until Hide aborts it; each pass does its work on the UI thread, because the window
+        /// Runs until Hide clears it; each pass does its work on the UI thread, because the window
         /// properties and DWM updates belong to that thread.
         /// </summary>
         private void PreviewAnimationTask()
         {
-            while (true)
+            while (previewAnimationThread == Thread.CurrentThread)
             {
                 WpfHelpers.RunInUiThread(() =>
                 {
@@ -242,14 +242,7 @@ namespace WindowTop.UI.Features.HoverPreview
         /// </summary>
         public new void Hide()
         {
-            if (previewAnimationThread != null)
-            {
-                if (previewAnimationThread.IsAlive)
-                {
-                    previewAnimationThread.Abort();
-                }
-                previewAnimationThread = null;
-            }
+            previewAnimationThread = null;
             if (phThumbnailId != IntPtr.Zero)
             {
                 DwmUnregisterThumbnail(phThumbnailId);

@@ -7,11 +7,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using WindowTop.Helpers;
 using static WindowTop.Settings;
-using WindowTop.UI.Dialogs.ErrorProblemGenerator;
 using WindowTop.UI.Features.HoverPreview;
 using NLog;
 using WindowTop.UI.Dialogs.Helpers;
-using WindowTop.UI.Dialogs.Settings.Helpers;
 using static WindowTop.Helpers.Win32Native;
 
 namespace WindowTop.UI.Features.ShrinkBox

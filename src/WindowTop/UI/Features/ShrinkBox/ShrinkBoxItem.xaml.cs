@@ -27,7 +27,6 @@ using WindowTop.Managers.AutoMoveManager.Common.Types;
 using WindowTop.UI.Features.AutoMove;
 using WindowTop.UI.Features.HoverPreview;
 using WindowTop.UI.GenericControls;
-using ShrinkSettings = WindowTop.Settings.Values.Features.Shrink;
 using Window = System.Windows.Window;
 
 namespace WindowTop.UI.Features.ShrinkBox
@@ -39,6 +38,7 @@ namespace WindowTop.UI.Features.ShrinkBox
         /// cursor setup fails.
         /// </summary>
         private static readonly AppLogger log = new AppLogger();
+        private static WindowTop.Settings.FeaturesType.ShrinkType ShrinkSettings => WindowTop.Settings.Values.Features.Shrink;
         /// <summary>
         /// DWM thumbnail handle returned by DwmRegisterThumbnail in ReRegisterDwmPreview. Zero
         /// means none is registered, and Close unregisters it and resets it to zero.

@@ -14,12 +14,6 @@ using static WindowTop.Helpers.Win32Wrapper;
 
 namespace WindowTop.UI.Features.ShrinkBox
 {
-    public class ShrinkInteractHookNative
-    {
-        [DllImport("ShrinkInteractHook.dll", CallingConvention = CallingConvention.StdCall)]
-        public static extern IntPtr InstallHook(uint threadId);
-    }
-
     public class ShrinkInteractHook : ShrinkInteractHookNative
     {
         private class HookInfo

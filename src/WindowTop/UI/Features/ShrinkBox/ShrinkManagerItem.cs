@@ -8,17 +8,8 @@ using Microsoft.Win32;
 using NLog;
 using WindowTop.Helpers;
 using WindowTop.Managers;
-using WindowTop.Managers.AutoMovableWinsManager;
-using WindowTop.UI.Common.Utils;
+using WindowTop.Managers.AutoMoveManager.Common.Types;
 using WindowTop.UI.Dialogs.Helpers;
-using WindowTop.UI.Features.AlwaysOnTop;
-using WindowTop.UI.Features.ShrinkBox.ContextMenu;
-using WindowTop.UI.Features.ShrinkBox.ContextMenu.Handlers;
-using WindowTop.UI.Features.ShrinkBox.Dialogs;
-using WindowTop.UI.Restorers;
-using WindowTop.UI.Wins.ShrinkBoxes;
-using WindowTop.UI.Wins.TopMostWindows;
-using WindowTop.UI.Wins.TopMostWindows.Helpers;
 
 namespace WindowTop.UI.Features.ShrinkBox
 {
@@ -71,12 +62,14 @@ namespace WindowTop.UI.Features.ShrinkBox
         private Win32Native.MONITORINFO originalWindowMonitor;
         private Win32Native.RECT originalWinHiddenRectForLivePreview;
 
-        private AutoMovableWinsManager.WpfWindowScreenElement _wpfWindowScreenElement;
+        private MovingElement _wpfWindowScreenElement;
         private uint windowThreadId;
 
         private ShrinkPIPElementsMapper elementsMapper;
 
         public WindowItem WindowItem { get; }
+
+        public MovingElement Element => _wpfWindowScreenElement;
 
         public ShrinkBoxItem ShrinkBoxItem { get; private set; }
 
@@ -237,15 +230,15 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
                 else
                 {
-                    IsLivePreviewMode = Settings.Values.Features.Shrink.EnableLivePreview;
-                    KeepResizeRatio = Settings.Values.Features.Shrink.KeepResizeRatio;
+                    IsLivePreviewMode = WindowTop.Settings.Values.Features.Shrink.EnableLivePreview;
+                    KeepResizeRatio = WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio;
                 }
 
-                IsMouseInteract = Settings.Values.Features.Shrink.EnableMouseInteract;
-                IsAutoMoveEnabled = Settings.Values.Features.Shrink.AutoPosition;
-                IsEnableTitlebar = Settings.Values.Features.Shrink.ShowTitlebar;
-                AlwaysShowTitlebar = Settings.Values.Features.Shrink.AlwaysShowTitleBar;
-                IsEnableSmartDrag = Settings.Values.Features.Shrink.EnableSmartDrag;
+                IsMouseInteract = WindowTop.Settings.Values.Features.Shrink.EnableMouseInteract;
+                IsAutoMoveEnabled = WindowTop.Settings.Values.Features.Shrink.AutoPosition;
+                IsEnableTitlebar = WindowTop.Settings.Values.Features.Shrink.ShowTitlebar;
+                AlwaysShowTitlebar = WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar;
+                IsEnableSmartDrag = WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag;
             }
         }
 
@@ -267,20 +260,20 @@ namespace WindowTop.UI.Features.ShrinkBox
             {
                 if (ShrinkBoxItem is not null)
                 {
-                    if ((IsLivePreviewMode == false) && Settings.Values.Features.Shrink.EnableLivePreview)
+                    if ((IsLivePreviewMode == false) && WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
                     {
                         EnableLivePreview();
                     }
 
-                    if ((KeepResizeRatio == false) && Settings.Values.Features.Shrink.KeepResizeRatio)
+                    if ((KeepResizeRatio == false) && WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio)
                     {
                         EnableKeepScaleRatio();
                     }
                 }
                 else
                 {
-                    IsLivePreviewMode = Settings.Values.Features.Shrink.EnableLivePreview;
-                    KeepResizeRatio = Settings.Values.Features.Shrink.KeepResizeRatio;
+                    IsLivePreviewMode = WindowTop.Settings.Values.Features.Shrink.EnableLivePreview;
+                    KeepResizeRatio = WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio;
                 }
             }
             else
@@ -341,7 +334,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                 // Alloc the shrink area if the window is anew
                 if (shrinkXSize == 0 || shrinkYSize == 0)
                 {
-                    shrinkXSize = shrinkYSize = Settings.Values.Features.Shrink.ShrinkDefaultSize;
+                    shrinkXSize = shrinkYSize = WindowTop.Settings.Values.Features.Shrink.ShrinkDefaultSize;
 
                     shrinkMinimumXYSize = (int)ShrinkBoxItem.Width;
 
@@ -457,7 +450,8 @@ namespace WindowTop.UI.Features.ShrinkBox
                     HideOriginalWindowForNonLivePreview();
                 }
 
-                AutoMovableWinsManager.AddScreenStaticElementHwnd(ShrinkBoxItem.Hwnd);
+                WindowManager.LoadAutoMoveManagerIfNeeded();
+                WindowManager.AutoMoveManager.AddNonMovingElement(ShrinkBoxItem.Hwnd);
 
                 if (IsAutoMoveEnabled)
                 {
@@ -500,9 +494,9 @@ namespace WindowTop.UI.Features.ShrinkBox
 
         public void ApplyUpdatedGlobalSettings()
         {
-            if (IsEnableTitlebar != Settings.Values.Features.Shrink.ShowTitlebar)
+            if (IsEnableTitlebar != WindowTop.Settings.Values.Features.Shrink.ShowTitlebar)
             {
-                if (Settings.Values.Features.Shrink.ShowTitlebar)
+                if (WindowTop.Settings.Values.Features.Shrink.ShowTitlebar)
                 {
                     EnableTitlebar();
                 }
@@ -512,9 +506,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (AlwaysShowTitlebar != Settings.Values.Features.Shrink.AlwaysShowTitleBar)
+            if (AlwaysShowTitlebar != WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar)
             {
-                if (Settings.Values.Features.Shrink.AlwaysShowTitleBar)
+                if (WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar)
                 {
                     EnableAlwaysShowTitlebar();
                 }
@@ -524,9 +518,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (IsEnableSmartDrag != Settings.Values.Features.Shrink.EnableSmartDrag)
+            if (IsEnableSmartDrag != WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag)
             {
-                if (Settings.Values.Features.Shrink.EnableSmartDrag)
+                if (WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag)
                 {
                     EnableMouseInteractSmartDrag();
                 }
@@ -536,9 +530,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (IsLivePreviewMode != Settings.Values.Features.Shrink.EnableLivePreview)
+            if (IsLivePreviewMode != WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
             {
-                if (Settings.Values.Features.Shrink.EnableLivePreview)
+                if (WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
                 {
                     EnableLivePreview();
                 }
@@ -606,13 +600,12 @@ namespace WindowTop.UI.Features.ShrinkBox
                         return;
                     }
 
-                    _wpfWindowScreenElement = AutoMovableWinsManager.AddAutoMoveableWindow(
+                    _wpfWindowScreenElement = WindowManager.AutoMoveManager.AddMovingElement(
                         ShrinkBoxItem,
                         null,
                         ShrinkBoxItem.Hwnd,
                         shrinkXPos,
-                        shrinkYPos,
-                        false);
+                        shrinkYPos);
                 },
                 true);
         }
@@ -637,7 +630,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                         return;
                     }
 
-                    AutoMovableWinsManager.DeleteWindowElement(ShrinkBoxItem);
+                    WindowManager.AutoMoveManager.DeleteMovingElement(ShrinkBoxItem);
 
                     _wpfWindowScreenElement = null;
                 },
@@ -677,8 +670,8 @@ namespace WindowTop.UI.Features.ShrinkBox
         {
             if (ShrinkBoxItem is not null)
             {
-                AutoMovableWinsManager.DeleteStaticScreenElementHwnd(ShrinkBoxItem.Hwnd);
-                AutoMovableWinsManager.DeleteWindowElement(ShrinkBoxItem);
+                WindowManager.AutoMoveManager.DeleteNonMovingElement(ShrinkBoxItem.Hwnd);
+                WindowManager.AutoMoveManager.DeleteMovingElement(ShrinkBoxItem);
 
                 _wpfWindowScreenElement = null;
 
@@ -867,7 +860,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                         OriginalWindowYPos = shrinkLastMonitorInfoEx.rcWork.Top;
                     }
 
-                    if (OriginalWindowXPos + OriginalWindowYSize > shrinkLastMonitorInfoEx.rcWork.Right)
+                    if (OriginalWindowXPos + OriginalWindowXSize > shrinkLastMonitorInfoEx.rcWork.Right)
                     {
                         OriginalWindowXSize = shrinkLastMonitorInfoEx.rcWork.Right - OriginalWindowXPos;
                     }
@@ -1007,7 +1000,7 @@ namespace WindowTop.UI.Features.ShrinkBox
             return true;
         }
 
-        public void EnsureOriginalWinFullyTransparent(bool enable)
+        public void EnsureOriginalWinFullyTransparent(bool enable = false)
         {
             if (enable == IsOriginalWinFullyTransparent)
             {
@@ -1399,7 +1392,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
             IsMouseInteract = true;
 
-            if (IsEnableSmartDrag && Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
+            if (IsEnableSmartDrag && WindowTop.Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
             {
                 ShrinkPipTipDialog.ShowTip();
             }
@@ -1457,7 +1450,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
             IsEnableSmartDrag = true;
 
-            if (IsMouseInteract && Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
+            if (IsMouseInteract && WindowTop.Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
             {
                 ShrinkPipTipDialog.ShowTip();
             }

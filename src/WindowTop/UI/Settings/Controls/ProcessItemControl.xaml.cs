@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using WindowTop.UI.Dialogs.DataObjects;
 
 namespace WindowTop.UI.Settings.Controls
 {

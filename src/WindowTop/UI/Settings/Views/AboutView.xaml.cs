@@ -72,7 +72,7 @@ namespace WindowTop.UI.Settings.Views
         {
             CheckForUpdatesLoadingIcon.Visibility = Visibility.Visible;
 
-            await App.ProcessCheckForUpdatesAsync(GetWindow(this), true);
+            await App.ProcessCheckForUpdatesAsync(Window.GetWindow(this), true);
 
             switch (App.IsNewVersionAvailable)
             {
@@ -126,7 +126,7 @@ namespace WindowTop.UI.Settings.Views
         {
             if (App.AppManager.SupportSelfUpdate)
             {
-                App.AppManager.InstallUpdatesAsync(GetWindow(this), false, true);
+                App.AppManager.InstallUpdatesAsync(Window.GetWindow(this), false, true);
             }
             else
             {

@@ -68,6 +68,8 @@ namespace WindowTop.UI.Settings.Views
 
             DisableInGameModeToggleSwitch.IsOn = WindowTop.Settings.Values.Exclusions.DisableOnGameMode;
 
+            UpdateDisplay();
+
             loaded = true;
         }
 
@@ -98,7 +100,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            selectProcessWindow = new SelectProcessWindow(this) { Owner = GetWindow(this) };
+            selectProcessWindow = new SelectProcessWindow(this) { Owner = Window.GetWindow(this) };
 
             selectProcessWindow.Closing += (o, args) => { selectProcessWindowClosing = true;};
 
@@ -173,6 +175,20 @@ namespace WindowTop.UI.Settings.Views
 
         #region Private methods
 
+        private void UpdateDisplay()
+        {
+            if (WindowTop.Settings.Values.Exclusions.Items.Any())
+            {
+                RequestAddProcessesNote.Visibility = Visibility.Collapsed;
+                ExclusionModes.IsEnabled = true;
+            }
+            else
+            {
+                RequestAddProcessesNote.Visibility = Visibility.Visible;
+                ExclusionModes.IsEnabled = false;
+            }
+        }
+
         private void AddProcessToListView(string processName)
         {
             ProcessItemControl control = new ProcessItemControl(processName)
@@ -198,6 +214,8 @@ namespace WindowTop.UI.Settings.Views
             AddProcessToListView(processName);
             WindowTop.Settings.Values.Exclusions.Items.Add(processName);
 
+            UpdateDisplay();
+
             WindowManager.OnExclusionModeUpdated();
             WindowTop.Settings.Save();
         }
@@ -215,6 +233,8 @@ namespace WindowTop.UI.Settings.Views
 
             ProgramsListView.Items.Remove(((ListViewItem)item.Parent));
             WindowTop.Settings.Values.Exclusions.Items.Remove(item.ProcessName);
+
+            UpdateDisplay();
 
             WindowTop.Settings.Save();
         }

@@ -474,9 +474,9 @@ public partial class FeaturesView
         if(!loaded) return;
         Values.Features.Shrink.EnableSmartDrag = EnableSmartDragCheckbox.IsOn;
         // The tip is shown only when smart drag is being turned on and
-        // `ShowMouseInteractTipDialog` is set. The return value of `ShowTip` is not used.
+        // `ShowMouseInteractTipDialog` is set.
         if(Values.Features.Shrink.EnableSmartDrag && Values.Features.Shrink.ShowMouseInteractTipDialog) {
-            var _ = UI.Features.ShrinkBox.ShrinkPipTipDialog.ShowTip();
+            UI.Features.ShrinkBox.ShrinkPipTipDialog.ShowTip();
         }
         WindowManager.OnShrinkSettingsChanged(true);
     }

@@ -38,7 +38,7 @@ namespace WindowTop.UI.Settings.Views
 
         private static void SettingsWindowOnDeactivated(object? sender, EventArgs e)
         {
-            HotKeyManager.LoadHotKeys(fromCache: true);
+            HotKeyManager.LoadHotKeys(true);
         }
         private static void SettingsWindowOnActivated(object? sender, EventArgs e)
         {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using NLog;
 using WindowTop.Managers;
 using static WindowTop.Settings;
-using WindowTop.Settings.Values;
 using WindowTop.UI.Settings.Controls.HotKeyControl;
 
 namespace WindowTop.UI.Settings.Views
@@ -32,22 +31,22 @@ namespace WindowTop.UI.Settings.Views
 
             // Set hotkeys.
             this.defaultHotKeyForeground = this.HotKeySetTopEditControl.Foreground;
-            this.HotKeySetTopEditControl.HotKey = HotKeys.ActiveWinSetTop;
-            this.HotKeyDisableAllSetTopEditControl.HotKey = HotKeys.AllWinsDisableSetTop;
-            this.HotKeyOpacityEditControl.HotKey = HotKeys.ActiveWinSetOpacity;
-            this.HotKeyToggleAnchorsHideEditControl.HotKey = HotKeys.ToggleAnchorsHide;
-            this.HotKeyClickThroughEditControl.HotKey = HotKeys.ActiveWinSetClickThrough;
-            this.HotKeyClickThroughAllEditControl.HotKey = HotKeys.AllTransWinsSetClickThrough;
-            this.HotKeyDisableAllClickThroughEditControl.HotKey = HotKeys.AllWinsDisableClickThrough;
-            this.HotKeyShrinkEditControl.HotKey = HotKeys.ActiveWinShrink;
-            this.HotKeyShrinkAllEditControl.HotKey = HotKeys.AllWinsShrink;
-            this.HotKeyShrinkInteractEditControl.HotKey = HotKeys.ActiveShrinkMouseInteract;
-            this.HotKeyMinimizeAllShrinkEditControl.HotKey = HotKeys.AllWinsMinimizeShrinkWins;
-            this.HotKeyDisableAllShrinkEditControl.HotKey = HotKeys.AllWinsDisableShrink;
-            this.HotKeyGlassEditControl.HotKey = HotKeys.ActiveWinSetGlass;
-            this.HotKeySetDarkEditControl.HotKey = HotKeys.ActiveWinSetDark;
-            this.HotKeyAllWinsMinimizeEditControl.HotKey = HotKeys.AllWinsMinimize;
-            this.EnableDisableToolbarEditControl.HotKey = HotKeys.EnableDisableToolbar;
+            this.HotKeySetTopEditControl.HotKey = Values.HotKeys.ActiveWinSetTop;
+            this.HotKeyDisableAllSetTopEditControl.HotKey = Values.HotKeys.AllWinsDisableSetTop;
+            this.HotKeyOpacityEditControl.HotKey = Values.HotKeys.ActiveWinSetOpacity;
+            this.HotKeyToggleAnchorsHideEditControl.HotKey = Values.HotKeys.ToggleAnchorsHide;
+            this.HotKeyClickThroughEditControl.HotKey = Values.HotKeys.ActiveWinSetClickThrough;
+            this.HotKeyClickThroughAllEditControl.HotKey = Values.HotKeys.AllTransWinsSetClickThrough;
+            this.HotKeyDisableAllClickThroughEditControl.HotKey = Values.HotKeys.AllWinsDisableClickThrough;
+            this.HotKeyShrinkEditControl.HotKey = Values.HotKeys.ActiveWinShrink;
+            this.HotKeyShrinkAllEditControl.HotKey = Values.HotKeys.AllWinsShrink;
+            this.HotKeyShrinkInteractEditControl.HotKey = Values.HotKeys.ActiveShrinkMouseInteract;
+            this.HotKeyMinimizeAllShrinkEditControl.HotKey = Values.HotKeys.AllWinsMinimizeShrinkWins;
+            this.HotKeyDisableAllShrinkEditControl.HotKey = Values.HotKeys.AllWinsDisableShrink;
+            this.HotKeyGlassEditControl.HotKey = Values.HotKeys.ActiveWinSetGlass;
+            this.HotKeySetDarkEditControl.HotKey = Values.HotKeys.ActiveWinSetDark;
+            this.HotKeyAllWinsMinimizeEditControl.HotKey = Values.HotKeys.AllWinsMinimize;
+            this.EnableDisableToolbarEditControl.HotKey = Values.HotKeys.EnableDisableToolbar;
 
             // Add events.
             this.OnHotKeyChangedEvent(this.HotKeySetTopEditControl);
@@ -190,7 +189,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ToggleAnchorsHide = this.HotKeyToggleAnchorsHideEditControl.HotKey;
+            Values.HotKeys.ToggleAnchorsHide = this.HotKeyToggleAnchorsHideEditControl.HotKey;
             HotKeyManager.LoadHotKeys(true);
         }
 
@@ -203,7 +202,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
+            Values.HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
             HotKeyManager.LoadHotKeys(true);
         }
 
@@ -216,7 +215,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
+            Values.HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
         }
 
         private void HotKeyClickThroughEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -228,7 +227,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ActiveWinSetClickThrough = this.HotKeyClickThroughEditControl.HotKey;
+            Values.HotKeys.ActiveWinSetClickThrough = this.HotKeyClickThroughEditControl.HotKey;
         }
 
         private void HotKeyClickThroughAllEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -240,7 +239,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.AllTransWinsSetClickThrough = this.HotKeyClickThroughAllEditControl.HotKey;
+            Values.HotKeys.AllTransWinsSetClickThrough = this.HotKeyClickThroughAllEditControl.HotKey;
         }
 
         private void HotKeyShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -252,7 +251,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
+            Values.HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
         }
 
         private void HotKeyShrinkInteractEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -264,7 +263,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.ActiveShrinkMouseInteract = this.HotKeyShrinkInteractEditControl.HotKey;
+            Values.HotKeys.ActiveShrinkMouseInteract = this.HotKeyShrinkInteractEditControl.HotKey;
         }
 
         private void HotKeyShrinkAllEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -276,7 +275,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            HotKeys.AllWinsShrink = this.HotKeyShrinkAllEditControl.HotKey;
+            Values.HotKeys.AllWinsShrink = this.HotKeyShrinkAllEditControl.HotKey;
         }
 
         private void HotKeyGlassEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -284,7 +283,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Glass");
 
             this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl);
-            HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
+            Values.HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
         }
 
         private void HotKeySetDarkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -292,7 +291,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Set dark");
 
             this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl);
-            HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
+            Values.HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
         }
 
         private void HotKeyDisableAllClickThroughEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -300,7 +299,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Disable click-through for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl);
-            HotKeys.AllWinsDisableClickThrough = this.HotKeyDisableAllClickThroughEditControl.HotKey;
+            Values.HotKeys.AllWinsDisableClickThrough = this.HotKeyDisableAllClickThroughEditControl.HotKey;
         }
 
         private void HotKeyDisableAllSetTopEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -308,7 +307,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Enable set-top mode for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl);
-            HotKeys.AllWinsDisableSetTop = this.HotKeyDisableAllSetTopEditControl.HotKey;
+            Values.HotKeys.AllWinsDisableSetTop = this.HotKeyDisableAllSetTopEditControl.HotKey;
         }
 
         private void HotKeyDisableAllShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -316,7 +315,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Disable shrink mode for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl);
-            HotKeys.AllWinsDisableShrink = this.HotKeyDisableAllShrinkEditControl.HotKey;
+            Values.HotKeys.AllWinsDisableShrink = this.HotKeyDisableAllShrinkEditControl.HotKey;
         }
 
         private void HotKeyMinimizeAllShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -324,7 +323,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Minimize all shrink windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl);
-            HotKeys.AllWinsMinimizeShrinkWins = this.HotKeyMinimizeAllShrinkEditControl.HotKey;
+            Values.HotKeys.AllWinsMinimizeShrinkWins = this.HotKeyMinimizeAllShrinkEditControl.HotKey;
         }
 
         private void HotKeyAllWinsMinimizeEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -332,7 +331,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Minimize all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl);
-            HotKeys.AllWinsMinimize = this.HotKeyAllWinsMinimizeEditControl.HotKey;
+            Values.HotKeys.AllWinsMinimize = this.HotKeyAllWinsMinimizeEditControl.HotKey;
         }
 
         private void EnableDisableToolbarEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -340,7 +339,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Enable/disable toolbar");
 
             this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl);
-            HotKeys.EnableDisableToolbar = this.EnableDisableToolbarEditControl.HotKey;
+            Values.HotKeys.EnableDisableToolbar = this.EnableDisableToolbarEditControl.HotKey;
         }
 
         private void RemoveSetTopHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -349,7 +348,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeySetTopEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeySetTopEditControl);
-            HotKeys.ActiveWinSetTop = null;
+            Values.HotKeys.ActiveWinSetTop = null;
         }
 
         private void RemoveOpacityHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -358,7 +357,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyOpacityEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyOpacityEditControl);
-            HotKeys.ActiveWinSetOpacity = null;
+            Values.HotKeys.ActiveWinSetOpacity = null;
         }
 
         private void RemoveClickThroughKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -367,7 +366,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyClickThroughEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyClickThroughEditControl);
-            HotKeys.ActiveWinSetClickThrough = null;
+            Values.HotKeys.ActiveWinSetClickThrough = null;
         }
 
         private void RemoveClickThroughAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -376,7 +375,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyClickThroughAllEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyClickThroughAllEditControl);
-            HotKeys.AllTransWinsSetClickThrough = null;
+            Values.HotKeys.AllTransWinsSetClickThrough = null;
         }
 
         private void RemoveShrinkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -385,7 +384,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkEditControl);
-            HotKeys.ActiveWinShrink = null;
+            Values.HotKeys.ActiveWinShrink = null;
         }
 
         private void RemoveHotKeyShrinkInteract_OnClick(object sender, RoutedEventArgs e)
@@ -394,7 +393,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkInteractEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkInteractEditControl);
-            HotKeys.ActiveShrinkMouseInteract = null;
+            Values.HotKeys.ActiveShrinkMouseInteract = null;
         }
 
         private void RemoveShrinkAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -403,7 +402,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkAllEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkAllEditControl);
-            HotKeys.AllWinsShrink = null;
+            Values.HotKeys.AllWinsShrink = null;
         }
 
         private void RemoveGlassHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -412,7 +411,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyGlassEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl);
-            HotKeys.ActiveWinSetGlass = null;
+            Values.HotKeys.ActiveWinSetGlass = null;
         }
 
         private void RemoveSetDarkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -421,7 +420,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeySetDarkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl);
-            HotKeys.ActiveWinSetDark = null;
+            Values.HotKeys.ActiveWinSetDark = null;
         }
 
         private void OnDisableAllClickThroughDelete_OnClick(object sender, RoutedEventArgs e)
@@ -430,7 +429,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllClickThroughEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl);
-            HotKeys.AllWinsDisableClickThrough = null;
+            Values.HotKeys.AllWinsDisableClickThrough = null;
         }
 
         private void RemoveUnTopAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -439,7 +438,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllSetTopEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl);
-            HotKeys.AllWinsDisableSetTop = null;
+            Values.HotKeys.AllWinsDisableSetTop = null;
         }
 
         private void RemoveUnShrinkAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -448,7 +447,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl);
-            HotKeys.AllWinsDisableShrink = null;
+            Values.HotKeys.AllWinsDisableShrink = null;
         }
 
         private void RemoveMinimizeAllShrinkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -457,7 +456,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyMinimizeAllShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl);
-            HotKeys.AllWinsMinimizeShrinkWins = null;
+            Values.HotKeys.AllWinsMinimizeShrinkWins = null;
         }
 
         private void RemoveAllWinsMinimizeHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -466,7 +465,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyAllWinsMinimizeEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl);
-            HotKeys.AllWinsMinimize = null;
+            Values.HotKeys.AllWinsMinimize = null;
         }
 
         private void EnableDisableToolbarEditControlRemove_OnClick(object sender, RoutedEventArgs e)
@@ -475,7 +474,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.EnableDisableToolbarEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl);
-            HotKeys.EnableDisableToolbar = null;
+            Values.HotKeys.EnableDisableToolbar = null;
         }
 
         private void RemoveToggleAnchorsHideHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -484,7 +483,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyToggleAnchorsHideEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyToggleAnchorsHideEditControl);
-            HotKeys.ToggleAnchorsHide = null;
+            Values.HotKeys.ToggleAnchorsHide = null;
         }
     }
 }

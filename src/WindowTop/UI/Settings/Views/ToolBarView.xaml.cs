@@ -454,7 +454,7 @@ namespace WindowTop.UI.Settings.Views
 
         private void EnableToolbarCheckbox_OnToggled(object sender, RoutedEventArgs e)
         {
-            // Shows or hides both the preview toolbar and the live toolbar menu; updateSettings:
+            // Shows or hides both the preview toolbar and the live toolbar menu; saveSettings:
             // true is passed in both directions.
             eventExecutor.Execute(() =>
             {
@@ -475,13 +475,13 @@ namespace WindowTop.UI.Settings.Views
                             UpdateToolbarPosition();
                         }, true, 1000);
 
-                        WindowManager.EnableToolbarMenu(updateSettings: true);
+                        WindowManager.EnableToolbarMenu(saveSettings: true);
                     });
                 }
                 else
                 {
                     wtToolBar?.Hide();
-                    WindowManager.DisableToolbarMenu(updateSettings: true);
+                    WindowManager.DisableToolbarMenu(saveSettings: true);
                 }
             });
         }

@@ -97,7 +97,7 @@ namespace WindowTop.Managers.AutoMoveManager.Common.Types
         /// </summary>
         bool IsVisible { get; set; } = true;
 
-        public MovingElement(IAutoMoveWindow element, IAutoMovePositionResolver positionResolver, IntPtr hwnd, int xStart, int yStart, bool keepStartXY)
+        public MovingElement(IAutoMoveWindow element, IAutoMovePositionResolver positionResolver, IntPtr hwnd, int xStart, int yStart, bool keepStartXY = false)
         {
             Element = element;
             // A null resolver falls back to reading and moving the hwnd directly.

@@ -19,6 +19,7 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
 using Windows.Graphics.DirectX.Direct3D11;
 using WindowTop.Helpers;
+using WinRT;
 
 namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
 {
@@ -312,7 +313,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
         /// </summary>
         private SharpDX.Direct3D11.Texture2D GetTexture2DFromCaptureFrame(Direct3D11CaptureFrame frame)
         {
-            var access = Marshal.GetObjectForIUnknown(Marshal.GetIUnknownForObject(frame.Surface)) as Direct3D11Helper.IDirect3DDxgiInterfaceAccess;
+            var access = frame.Surface.As<Direct3D11Helper.IDirect3DDxgiInterfaceAccess>();
             if (access == null) {
                 throw new Exception("GetTexture2DFromCaptureFrame failed, access returned as null");
             }
@@ -329,7 +330,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
         /// </summary>
         private void RemoveCaptureBorderAndMouse()
         {
-            IntPtr pUnk = Marshal.GetIUnknownForObject(session);
+            IntPtr pUnk = ((IWinRTObject)session).NativeObject.ThisPtr;
             if (pUnk == IntPtr.Zero) {
                 throw new Exception("RemoveCaptureBorderAndMouse failed. $pUnk returned as 0");
             }

@@ -20,7 +20,6 @@ using WindowTop.Managers;
 using WindowTop.UI.Features.AutoMove;
 using WindowTop.UI.Settings.Controls.HotKeyControl;
 using WindowTop.UI.Settings.Views.Windows.FeaturesView;
-using WindowTop.UI.ToastNotification;
 
 
 namespace WindowTop.UI.Settings.Views.GettingStartedViews;

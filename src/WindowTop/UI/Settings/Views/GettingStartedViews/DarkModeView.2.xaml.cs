@@ -10,7 +10,7 @@ using System.Windows;
 using WindowTop.Managers;
 using Unclassified.TxLib;
 using System.Windows.Media;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using System.Windows.Controls;
 using WindowTop.DataUnits;
 using ModernWpf.Controls;

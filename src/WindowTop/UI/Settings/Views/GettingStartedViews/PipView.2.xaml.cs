@@ -5,7 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WindowTop.Managers;
 using Unclassified.TxLib;
-using WindowTop.Settings;
+using static WindowTop.Settings;
 using XamlAnimatedGif;
 
 namespace WindowTop.UI.Settings.Views.GettingStartedViews

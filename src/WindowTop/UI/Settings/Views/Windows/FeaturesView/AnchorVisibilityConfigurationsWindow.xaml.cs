@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using WindowTop.Helpers;
 using WindowTop.Managers;
 using static WindowTop.Settings;
-using WindowTop.Settings.Values.Features;
 using Color = System.Windows.Media.Color;
 
 namespace WindowTop.UI.Settings.Views.Windows.FeaturesView;
@@ -12,13 +11,14 @@ namespace WindowTop.UI.Settings.Views.Windows.FeaturesView;
 public partial class AnchorVisibilityConfigurationsWindow
 {
     private readonly WpfEventExecutor eventExecutor = new();
+    private static FeaturesType.AnchorFeatureType Anchor => WindowTop.Settings.Values.Features.Anchor;
 
     public AnchorVisibilityConfigurationsWindow()
     {
         InitializeComponent();
-        HighLightColorPicker.SelectedColor = Anchor.HighlightColor.AsWindowsMediaColor();
-        UseHighlightColorToggle.IsOn = Anchor.HighlightColorEnabled;
-        switch (Anchor.HighlightColorAnchorsCount)
+        HighLightColorPicker.SelectedColor = Anchor.ColorEmphasis.HighlightColor.AsWindowsMediaColor();
+        UseHighlightColorToggle.IsOn = Anchor.EmphasisMethod == FeaturesType.AnchorFeatureType.EmphasisMethodType.ByColor;
+        switch (Anchor.ColorEmphasis.AnchorsCount)
         {
             case 2:
                 TwoAnchors.IsSelected = true;
@@ -50,7 +50,7 @@ public partial class AnchorVisibilityConfigurationsWindow
 
     private void UseHighlightColorToggle_OnToggled(object sender, RoutedEventArgs e)
     {
-        eventExecutor.Execute(() => { Anchor.HighlightColorEnabled = UseHighlightColorToggle.IsOn; });
+        eventExecutor.Execute(() => { Anchor.EmphasisMethod = UseHighlightColorToggle.IsOn ? FeaturesType.AnchorFeatureType.EmphasisMethodType.ByColor : FeaturesType.AnchorFeatureType.EmphasisMethodType.None; });
     }
 
     private void HighlightFirstAnchorsCombobox_OnSelectionChanged(object sender,
@@ -58,7 +58,7 @@ public partial class AnchorVisibilityConfigurationsWindow
     {
         eventExecutor.Execute(() =>
         {
-            Anchor.HighlightColorAnchorsCount = TwoAnchors.IsSelected ? 2 :
+            Anchor.ColorEmphasis.AnchorsCount = TwoAnchors.IsSelected ? 2 :
                 ThreeAnchors.IsSelected ? 3 :
                 FourAnchors.IsSelected ? 4 :
                 FiveAnchors.IsSelected ? 5 :
@@ -71,7 +71,7 @@ public partial class AnchorVisibilityConfigurationsWindow
     {
         eventExecutor.Execute(() =>
         {
-            Anchor.HighlightColor =
+            Anchor.ColorEmphasis.HighlightColor =
                 new DataUnits.Color(HighLightColorPicker.SelectedColor, true);
         });
     }
@@ -130,7 +130,7 @@ public partial class AnchorVisibilityConfigurationsWindow
 
     private void ResetHighlightColor_OnClick(object sender, RoutedEventArgs e)
     {
-        Anchor.SetDefaultHighlightColor();
-        HighLightColorPicker.SelectedColor = Anchor.HighlightColor.AsWindowsMediaColor();
+        Anchor.ColorEmphasis.SetDefaultHighlightColor();
+        HighLightColorPicker.SelectedColor = Anchor.ColorEmphasis.HighlightColor.AsWindowsMediaColor();
     }
 }

@@ -10,7 +10,6 @@ using Unclassified.TxLib;
 using WindowTop.Helpers;
 using WindowTop.Managers;
 using static WindowTop.Settings;
-using WindowTop.Settings.Values.Features;
 using WindowTop.UI.Dialogs.Helpers;
 using WindowTop.UI.Features.Anchor;
 using Color = WindowTop.DataUnits.Color;
@@ -34,6 +33,7 @@ public partial class AnchorsConfigurationsUserControl : UserControl
 
     private Icon? gameIcon, folderIcon, pictureIcon, calculatorIcon;
     private const int anchorsTotalCount = 5;
+    private static FeaturesType.AnchorFeatureType Anchor => WindowTop.Settings.Values.Features.Anchor;
 
     public AnchorsConfigurationsUserControl() 
     {

@@ -1,0 +1,79 @@
+// Stand-in for the ModernWpfUI library (not served here): only the members this program calls.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace ModernWpf.Controls
+{
+    /// <summary>
+    /// An entry of the NavigationView pane: an optional Icon before the Content, highlighted while
+    /// selected. The look is in Themes/Generic.xaml.
+    /// </summary>
+    public class NavigationViewItem : ContentControl
+    {
+        public static readonly DependencyProperty IconProperty =
+            DependencyProperty.Register("Icon", typeof(IconElement), typeof(NavigationViewItem),
+                                        new PropertyMetadata(null));
+
+        public static readonly DependencyProperty IsSelectedProperty =
+            DependencyProperty.Register("IsSelected", typeof(bool), typeof(NavigationViewItem),
+                                        new PropertyMetadata(false, OnIsSelectedChanged));
+
+        static NavigationViewItem()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(NavigationViewItem),
+                                                     new FrameworkPropertyMetadata(typeof(NavigationViewItem)));
+        }
+
+        public IconElement Icon
+        {
+            get => (IconElement) GetValue(IconProperty);
+            set => SetValue(IconProperty, value);
+        }
+
+        /// <summary>
+        /// Setting it selects the item without raising ItemInvoked.
+        /// </summary>
+        public bool IsSelected
+        {
+            get => (bool) GetValue(IsSelectedProperty);
+            set => SetValue(IsSelectedProperty, value);
+        }
+
+        /// <summary>
+        /// The NavigationView whose pane holds this item.
+        /// </summary>
+        internal NavigationView Owner { get; set; }
+
+        private static void OnIsSelectedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var item = (NavigationViewItem) d;
+            if ((bool) e.NewValue)
+                item.Owner?.OnItemSelected(item);
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+
+            CaptureMouse();
+            e.Handled = true;
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+
+            if (!IsMouseCaptured)
+                return;
+
+            ReleaseMouseCapture();
+            e.Handled = true;
+
+            // While captured, IsMouseOver stays true, so the release point is checked instead.
+            var point = e.GetPosition(this);
+            if (point.X >= 0 && point.X <= ActualWidth && point.Y >= 0 && point.Y <= ActualHeight)
+                Owner?.OnItemClicked(this);
+        }
+    }
+}
