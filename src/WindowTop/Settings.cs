@@ -215,7 +215,6 @@ namespace WindowTop
             public enum ToolbarThemeType
             {
                 DefaultTheme,
-                Default = DefaultTheme,
                 FluentBlue,
                 FluentWhiteGray,
                 FluentGrayFull,

@@ -390,6 +390,14 @@ namespace WindowTop.Helpers
             return result;
         }
 
+        [Flags]
+        public enum GetHardwareIdBy
+        {
+            BIOS = 1,
+            CPU = 2,
+            HDD = 4
+        }
+
         public static string GetHardwareID(GetHardwareIdBy os)
         {
             try
@@ -750,6 +758,14 @@ namespace WindowTop.Helpers
 
         #region WorkerW
 
+        public enum DesktopWindow
+        {
+            Desktop,
+            SHELLDLL_DefViewParent,
+            SHELLDLL_DefView,
+            FolderView
+        }
+
         public static IntPtr GetDesktopWindow(DesktopWindow whichWindow)
         {
             // Starts from the shell window and looks for its SHELLDLL_DefView child and that
@@ -960,22 +976,6 @@ namespace WindowTop.Helpers
         #endregion
 
         #region Taskbar Button and Window State
-
-        [Flags]
-        public enum GetHardwareIdBy
-        {
-            BIOS = 1,
-            CPU = 2,
-            HDD = 4
-        }
-
-        public enum DesktopWindow
-        {
-            Desktop,
-            SHELLDLL_DefViewParent,
-            SHELLDLL_DefView,
-            FolderView
-        }
 
         public enum WindowsStyles : uint
         {

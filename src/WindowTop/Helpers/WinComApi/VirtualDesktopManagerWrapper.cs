@@ -36,15 +36,23 @@ namespace WindowTop.Helpers.WinComApi.WinComApiWrappers
 
         /// <summary>
         /// A window whose desktop cannot be told, because the manager is missing or the query
-        /// fails, counts as being on the current desktop.
+        /// fails (also when it cannot be reached from the calling thread), counts as being on the
+        /// current desktop.
         /// </summary>
         public bool IsWindowOnCurrentVirtualDesktop(IntPtr hwnd)
         {
             if (virtualDesktopManager == null)
                 return true;
 
-            return virtualDesktopManager.IsWindowOnCurrentVirtualDesktop(hwnd, out var onCurrentDesktop) != Win32Native.S_OK
-                   || onCurrentDesktop;
+            try
+            {
+                return virtualDesktopManager.IsWindowOnCurrentVirtualDesktop(hwnd, out var onCurrentDesktop) != Win32Native.S_OK
+                       || onCurrentDesktop;
+            }
+            catch (InvalidCastException)
+            {
+                return true;
+            }
         }
     }
 }
