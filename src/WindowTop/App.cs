@@ -505,7 +505,7 @@ namespace WindowTop
 
                 if (askFeedbackDialog.YesClicked)
                 {
-                    System.Diagnostics.Process.Start("https://app-site.example/contact/");
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://app-site.example/contact/") { UseShellExecute = true });
                 }
             }
         }

@@ -28,5 +28,11 @@ namespace WindowTop.Tests
         {
             Assert.Equal(available, HotKeyManager.IsHotKeyAvailable(action, new HotKey(key, modifiers)));
         }
+
+        [Fact]
+        public void ClearedHotKey_IsAvailable()
+        {
+            Assert.True(HotKeyManager.IsHotKeyAvailable(ActionId.SetTop, null));
+        }
     }
 }

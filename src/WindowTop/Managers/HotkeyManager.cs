@@ -61,6 +61,7 @@ namespace WindowTop.Managers
 
         public static bool IsHotKeyAvailable(HotKeyActionId actionId, HotKey hotKey)
         {
+            if (hotKey == null) return true; // a cleared hotkey takes no keys from another action
             if (actionId != HotKeyActionId.SetTop && hotKey.Equals(Settings.Values.HotKeys.ActiveWinSetTop))
             {
                 return false;

@@ -53,17 +53,17 @@ namespace WindowTop.UI.Settings.Views
 
         private void OnDevelopedClick(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://github.com/sample-developer");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://github.com/sample-developer") { UseShellExecute = true });
         }
 
         private void OnProductWebSiteClick(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://windowtop.example/");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://windowtop.example/") { UseShellExecute = true });
         }
 
         private void OnProductContactClick(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://windowtop.example/contact");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://windowtop.example/contact") { UseShellExecute = true });
         }
 
 

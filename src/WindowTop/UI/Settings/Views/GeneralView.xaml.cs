@@ -124,7 +124,7 @@ namespace WindowTop.UI.Settings.Views
 
         private void ContributeTranslation_OnClick(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://translations.example/WindowTop/Translations");
+            Process.Start(new ProcessStartInfo("https://translations.example/WindowTop/Translations") { UseShellExecute = true });
         }
 
         #endregion
