@@ -81,23 +81,10 @@ namespace WindowTop
             }
         }
 
-        public class CacheSection
+        public class CacheSection : SettingsSection
         {
-            protected void SetValue<T>(T value, ref T propertyValue)
+            protected override void SaveValues()
             {
-                if (value == null)
-                {
-                    try
-                    {
-                        value = Activator.CreateInstance<T>();
-                    }
-                    catch (Exception) { }
-                }
-
-                if (value == null && propertyValue == null || (propertyValue != null && propertyValue.Equals(value)))
-                    return;
-
-                propertyValue = value;
                 Save();
             }
         }

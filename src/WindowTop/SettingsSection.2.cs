@@ -25,6 +25,11 @@ namespace WindowTop
 			propertyValue = value;
 
 			// Сохранение
+			SaveValues();
+		}
+
+		protected virtual void SaveValues()
+		{
 			Settings.Save();
 		}
 	}

@@ -63,31 +63,19 @@ namespace ColorPicker
 
         public override void OnApplyTemplate()
         {
-            if (swatch != null)
-                swatch.MouseLeftButtonDown -= Swatch_MouseLeftButtonDown;
-            foreach (var slider in new[] { redSlider, greenSlider, blueSlider, alphaSlider })
-            {
-                if (slider != null)
-                    slider.ValueChanged -= Slider_ValueChanged;
-            }
-
             base.OnApplyTemplate();
 
-            swatch = GetTemplateChild("PART_Swatch") as Border;
-            popup = GetTemplateChild("PART_Popup") as Popup;
-            preview = GetTemplateChild("PART_Preview") as Border;
-            redSlider = GetTemplateChild("PART_Red") as Slider;
-            greenSlider = GetTemplateChild("PART_Green") as Slider;
-            blueSlider = GetTemplateChild("PART_Blue") as Slider;
-            alphaSlider = GetTemplateChild("PART_Alpha") as Slider;
+            swatch = (Border) GetTemplateChild("PART_Swatch");
+            popup = (Popup) GetTemplateChild("PART_Popup");
+            preview = (Border) GetTemplateChild("PART_Preview");
+            redSlider = (Slider) GetTemplateChild("PART_Red");
+            greenSlider = (Slider) GetTemplateChild("PART_Green");
+            blueSlider = (Slider) GetTemplateChild("PART_Blue");
+            alphaSlider = (Slider) GetTemplateChild("PART_Alpha");
 
-            if (swatch != null)
-                swatch.MouseLeftButtonDown += Swatch_MouseLeftButtonDown;
+            swatch.MouseLeftButtonDown += Swatch_MouseLeftButtonDown;
             foreach (var slider in new[] { redSlider, greenSlider, blueSlider, alphaSlider })
-            {
-                if (slider != null)
-                    slider.ValueChanged += Slider_ValueChanged;
-            }
+                slider.ValueChanged += Slider_ValueChanged;
 
             ShowColor();
         }
@@ -100,43 +88,32 @@ namespace ColorPicker
         }
 
         /// <summary>
-        /// Paints the swatch and the preview with SelectedColor and moves the sliders to it.
+        /// Paints the swatch and the preview with SelectedColor and moves the sliders to it; before
+        /// the template is applied there is nothing to show it on.
         /// </summary>
         private void ShowColor()
         {
+            if (swatch == null)
+                return;
+
             var color = SelectedColor;
             var brush = new SolidColorBrush(color);
             brush.Freeze();
-
-            if (swatch != null)
-                swatch.Background = brush;
-            if (preview != null)
-                preview.Background = brush;
+            swatch.Background = preview.Background = brush;
 
             updatingSliders = true;
-            try
-            {
-                if (redSlider != null)
-                    redSlider.Value = color.R;
-                if (greenSlider != null)
-                    greenSlider.Value = color.G;
-                if (blueSlider != null)
-                    blueSlider.Value = color.B;
-                if (alphaSlider != null)
-                    alphaSlider.Value = color.A;
-            }
-            finally
-            {
-                updatingSliders = false;
-            }
+            redSlider.Value = color.R;
+            greenSlider.Value = color.G;
+            blueSlider.Value = color.B;
+            alphaSlider.Value = color.A;
+            updatingSliders = false;
         }
 
         private void Swatch_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // On press, not release: the press that closes the open popup is taken by the popup, so
             // it does not reopen it.
-            if (popup != null)
-                popup.IsOpen = true;
+            popup.IsOpen = true;
             e.Handled = true;
         }
 
@@ -145,8 +122,7 @@ namespace ColorPicker
             // The sliders are the picker's own parts: their event does not reach the program's handlers.
             e.Handled = true;
 
-            if (updatingSliders || redSlider == null || greenSlider == null || blueSlider == null ||
-                alphaSlider == null)
+            if (updatingSliders)
                 return;
 
             SelectedColor = Color.FromArgb((byte) alphaSlider.Value, (byte) redSlider.Value,

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace Notifications.Wpf
 {
@@ -16,33 +15,16 @@ namespace Notifications.Wpf
 
         private static readonly TimeSpan defaultExpirationTime = TimeSpan.FromSeconds(5);
 
-        private readonly Dispatcher dispatcher;
         private readonly List<ToastWindow> openToasts = new List<ToastWindow>();
 
         /// <summary>
-        /// Toasts are shown on the given dispatcher; without one, on the application's (or else the
-        /// creating thread's) dispatcher.
+        /// Shows a toast for a NotificationContent that closes after expirationTime (5 seconds when
+        /// null). A click runs onClick and closes the toast; closing, for any reason, runs onClose.
+        /// There are no named notification areas here, so areaName is not used: every toast goes to
+        /// the screen corner. Called on the UI thread.
         /// </summary>
-        public NotificationManager(Dispatcher dispatcher = null)
+        public void Show(object content, string areaName, TimeSpan? expirationTime, Action onClick, Action onClose)
         {
-            this.dispatcher = dispatcher ?? Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
-        }
-
-        /// <summary>
-        /// Shows a toast for a NotificationContent (other content is shown as its text) that closes
-        /// after expirationTime (5 seconds when null). A click runs onClick and closes the toast;
-        /// closing, for any reason, runs onClose. There are no named notification areas here, so
-        /// areaName is not used: every toast goes to the screen corner. May be called from any thread.
-        /// </summary>
-        public void Show(object content, string areaName = "", TimeSpan? expirationTime = null, Action onClick = null,
-                         Action onClose = null)
-        {
-            if (!dispatcher.CheckAccess())
-            {
-                dispatcher.BeginInvoke(new Action(() => Show(content, areaName, expirationTime, onClick, onClose)));
-                return;
-            }
-
             var toast = new ToastWindow(content, expirationTime ?? defaultExpirationTime, onClick);
             toast.SizeChanged += (sender, e) => ArrangeToasts();
             toast.Closed += (sender, e) =>

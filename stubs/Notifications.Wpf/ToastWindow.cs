@@ -38,23 +38,15 @@ namespace Notifications.Wpf
             MinHeight = 60;
             Cursor = Cursors.Hand;
 
-            var notification = content as NotificationContent;
-            var type = notification?.Type ?? NotificationType.Information;
+            var notification = (NotificationContent) content;
 
             var text = new StackPanel { Margin = new Thickness(14, 10, 14, 12) };
-            if (notification == null)
-            {
-                text.Children.Add(CreateText(content?.ToString(), FontWeights.Normal));
-            }
-            else
-            {
-                if (!string.IsNullOrEmpty(notification.Title))
-                    text.Children.Add(CreateText(notification.Title, FontWeights.SemiBold));
-                if (!string.IsNullOrEmpty(notification.Message))
-                    text.Children.Add(CreateText(notification.Message, FontWeights.Normal));
-            }
+            if (!string.IsNullOrEmpty(notification.Title))
+                text.Children.Add(CreateText(notification.Title, FontWeights.SemiBold));
+            if (!string.IsNullOrEmpty(notification.Message))
+                text.Children.Add(CreateText(notification.Message, FontWeights.Normal));
 
-            Background = new SolidColorBrush(GetColor(type));
+            Background = new SolidColorBrush(GetColor(notification.Type));
             Content = text;
 
             closeTimer = new DispatcherTimer { Interval = expirationTime };
@@ -70,7 +62,7 @@ namespace Notifications.Wpf
         {
             return new TextBlock
             {
-                Text = value ?? string.Empty,
+                Text = value,
                 FontWeight = weight,
                 FontSize = 13,
                 Foreground = Brushes.White,

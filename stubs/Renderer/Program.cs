@@ -1,7 +1,6 @@
 // Stand-in for Renderer.exe, the dark/glass mode renderer that RendererManager starts for one window:
 // it draws nothing, but connects to the program's pipe and reads its commands until told to exit.
 using System;
-using System.Diagnostics;
 using System.IO.Pipes;
 
 namespace Renderer
@@ -33,10 +32,7 @@ namespace Renderer
             var buffer = new byte[8];
             while (ReadCommand(pipe, buffer))
             {
-                var commandId = BitConverter.ToInt32(buffer, 0);
-                var commandValue = BitConverter.ToInt32(buffer, 4);
-                Trace.WriteLine($"Renderer {string.Join(" ", args)}: command {commandId} value {commandValue}");
-                if (commandId == ExitCommand)
+                if (BitConverter.ToInt32(buffer, 0) == ExitCommand)
                 {
                     break;
                 }

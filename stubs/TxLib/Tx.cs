@@ -1,5 +1,4 @@
 // Stand-in for the TxLib library (not served here): only the members this program calls.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -20,10 +19,10 @@ namespace Unclassified.TxLib
         private static readonly object syncRoot = new object();
 
         /// <summary>
-        /// Texts by culture name (compared without regard to case), then by key.
+        /// Texts by culture name, then by key.
         /// </summary>
         private static readonly Dictionary<string, Dictionary<string, string>> languages =
-            new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            new Dictionary<string, Dictionary<string, string>>();
 
         private static string currentCulture = FallbackCulture;
 
@@ -52,27 +51,18 @@ namespace Unclassified.TxLib
         {
             lock (syncRoot)
             {
-                currentCulture = string.IsNullOrEmpty(culture) ? FallbackCulture : culture;
+                currentCulture = culture;
             }
         }
 
         /// <summary>
-        /// The key's text in the chosen culture (or its language without the region, so "pt-BR" can
-        /// use "pt"), else its English text, else the key itself.
+        /// The key's text in the chosen culture, else its English text, else the key itself.
         /// </summary>
         public static string T(string key)
         {
-            if (key == null)
-                return null;
-
             lock (syncRoot)
             {
-                var dashIndex = currentCulture.IndexOf('-');
-                var language = dashIndex > 0 ? currentCulture.Substring(0, dashIndex) : currentCulture;
-
-                if (TryGetText(currentCulture, key, out var text) ||
-                    TryGetText(language, key, out text) ||
-                    TryGetText(FallbackCulture, key, out text))
+                if (TryGetText(currentCulture, key, out var text) || TryGetText(FallbackCulture, key, out text))
                     return text;
 
                 return key;
@@ -95,20 +85,11 @@ namespace Unclassified.TxLib
             {
                 foreach (XmlElement cultureElement in document.DocumentElement.SelectNodes("culture[@name]"))
                 {
-                    var cultureName = cultureElement.GetAttribute("name");
-                    if (!languages.TryGetValue(cultureName, out var texts))
-                    {
-                        texts = new Dictionary<string, string>(StringComparer.Ordinal);
-                        languages[cultureName] = texts;
-                    }
+                    var texts = new Dictionary<string, string>();
+                    languages[cultureElement.GetAttribute("name")] = texts;
 
                     foreach (XmlElement textElement in cultureElement.SelectNodes("text[@key]"))
-                    {
-                        // The first entry for a key wins.
-                        var key = textElement.GetAttribute("key");
-                        if (!texts.ContainsKey(key))
-                            texts[key] = textElement.InnerText;
-                    }
+                        texts.TryAdd(textElement.GetAttribute("key"), textElement.InnerText);
                 }
             }
         }

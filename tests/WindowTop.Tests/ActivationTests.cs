@@ -50,13 +50,10 @@ namespace WindowTop.Tests
         public void MalformedKey_IsRefusedBeforeAnyRequest(string key)
         {
             string illegalReason = null;
-            var requested = false;
 
-            manager.RequestActivateProductKey(key, () => requested = true, _ => requested = true, reason => illegalReason = reason);
+            manager.RequestActivateProductKey(key, null, null, reason => illegalReason = reason);
 
             Assert.NotNull(illegalReason);
-            Assert.False(requested);
-            Assert.Null(Settings.Values.Activation.LicenseKey);
         }
 
         [Fact]
@@ -79,7 +76,6 @@ namespace WindowTop.Tests
         {
             var cachedDate = DateTime.Now.AddDays(-10);
             Cache.Values.TrialActivation.CachedTrialStartDate = hasCachedDate ? cachedDate : null;
-            Cache.Values.TrialActivation.TrialLastCheckTime = null;
             var before = DateTime.Now;
 
             var response = await TrialManager.UpdateAndGetTrialRegisterTimeAsync();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using System.Threading;
 using WindowTop.Helpers;
 using WindowTop.Managers;
 using WindowTop.Managers.AutoMoveManager.Common.Types;
@@ -16,7 +17,7 @@ namespace WindowTop.Tests
 {
     /// <summary>
     /// The auto-move rules that run without a window (positions on plain rectangles of a 1920x1040 work area),
-    /// the engine chosen by the setting, and the shrunk processes kept in the cache.
+    /// the engine chosen by the setting, the stop of its positioning thread, and the shrunk processes kept in the cache.
     /// </summary>
     [Collection("Settings")]
     public class AutoMoveTests
@@ -55,6 +56,18 @@ namespace WindowTop.Tests
 
             Assert.IsType(engine, WindowManager.AutoMoveManager);
             manager.SetValue(null, null);
+        }
+
+        [Fact]
+        public void AbortPositioningThread_EndsTheRunningLoop()
+        {
+            var engine = new AutoMoveManagerGCImpl();
+            engine.AddMovingElement(new Box(PreferredLocation.None), new Area(0, 0, 100, 50), IntPtr.Zero, 0, 0);
+            var thread = (Thread)typeof(AutoMoveManagerGCImpl).GetField("positioningThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+
+            engine.AbortPositioningThread();
+
+            Assert.True(thread.Join(5000));
         }
 
         [Fact]

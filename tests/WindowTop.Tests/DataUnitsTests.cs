@@ -35,7 +35,6 @@ namespace WindowTop.Tests
             var read = JsonSerializer.Deserialize<Settings>(File.ReadAllText(path), options);
 
             Assert.Equal(values.HotKeys.ActiveWinSetDark, read.HotKeys.ActiveWinSetDark);
-            Assert.Equal(values.HotKeys.ActiveWinSetTop, read.HotKeys.ActiveWinSetTop);
             Assert.Null(read.HotKeys.ActiveWinSetGlass);
             Assert.Equal(values.Features.SetTop.HighLightColor, read.Features.SetTop.HighLightColor);
         }

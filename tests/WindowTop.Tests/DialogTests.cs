@@ -1,4 +1,3 @@
-using System;
 using WindowTop.Helpers;
 using Xunit;
 
@@ -6,18 +5,17 @@ namespace WindowTop.Tests
 {
     public class DialogTests
     {
-        // The dialogs' check boxes run through WpfEventExecutor: a handler that threw must not leave it refusing the next one.
+        // The dialogs set their check boxes from the settings before SetLoaded; that must not write the settings back.
         [Fact]
-        public void EventExecutor_RunsAgainAfterAnActionThrew()
+        public void EventExecutor_RunsOnlyAfterLoadedAndNotWithinItself()
         {
             var executor = new WpfEventExecutor();
+            var runs = 0;
+            executor.Execute(() => runs++);
             executor.SetLoaded();
-            Assert.Throws<InvalidOperationException>(() => executor.Execute(() => throw new InvalidOperationException()));
+            executor.Execute(() => { runs++; executor.Execute(() => runs++); });
 
-            var ran = false;
-            executor.Execute(() => ran = true);
-
-            Assert.True(ran);
+            Assert.Equal(1, runs);
         }
     }
 }

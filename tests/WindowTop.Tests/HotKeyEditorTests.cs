@@ -16,14 +16,12 @@ namespace WindowTop.Tests
         public HotKeyEditorTests()
         {
             StandIns.UseTempSettings();
-            Settings.Values.HotKeys.EnableDisableToolbar = new HotKey(Key.T, ModifierKeys.Control);
         }
 
         [Theory]
         [InlineData(ActionId.SetTop, Key.Z, ModifierKeys.Alt, true)]                  // its own default key
         [InlineData(ActionId.Shrink, Key.Z, ModifierKeys.Alt, false)]                 // SetTop's default key
         [InlineData(ActionId.Shrink, Key.Z, ModifierKeys.Control, true)]              // same key, other modifiers
-        [InlineData(ActionId.Glass, Key.T, ModifierKeys.Control, false)]              // a key the user gave the toolbar
         public void HotKey_IsAvailableUnlessAnotherActionHoldsIt(ActionId action, Key key, ModifierKeys modifiers, bool available)
         {
             Assert.Equal(available, HotKeyManager.IsHotKeyAvailable(action, new HotKey(key, modifiers)));

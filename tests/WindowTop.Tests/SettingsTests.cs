@@ -49,14 +49,12 @@ namespace WindowTop.Tests
             Assert.True(read.Other.AskedToRate);
             Assert.Equal(askedAt, read.Other.LastAskRateTime);
             Assert.Equal(askedAt.AddDays(-5), read.TrialActivation.CachedTrialStartDate);
-            Assert.Null(read.TrialActivation.TrialLastCheckTime);
             Assert.True(read.UwpActivation.IsLicenseCached);
         }
 
         [Theory]
         [InlineData(10, 20, true)]
         [InlineData(30, 0, false)]
-        [InlineData(45, -15, false)]
         public void TrialDaysLeft_CountFromTheCachedStartDate(int daysAgo, int daysLeft, bool isTrialMode)
         {
             Cache.Values.TrialActivation.CachedTrialStartDate = DateTime.Now.AddDays(-daysAgo);

@@ -1050,16 +1050,10 @@ namespace WindowTop.Helpers
         }
 
         /// <summary>
-        /// Windows 11 rounds the corners of a window with a caption or a sizing border, unless the
-        /// window set its own corner preference through DWM.
+        /// Windows 11 rounds the corners of a window with a caption or a sizing border.
         /// </summary>
         public static bool IsWindowHaveRoundedCornersStyle(IntPtr hWnd)
         {
-            int cornerPreference = DWMWCP_DEFAULT;
-            DwmGetWindowAttribute(hWnd, DWMWA_WINDOW_CORNER_PREFERENCE, ref cornerPreference, Marshal.SizeOf(cornerPreference));
-            if (cornerPreference != DWMWCP_DEFAULT)
-                return cornerPreference != DWMWCP_DONOTROUND;
-
             return (GetWindowStyle(hWnd) & (WS_CAPTION | WS_THICKFRAME)) != 0;
         }
 

@@ -30,14 +30,8 @@ namespace WindowTop.Helpers
             }
 
             isProcessingEvent = true;
-            try
-            {
-                action.Invoke();
-            }
-            finally
-            {
-                isProcessingEvent = false;
-            }
+            action.Invoke();
+            isProcessingEvent = false;
         }
     }
 }

@@ -53,9 +53,7 @@ namespace WindowTop.Managers
             try
             {
                 InitIfNeeded();
-                if (forceInstall)
-                    await WebView2Helper.InstallRuntimeAsyncExp(App.AppManager.TempFolder);
-                else if (autoInstallRuntime)
+                if (autoInstallRuntime)
                     await WebView2Helper.InstallWebView2RuntimeIfNeededAsyncExp(App.AppManager.TempFolder);
 
                 WidgetAdsWin ??= new WidgetAdsWindow();

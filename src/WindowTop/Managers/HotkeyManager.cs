@@ -61,7 +61,11 @@ namespace WindowTop.Managers
 
         public static bool IsHotKeyAvailable(HotKeyActionId actionId, HotKey hotKey)
         {
-            if (hotKey == null) return true; // a cleared hotkey takes no keys from another action
+            // A cleared hotkey takes no keys from another action
+            if (hotKey == null)
+            {
+                return true;
+            }
             if (actionId != HotKeyActionId.SetTop && hotKey.Equals(Settings.Values.HotKeys.ActiveWinSetTop))
             {
                 return false;

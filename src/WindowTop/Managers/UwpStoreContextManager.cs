@@ -17,14 +17,6 @@ namespace WindowTop.Managers
     {
         static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
-        [ComImportAttribute]
-        [GuidAttribute("3E68D4BD-7135-4D10-8018-9FB6D9F33FA1")]
-        [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIUnknown)]
-        public interface IInitializeWithWindow
-        {
-            void Initialize(IntPtr hwnd);
-        }
-
         static IntPtr contextWinHandle = IntPtr.Zero;
 
         /// <summary>

@@ -171,14 +171,16 @@ namespace WindowTop.UI
 			LoadHotKeys();
 		}
 
+		private static HotKeysType HotKeys => Values.HotKeys;
+
 		public void LoadHotKeys()
 		{
-			SetHotKey(ref shrinkButton, WindowTop.Settings.Values.HotKeys.ActiveWinShrink);
-			SetHotKey(ref shrinkMouseInteractButton, WindowTop.Settings.Values.HotKeys.ActiveShrinkMouseInteract);
-			SetHotKey(ref setDarkButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetDark);
-			SetHotKey(ref setTopButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetTop);
-			SetHotKey(ref opacityButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetOpacity);
-			SetHotKey(ref glassButton, WindowTop.Settings.Values.HotKeys.ActiveWinSetGlass);
+			SetHotKey(ref shrinkButton, HotKeys.ActiveWinShrink);
+			SetHotKey(ref shrinkMouseInteractButton, HotKeys.ActiveShrinkMouseInteract);
+			SetHotKey(ref setDarkButton, HotKeys.ActiveWinSetDark);
+			SetHotKey(ref setTopButton, HotKeys.ActiveWinSetTop);
+			SetHotKey(ref opacityButton, HotKeys.ActiveWinSetOpacity);
+			SetHotKey(ref glassButton, HotKeys.ActiveWinSetGlass);
 		}
 
 		internal static void SetHotKey(ref Button button, HotKey hotKey)
@@ -903,7 +905,7 @@ namespace WindowTop.UI
 					{
 						EnableGlassButton(false);
 					});
-				}, false, true);
+				});
 			}
 			else
 			{

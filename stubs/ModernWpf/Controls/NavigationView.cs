@@ -54,8 +54,6 @@ namespace ModernWpf.Controls
         public event TypedEventHandler<NavigationView, object> PaneOpening;
 
         public event TypedEventHandler<NavigationView, NavigationViewPaneClosingEventArgs> PaneClosing;
-
-        public event TypedEventHandler<NavigationView, object> PaneClosed;
 #pragma warning restore CS0067
 
         internal void OnItemClicked(NavigationViewItem item)

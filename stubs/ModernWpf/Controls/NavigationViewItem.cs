@@ -56,24 +56,8 @@ namespace ModernWpf.Controls
         {
             base.OnMouseLeftButtonDown(e);
 
-            CaptureMouse();
+            Owner.OnItemClicked(this);
             e.Handled = true;
-        }
-
-        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
-        {
-            base.OnMouseLeftButtonUp(e);
-
-            if (!IsMouseCaptured)
-                return;
-
-            ReleaseMouseCapture();
-            e.Handled = true;
-
-            // While captured, IsMouseOver stays true, so the release point is checked instead.
-            var point = e.GetPosition(this);
-            if (point.X >= 0 && point.X <= ActualWidth && point.Y >= 0 && point.Y <= ActualHeight)
-                Owner?.OnItemClicked(this);
         }
     }
 }

@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Markup;
 
 // The program's XAML writes xmlns:ui="http://schemas.modernwpf.com/2019".
-[assembly: XmlnsDefinition("http://schemas.modernwpf.com/2019", "ModernWpf")]
 [assembly: XmlnsDefinition("http://schemas.modernwpf.com/2019", "ModernWpf.Controls")]
-[assembly: XmlnsDefinition("http://schemas.modernwpf.com/2019", "ModernWpf.Media.Animation")]
 
 // The default templates of ToggleSwitch, NavigationView and NavigationViewItem are in Themes/Generic.xaml.
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]

@@ -15,7 +15,6 @@ namespace WindowTop.Managers.ActivationManagers
         bool IsActivated { get; }
         bool IsTrialMode { get; }
         int DaysLeft { get; }
-        int MaxDaysLeft { get; }
         bool IsFreeModeAllowed { get; }
         bool IsTrialModeAvailable { get; }
         bool IsProductKeyMethod { get; }

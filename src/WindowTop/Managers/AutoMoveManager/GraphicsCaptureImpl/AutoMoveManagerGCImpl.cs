@@ -172,13 +172,6 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 		public void StartOrResumePositioningThread()
 		{
-			// Any live thread is aborted first, so only one positioning loop runs. Queued actions
-			// stay in the list and are drained by the new thread.
-			if (positioningThread != null && positioningThread.IsAlive)
-			{
-				positioningThread.Abort();
-			}
-
 			positioningThread = new Thread(PositioningThreadMethod);
 			positioningThread.Start();
 		}
@@ -459,7 +452,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 		{
 			// Re-checked each pass, so removing the last element ends the thread after its current
 			// pass.
-			while (movingElements.Count > 0)
+			while (movingElements.Count > 0 && positioningThread == Thread.CurrentThread)
 			{
 				try
 				{

@@ -150,13 +150,6 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
         {
             // Ensures uia and domTreeWalker exist before the worker thread first uses them.
             InitIUIAutomationIfNeeded();
-            
-            // Any live worker is replaced, so only one positioning thread exists at a time.
-            if (threadToProcessItemsPositions != null && threadToProcessItemsPositions.IsAlive)
-            {
-                threadToProcessItemsPositions.Abort();
-                threadToProcessItemsPositions = null;
-            }
 
             void StartThread()
             {
@@ -287,7 +280,7 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
 
         private void UpdateDomElementPositionsThread()
         {
-            while (movingElements.Count > 0)
+            while (movingElements.Count > 0 && threadToProcessItemsPositions == Thread.CurrentThread)
             {
                 // The sleep comes first, so the loop repositions an element no sooner than a
                 // second after it was added. The initial placement happens when the element is

@@ -1,9 +1,8 @@
 /*
  * Ties a WPF window to its window item, exposing the item's original size, the preview offset flag,
- * and both a handle and native monitor information for the current monitor.
+ * and the handle of the current monitor.
  */
 using System.Windows;
-using WindowTop.Helpers;
 using WindowTop.Managers;
 
 namespace WindowTop.UI.Features.HoverPreview
@@ -19,7 +18,5 @@ namespace WindowTop.UI.Features.HoverPreview
         bool PreviewWithBigOffset  { get; }
 
         System.IntPtr CurrentMonitorHandle { get; }
-
-        Win32Native.MONITORINFO CurrentMonitorInfoEx { get; }
     }
 }

@@ -13,6 +13,8 @@ using WindowTop.UI.Dialogs.Helpers;
 
 namespace WindowTop.UI.Features.ShrinkBox
 {
+    using Settings = WindowTop.Settings;
+
     public class ShrinkManagerItem
     {
         private const int SW_HIDE = 0;
@@ -230,15 +232,15 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
                 else
                 {
-                    IsLivePreviewMode = WindowTop.Settings.Values.Features.Shrink.EnableLivePreview;
-                    KeepResizeRatio = WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio;
+                    IsLivePreviewMode = Settings.Values.Features.Shrink.EnableLivePreview;
+                    KeepResizeRatio = Settings.Values.Features.Shrink.KeepResizeRatio;
                 }
 
-                IsMouseInteract = WindowTop.Settings.Values.Features.Shrink.EnableMouseInteract;
-                IsAutoMoveEnabled = WindowTop.Settings.Values.Features.Shrink.AutoPosition;
-                IsEnableTitlebar = WindowTop.Settings.Values.Features.Shrink.ShowTitlebar;
-                AlwaysShowTitlebar = WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar;
-                IsEnableSmartDrag = WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag;
+                IsMouseInteract = Settings.Values.Features.Shrink.EnableMouseInteract;
+                IsAutoMoveEnabled = Settings.Values.Features.Shrink.AutoPosition;
+                IsEnableTitlebar = Settings.Values.Features.Shrink.ShowTitlebar;
+                AlwaysShowTitlebar = Settings.Values.Features.Shrink.AlwaysShowTitleBar;
+                IsEnableSmartDrag = Settings.Values.Features.Shrink.EnableSmartDrag;
             }
         }
 
@@ -260,20 +262,20 @@ namespace WindowTop.UI.Features.ShrinkBox
             {
                 if (ShrinkBoxItem is not null)
                 {
-                    if ((IsLivePreviewMode == false) && WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
+                    if ((IsLivePreviewMode == false) && Settings.Values.Features.Shrink.EnableLivePreview)
                     {
                         EnableLivePreview();
                     }
 
-                    if ((KeepResizeRatio == false) && WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio)
+                    if ((KeepResizeRatio == false) && Settings.Values.Features.Shrink.KeepResizeRatio)
                     {
                         EnableKeepScaleRatio();
                     }
                 }
                 else
                 {
-                    IsLivePreviewMode = WindowTop.Settings.Values.Features.Shrink.EnableLivePreview;
-                    KeepResizeRatio = WindowTop.Settings.Values.Features.Shrink.KeepResizeRatio;
+                    IsLivePreviewMode = Settings.Values.Features.Shrink.EnableLivePreview;
+                    KeepResizeRatio = Settings.Values.Features.Shrink.KeepResizeRatio;
                 }
             }
             else
@@ -334,7 +336,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                 // Alloc the shrink area if the window is anew
                 if (shrinkXSize == 0 || shrinkYSize == 0)
                 {
-                    shrinkXSize = shrinkYSize = WindowTop.Settings.Values.Features.Shrink.ShrinkDefaultSize;
+                    shrinkXSize = shrinkYSize = Settings.Values.Features.Shrink.ShrinkDefaultSize;
 
                     shrinkMinimumXYSize = (int)ShrinkBoxItem.Width;
 
@@ -494,9 +496,9 @@ namespace WindowTop.UI.Features.ShrinkBox
 
         public void ApplyUpdatedGlobalSettings()
         {
-            if (IsEnableTitlebar != WindowTop.Settings.Values.Features.Shrink.ShowTitlebar)
+            if (IsEnableTitlebar != Settings.Values.Features.Shrink.ShowTitlebar)
             {
-                if (WindowTop.Settings.Values.Features.Shrink.ShowTitlebar)
+                if (Settings.Values.Features.Shrink.ShowTitlebar)
                 {
                     EnableTitlebar();
                 }
@@ -506,9 +508,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (AlwaysShowTitlebar != WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar)
+            if (AlwaysShowTitlebar != Settings.Values.Features.Shrink.AlwaysShowTitleBar)
             {
-                if (WindowTop.Settings.Values.Features.Shrink.AlwaysShowTitleBar)
+                if (Settings.Values.Features.Shrink.AlwaysShowTitleBar)
                 {
                     EnableAlwaysShowTitlebar();
                 }
@@ -518,9 +520,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (IsEnableSmartDrag != WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag)
+            if (IsEnableSmartDrag != Settings.Values.Features.Shrink.EnableSmartDrag)
             {
-                if (WindowTop.Settings.Values.Features.Shrink.EnableSmartDrag)
+                if (Settings.Values.Features.Shrink.EnableSmartDrag)
                 {
                     EnableMouseInteractSmartDrag();
                 }
@@ -530,9 +532,9 @@ namespace WindowTop.UI.Features.ShrinkBox
                 }
             }
 
-            if (IsLivePreviewMode != WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
+            if (IsLivePreviewMode != Settings.Values.Features.Shrink.EnableLivePreview)
             {
-                if (WindowTop.Settings.Values.Features.Shrink.EnableLivePreview)
+                if (Settings.Values.Features.Shrink.EnableLivePreview)
                 {
                     EnableLivePreview();
                 }
@@ -1392,7 +1394,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
             IsMouseInteract = true;
 
-            if (IsEnableSmartDrag && WindowTop.Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
+            if (IsEnableSmartDrag && Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
             {
                 ShrinkPipTipDialog.ShowTip();
             }
@@ -1450,7 +1452,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
             IsEnableSmartDrag = true;
 
-            if (IsMouseInteract && WindowTop.Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
+            if (IsMouseInteract && Settings.Values.Features.Shrink.ShowMouseInteractTipDialog)
             {
                 ShrinkPipTipDialog.ShowTip();
             }

@@ -16,6 +16,7 @@ namespace WindowTop.UI.Settings.Views
         private readonly Brush defaultHotKeyForeground;
         private readonly Dictionary<string, List<HotKeyEditControl>> usedHotKeys = new Dictionary<string, List<HotKeyEditControl>>();
         private SettingsWindow settingsWindow;
+        private static HotKeysType HotKeys => Values.HotKeys;
 
         /// <summary>
         ///     Is true when this HotKeys window is active.
@@ -31,22 +32,22 @@ namespace WindowTop.UI.Settings.Views
 
             // Set hotkeys.
             this.defaultHotKeyForeground = this.HotKeySetTopEditControl.Foreground;
-            this.HotKeySetTopEditControl.HotKey = Values.HotKeys.ActiveWinSetTop;
-            this.HotKeyDisableAllSetTopEditControl.HotKey = Values.HotKeys.AllWinsDisableSetTop;
-            this.HotKeyOpacityEditControl.HotKey = Values.HotKeys.ActiveWinSetOpacity;
-            this.HotKeyToggleAnchorsHideEditControl.HotKey = Values.HotKeys.ToggleAnchorsHide;
-            this.HotKeyClickThroughEditControl.HotKey = Values.HotKeys.ActiveWinSetClickThrough;
-            this.HotKeyClickThroughAllEditControl.HotKey = Values.HotKeys.AllTransWinsSetClickThrough;
-            this.HotKeyDisableAllClickThroughEditControl.HotKey = Values.HotKeys.AllWinsDisableClickThrough;
-            this.HotKeyShrinkEditControl.HotKey = Values.HotKeys.ActiveWinShrink;
-            this.HotKeyShrinkAllEditControl.HotKey = Values.HotKeys.AllWinsShrink;
-            this.HotKeyShrinkInteractEditControl.HotKey = Values.HotKeys.ActiveShrinkMouseInteract;
-            this.HotKeyMinimizeAllShrinkEditControl.HotKey = Values.HotKeys.AllWinsMinimizeShrinkWins;
-            this.HotKeyDisableAllShrinkEditControl.HotKey = Values.HotKeys.AllWinsDisableShrink;
-            this.HotKeyGlassEditControl.HotKey = Values.HotKeys.ActiveWinSetGlass;
-            this.HotKeySetDarkEditControl.HotKey = Values.HotKeys.ActiveWinSetDark;
-            this.HotKeyAllWinsMinimizeEditControl.HotKey = Values.HotKeys.AllWinsMinimize;
-            this.EnableDisableToolbarEditControl.HotKey = Values.HotKeys.EnableDisableToolbar;
+            this.HotKeySetTopEditControl.HotKey = HotKeys.ActiveWinSetTop;
+            this.HotKeyDisableAllSetTopEditControl.HotKey = HotKeys.AllWinsDisableSetTop;
+            this.HotKeyOpacityEditControl.HotKey = HotKeys.ActiveWinSetOpacity;
+            this.HotKeyToggleAnchorsHideEditControl.HotKey = HotKeys.ToggleAnchorsHide;
+            this.HotKeyClickThroughEditControl.HotKey = HotKeys.ActiveWinSetClickThrough;
+            this.HotKeyClickThroughAllEditControl.HotKey = HotKeys.AllTransWinsSetClickThrough;
+            this.HotKeyDisableAllClickThroughEditControl.HotKey = HotKeys.AllWinsDisableClickThrough;
+            this.HotKeyShrinkEditControl.HotKey = HotKeys.ActiveWinShrink;
+            this.HotKeyShrinkAllEditControl.HotKey = HotKeys.AllWinsShrink;
+            this.HotKeyShrinkInteractEditControl.HotKey = HotKeys.ActiveShrinkMouseInteract;
+            this.HotKeyMinimizeAllShrinkEditControl.HotKey = HotKeys.AllWinsMinimizeShrinkWins;
+            this.HotKeyDisableAllShrinkEditControl.HotKey = HotKeys.AllWinsDisableShrink;
+            this.HotKeyGlassEditControl.HotKey = HotKeys.ActiveWinSetGlass;
+            this.HotKeySetDarkEditControl.HotKey = HotKeys.ActiveWinSetDark;
+            this.HotKeyAllWinsMinimizeEditControl.HotKey = HotKeys.AllWinsMinimize;
+            this.EnableDisableToolbarEditControl.HotKey = HotKeys.EnableDisableToolbar;
 
             // Add events.
             this.OnHotKeyChangedEvent(this.HotKeySetTopEditControl);
@@ -189,7 +190,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ToggleAnchorsHide = this.HotKeyToggleAnchorsHideEditControl.HotKey;
+            HotKeys.ToggleAnchorsHide = this.HotKeyToggleAnchorsHideEditControl.HotKey;
             HotKeyManager.LoadHotKeys(true);
         }
 
@@ -202,7 +203,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
+            HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
             HotKeyManager.LoadHotKeys(true);
         }
 
@@ -215,7 +216,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
+            HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
         }
 
         private void HotKeyClickThroughEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -227,7 +228,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ActiveWinSetClickThrough = this.HotKeyClickThroughEditControl.HotKey;
+            HotKeys.ActiveWinSetClickThrough = this.HotKeyClickThroughEditControl.HotKey;
         }
 
         private void HotKeyClickThroughAllEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -239,7 +240,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.AllTransWinsSetClickThrough = this.HotKeyClickThroughAllEditControl.HotKey;
+            HotKeys.AllTransWinsSetClickThrough = this.HotKeyClickThroughAllEditControl.HotKey;
         }
 
         private void HotKeyShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -251,7 +252,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
+            HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
         }
 
         private void HotKeyShrinkInteractEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -263,7 +264,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.ActiveShrinkMouseInteract = this.HotKeyShrinkInteractEditControl.HotKey;
+            HotKeys.ActiveShrinkMouseInteract = this.HotKeyShrinkInteractEditControl.HotKey;
         }
 
         private void HotKeyShrinkAllEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -275,7 +276,7 @@ namespace WindowTop.UI.Settings.Views
                 return;
             }
 
-            Values.HotKeys.AllWinsShrink = this.HotKeyShrinkAllEditControl.HotKey;
+            HotKeys.AllWinsShrink = this.HotKeyShrinkAllEditControl.HotKey;
         }
 
         private void HotKeyGlassEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -283,7 +284,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Glass");
 
             this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl);
-            Values.HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
+            HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
         }
 
         private void HotKeySetDarkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -291,7 +292,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Set dark");
 
             this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl);
-            Values.HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
+            HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
         }
 
         private void HotKeyDisableAllClickThroughEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -299,7 +300,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Disable click-through for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl);
-            Values.HotKeys.AllWinsDisableClickThrough = this.HotKeyDisableAllClickThroughEditControl.HotKey;
+            HotKeys.AllWinsDisableClickThrough = this.HotKeyDisableAllClickThroughEditControl.HotKey;
         }
 
         private void HotKeyDisableAllSetTopEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -307,7 +308,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Enable set-top mode for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl);
-            Values.HotKeys.AllWinsDisableSetTop = this.HotKeyDisableAllSetTopEditControl.HotKey;
+            HotKeys.AllWinsDisableSetTop = this.HotKeyDisableAllSetTopEditControl.HotKey;
         }
 
         private void HotKeyDisableAllShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -315,7 +316,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Disable shrink mode for all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl);
-            Values.HotKeys.AllWinsDisableShrink = this.HotKeyDisableAllShrinkEditControl.HotKey;
+            HotKeys.AllWinsDisableShrink = this.HotKeyDisableAllShrinkEditControl.HotKey;
         }
 
         private void HotKeyMinimizeAllShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -323,7 +324,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Minimize all shrink windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl);
-            Values.HotKeys.AllWinsMinimizeShrinkWins = this.HotKeyMinimizeAllShrinkEditControl.HotKey;
+            HotKeys.AllWinsMinimizeShrinkWins = this.HotKeyMinimizeAllShrinkEditControl.HotKey;
         }
 
         private void HotKeyAllWinsMinimizeEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -331,7 +332,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Minimize all windows");
 
             this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl);
-            Values.HotKeys.AllWinsMinimize = this.HotKeyAllWinsMinimizeEditControl.HotKey;
+            HotKeys.AllWinsMinimize = this.HotKeyAllWinsMinimizeEditControl.HotKey;
         }
 
         private void EnableDisableToolbarEditControl_OnHotKeyChanged(object sender, EventArgs e)
@@ -339,7 +340,7 @@ namespace WindowTop.UI.Settings.Views
             log.Info("HotKey - Enable/disable toolbar");
 
             this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl);
-            Values.HotKeys.EnableDisableToolbar = this.EnableDisableToolbarEditControl.HotKey;
+            HotKeys.EnableDisableToolbar = this.EnableDisableToolbarEditControl.HotKey;
         }
 
         private void RemoveSetTopHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -348,7 +349,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeySetTopEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeySetTopEditControl);
-            Values.HotKeys.ActiveWinSetTop = null;
+            HotKeys.ActiveWinSetTop = null;
         }
 
         private void RemoveOpacityHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -357,7 +358,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyOpacityEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyOpacityEditControl);
-            Values.HotKeys.ActiveWinSetOpacity = null;
+            HotKeys.ActiveWinSetOpacity = null;
         }
 
         private void RemoveClickThroughKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -366,7 +367,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyClickThroughEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyClickThroughEditControl);
-            Values.HotKeys.ActiveWinSetClickThrough = null;
+            HotKeys.ActiveWinSetClickThrough = null;
         }
 
         private void RemoveClickThroughAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -375,7 +376,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyClickThroughAllEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyClickThroughAllEditControl);
-            Values.HotKeys.AllTransWinsSetClickThrough = null;
+            HotKeys.AllTransWinsSetClickThrough = null;
         }
 
         private void RemoveShrinkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -384,7 +385,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkEditControl);
-            Values.HotKeys.ActiveWinShrink = null;
+            HotKeys.ActiveWinShrink = null;
         }
 
         private void RemoveHotKeyShrinkInteract_OnClick(object sender, RoutedEventArgs e)
@@ -393,7 +394,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkInteractEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkInteractEditControl);
-            Values.HotKeys.ActiveShrinkMouseInteract = null;
+            HotKeys.ActiveShrinkMouseInteract = null;
         }
 
         private void RemoveShrinkAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -402,7 +403,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyShrinkAllEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyShrinkAllEditControl);
-            Values.HotKeys.AllWinsShrink = null;
+            HotKeys.AllWinsShrink = null;
         }
 
         private void RemoveGlassHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -411,7 +412,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyGlassEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl);
-            Values.HotKeys.ActiveWinSetGlass = null;
+            HotKeys.ActiveWinSetGlass = null;
         }
 
         private void RemoveSetDarkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -420,7 +421,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeySetDarkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl);
-            Values.HotKeys.ActiveWinSetDark = null;
+            HotKeys.ActiveWinSetDark = null;
         }
 
         private void OnDisableAllClickThroughDelete_OnClick(object sender, RoutedEventArgs e)
@@ -429,7 +430,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllClickThroughEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl);
-            Values.HotKeys.AllWinsDisableClickThrough = null;
+            HotKeys.AllWinsDisableClickThrough = null;
         }
 
         private void RemoveUnTopAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -438,7 +439,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllSetTopEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl);
-            Values.HotKeys.AllWinsDisableSetTop = null;
+            HotKeys.AllWinsDisableSetTop = null;
         }
 
         private void RemoveUnShrinkAllHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -447,7 +448,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyDisableAllShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl);
-            Values.HotKeys.AllWinsDisableShrink = null;
+            HotKeys.AllWinsDisableShrink = null;
         }
 
         private void RemoveMinimizeAllShrinkHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -456,7 +457,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyMinimizeAllShrinkEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl);
-            Values.HotKeys.AllWinsMinimizeShrinkWins = null;
+            HotKeys.AllWinsMinimizeShrinkWins = null;
         }
 
         private void RemoveAllWinsMinimizeHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -465,7 +466,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyAllWinsMinimizeEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl);
-            Values.HotKeys.AllWinsMinimize = null;
+            HotKeys.AllWinsMinimize = null;
         }
 
         private void EnableDisableToolbarEditControlRemove_OnClick(object sender, RoutedEventArgs e)
@@ -474,7 +475,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.EnableDisableToolbarEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl);
-            Values.HotKeys.EnableDisableToolbar = null;
+            HotKeys.EnableDisableToolbar = null;
         }
 
         private void RemoveToggleAnchorsHideHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -483,7 +484,7 @@ namespace WindowTop.UI.Settings.Views
 
             this.HotKeyToggleAnchorsHideEditControl.HotKey = null;
             this.OnHotKeyChangedEvent(this.HotKeyToggleAnchorsHideEditControl);
-            Values.HotKeys.ToggleAnchorsHide = null;
+            HotKeys.ToggleAnchorsHide = null;
         }
     }
 }

@@ -1,19 +1,16 @@
 /*
- * A screen rectangle as four integer properties with setters, plus a thread-safe step that reloads
- * them from the element they describe.
+ * A screen rectangle as four integer properties: position and size.
  */
 namespace WindowTop.Managers.AutoMoveManager.Common.Types
 {
     public interface IScreenElement
     {
-        int X { get; set; }
+        int X { get; }
 
-        int Y { get; set; }
+        int Y { get; }
 
-        int XSize { get; set; }
+        int XSize { get; }
 
-        int YSize { get; set; }
-
-        void ReloadRectThreadSafe();
+        int YSize { get; }
     }
 }

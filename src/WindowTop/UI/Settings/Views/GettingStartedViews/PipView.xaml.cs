@@ -16,7 +16,7 @@ using System.Windows.Media.Imaging;
 using Unclassified.TxLib;
 using WindowTop.DataUnits;
 using WindowTop.Managers;
-using static WindowTop.Settings;
+using WindowTop.Settings;
 using WindowTop.Settings.Values;
 using WindowTop.UI.Settings.Controls.HotKeyControl;
 using XamlAnimatedGif;
