@@ -1,6 +1,7 @@
 /*
  * Names three views numbered from two, so the default value zero has no name.
  */
+using FontAwesome.WPF;
 using Views;
 
 namespace Views

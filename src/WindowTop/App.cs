@@ -795,12 +795,16 @@ namespace WindowTop
 
         /// <summary>
         /// Marks the dispatcher's unhandled exceptions as handled at once, except out-of-memory,
-        /// and then lets HandleFatalException show the error window.
+        /// and then lets HandleFatalException show the error window; when it answers false, the
+        /// program ends.
         /// </summary>
-        private void App_OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        private async void App_OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             e.Handled = !(e.Exception is OutOfMemoryException);
-            _ = HandleFatalException(e.Exception);
+            if (!await HandleFatalException(e.Exception))
+            {
+                ExitProgram();
+            }
         }
 
         

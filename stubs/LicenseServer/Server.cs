@@ -54,7 +54,8 @@ namespace LicenseServer
 
                 var path = context.Request.Url.AbsolutePath;
                 if (path.EndsWith("/admin-ajax.php", StringComparison.OrdinalIgnoreCase))
-                    Reply(context, "text/plain", Refuse(context.Request.QueryString["action"]));
+                    Reply(context, "text/plain", Refuse(context.Request.QueryString["action"],
+                        context.Request.QueryString["key"], context.Request.QueryString["computer_id"]));
                 else
                     Reply(context, "application/rss+xml", GetFeed());
             }
@@ -62,11 +63,18 @@ namespace LicenseServer
 
         /// <summary>
         /// The answer to lskey_check_key, lskey_unregister_key, lskey_reset_key and any other key
-        /// action: a refusal, never "Success".
+        /// action: a refusal, never "Success", naming the action, the key and the computer it was
+        /// asked about, or saying which of them the request lacks.
         /// </summary>
-        private static string Refuse(string action)
+        private static string Refuse(string action, string key, string computerId)
         {
-            return $"The licence server refused the request ({action ?? "no action"})";
+            return $"The licence server refused the request ({Describe("action", action)}, {Describe("key", key)}, " +
+                   $"{Describe("computer_id", computerId)})";
+        }
+
+        private static string Describe(string name, string value)
+        {
+            return string.IsNullOrEmpty(value) ? $"no {name}" : $"{name} {value}";
         }
 
         private string GetFeed()

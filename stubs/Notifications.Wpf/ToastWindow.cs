@@ -27,6 +27,10 @@ namespace Notifications.Wpf
         {
             this.onClick = onClick;
 
+            // WPF makes the first window created the application's main window; a toast never is.
+            if (Application.Current?.MainWindow == this)
+                Application.Current.MainWindow = null;
+
             WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;

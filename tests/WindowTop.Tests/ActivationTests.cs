@@ -39,7 +39,9 @@ namespace WindowTop.Tests
 
             var result = task.GetType().GetProperty("Result").GetValue(task);
             Assert.False((bool)result.GetType().GetProperty("IsValidKey").GetValue(result));
-            Assert.StartsWith("The licence server refused", (string)result.GetType().GetProperty("InvalidKeyReason").GetValue(result));
+            var reason = (string)result.GetType().GetProperty("InvalidKeyReason").GetValue(result);
+            Assert.StartsWith("The licence server refused", reason);
+            Assert.Contains($"key {RefusedKey},", reason);
         }
 
         [Theory]
@@ -65,7 +67,9 @@ namespace WindowTop.Tests
 
             manager.RequestDeActivate(() => answer.TrySetResult(null), reason => answer.TrySetResult(reason));
 
-            Assert.StartsWith("The licence server refused", await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            var reason = await answer.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.StartsWith("The licence server refused", reason);
+            Assert.Contains($"key {RefusedKey},", reason);
             Assert.Equal(RefusedKey, Settings.Values.Activation.LicenseKey);
         }
 

@@ -25,22 +25,39 @@ namespace WindowTop.Helpers
         [DllImport("d3d11.dll", ExactSpelling = true)]
         private static extern int CreateDirect3D11DeviceFromDXGIDevice(IntPtr dxgiDevice, out IntPtr graphicsDevice);
 
+        private static readonly object deviceLock = new object();
+        private static IDirect3DDevice device;
+
         /// <summary>
-        /// A hardware device with BGRA support, as the capture frame pool needs.
+        /// The one hardware device with BGRA support, as the capture frame pool needs, made on the
+        /// first call and returned every time: Direct3D 11 uses a resource only with the device that
+        /// made it, and the window captures' textures are copied into the monitors' textures. The
+        /// capture threads and the positioning thread share it, so it is multithread protected.
         /// </summary>
         public static IDirect3DDevice GetDevice()
         {
-            using (var d3dDevice = new SharpDX.Direct3D11.Device(SharpDX.Direct3D.DriverType.Hardware, SharpDX.Direct3D11.DeviceCreationFlags.BgraSupport))
-            using (var dxgiDevice = d3dDevice.QueryInterface<SharpDX.DXGI.Device>())
+            lock (deviceLock)
             {
-                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var pGraphicsDevice));
-                try
+                if (device != null)
                 {
-                    return MarshalInterface<IDirect3DDevice>.FromAbi(pGraphicsDevice);
+                    return device;
                 }
-                finally
+
+                using (var d3dDevice = new SharpDX.Direct3D11.Device(SharpDX.Direct3D.DriverType.Hardware, SharpDX.Direct3D11.DeviceCreationFlags.BgraSupport))
+                using (var multithread = d3dDevice.QueryInterface<SharpDX.Direct3D11.Multithread>())
+                using (var dxgiDevice = d3dDevice.QueryInterface<SharpDX.DXGI.Device>())
                 {
-                    Marshal.Release(pGraphicsDevice);
+                    multithread.SetMultithreadProtected(true);
+                    Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var pGraphicsDevice));
+                    try
+                    {
+                        device = MarshalInterface<IDirect3DDevice>.FromAbi(pGraphicsDevice);
+                        return device;
+                    }
+                    finally
+                    {
+                        Marshal.Release(pGraphicsDevice);
+                    }
                 }
             }
         }

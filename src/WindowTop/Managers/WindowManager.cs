@@ -1713,10 +1713,14 @@ namespace WindowTop.Managers
             if (is_game_mode != IsGameModeDetected) {
                 lock (Windows) {
                     IsGameModeDetected = is_game_mode;
-                    HotKeyManager.UnloadHotKeys();
-                    if (!IsGameModeDetected) {
-                        HotKeyManager.LoadHotKeys(false);
-                    }
+                    // The hotkeys belong to the UI thread's window, so they are (un)registered
+                    // there; queued without waiting, as this thread holds the Windows lock.
+                    WpfHelpers.RunInUiThread(() => {
+                        HotKeyManager.UnloadHotKeys();
+                        if (!is_game_mode) {
+                            HotKeyManager.LoadHotKeys(false);
+                        }
+                    });
                 }
             }
         }

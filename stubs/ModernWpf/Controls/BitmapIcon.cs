@@ -7,14 +7,25 @@ namespace ModernWpf.Controls
 {
     /// <summary>
     /// The program gives no image source, so this draws a downward chevron filled with Foreground,
-    /// centred in a square that fits the control. It takes mouse clicks over its whole area.
+    /// centred in a square that fits the control. It takes mouse clicks over its whole area: in a
+    /// layered window, Windows passes the mouse through pixels of alpha 0, so the background is
+    /// all but transparent (alpha 1).
     /// </summary>
     public class BitmapIcon : IconElement
     {
+        private static readonly Brush HitTestableBackground = CreateHitTestableBackground();
+
+        private static Brush CreateHitTestableBackground()
+        {
+            var brush = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0));
+            brush.Freeze();
+            return brush;
+        }
+
         protected override void OnRender(DrawingContext drawingContext)
         {
             var bounds = new Rect(RenderSize);
-            drawingContext.DrawRectangle(Brushes.Transparent, null, bounds);
+            drawingContext.DrawRectangle(HitTestableBackground, null, bounds);
 
             var side = Math.Min(bounds.Width, bounds.Height);
             if (side <= 0)

@@ -16,7 +16,7 @@ namespace WindowTop.Helpers.WinComApi.WinComApiWrappers
         private interface IVirtualDesktopManager
         {
             [PreserveSig]
-            int IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, out bool onCurrentDesktop);
+            int IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, [MarshalAs(UnmanagedType.Bool)] out bool onCurrentDesktop);
         }
 
         private readonly IVirtualDesktopManager virtualDesktopManager;

@@ -127,6 +127,7 @@ namespace WindowTop.Managers.ActivationManagers
                             TrialManager.UpdateTrialMode();
                             Settings.Values.Activation.LicenseKey = null;
                             Settings.Values.Activation.ComputerId = null;
+                            IsPurchased = false;
                             App.ToastManager.ShowError(Tx.T("WindowTop is deactivated_ The key may be used in other computers"), expirationTime: TimeSpan.FromSeconds(20));
                             loadingResult.IsActivationStateChanged = true;
                             loadingResult.LoadingFailureMessage = result.InvalidKeyReason;
@@ -360,7 +361,8 @@ namespace WindowTop.Managers.ActivationManagers
                     }
                     catch (Exception exception)
                     {
-                        App.ToastManager.Show(NotificationType.Warning, "Issue", exception.Message);
+                        onFailure?.Invoke(exception.Message);
+                        return;
                     }
 
                     Settings.Values.Activation.ComputerId = computerId;

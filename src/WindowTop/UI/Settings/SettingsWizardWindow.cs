@@ -72,8 +72,11 @@ public class SettingsWizardWindow : WizardWindow
             };
             confirmCloseDialog.OnYesEvent += (o, args) =>
             {
-                Values.General.ShowSettingsWizard = !confirmCloseDialog.DontShowChecked;
+                // Read before closing, which clears the dialog's field; stored after, since
+                // closing a finished wizard stores false.
+                var showSettingsWizard = !confirmCloseDialog.DontShowChecked;
                 FinishAndCloseWizard();
+                Values.General.ShowSettingsWizard = showSettingsWizard;
             };
             confirmCloseDialog.Show();
         }

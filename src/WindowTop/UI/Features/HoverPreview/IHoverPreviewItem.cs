@@ -1,8 +1,9 @@
 /*
  * Ties a WPF window to its window item, exposing the item's original size, the preview offset flag,
- * and the handle of the current monitor.
+ * and both a handle and native monitor information for the current monitor.
  */
 using System.Windows;
+using WindowTop.Helpers;
 using WindowTop.Managers;
 
 namespace WindowTop.UI.Features.HoverPreview
@@ -18,5 +19,7 @@ namespace WindowTop.UI.Features.HoverPreview
         bool PreviewWithBigOffset  { get; }
 
         System.IntPtr CurrentMonitorHandle { get; }
+
+        Win32Native.MONITORINFO CurrentMonitorInfoEx { get; }
     }
 }

@@ -170,6 +170,18 @@ namespace WindowTop.UI.Features.ShrinkBox
 			}
 		}
 
+		/// <summary>
+		/// The menu window is reused by its box, so it is hidden, not closed, once its submenu closes
+		/// (the box may have closed it already).
+		/// </summary>
+		private void ShrinkContextMenu_OnSubmenuClosed(object sender, RoutedEventArgs e)
+		{
+			if (IsVisible)
+			{
+				Hide();
+			}
+		}
+
 		private void ShrinkMenuContainer_OnMouseMove(object sender, MouseEventArgs e)
 		{
 			var accentStyle = WindowCompositionAttribute.WCA_ACCENT_POLICY;

@@ -209,7 +209,7 @@ namespace WindowTop.UI.Features.ShrinkBox
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_ENABLED");
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_TASKBAR_BUTTON");
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_IS_LIVE_PREVIEW");
-            Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_OLD_EX_STYLE");
+            Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_WIN_MAXIMIZED");
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_WIN_X_POS");
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_WIN_Y_POS");
             Win32Native.RemoveProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_WIN_X_SIZE");
@@ -1290,7 +1290,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
             if (IsMouseInteract)
             {
-                DisableMouseInteractSmartDrag();
+                DisableMouseInteract();
             }
 
             RestoreWindowAndMinimize();

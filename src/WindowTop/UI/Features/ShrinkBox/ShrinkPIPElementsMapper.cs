@@ -41,24 +41,10 @@ namespace WindowTop.UI.Features.ShrinkBox
 
         public void ReloadElements(Action onLoaded, bool abortCurrent = false)
         {
-            if (loadElementsTask != null && loadElementsTask.IsAlive)
+            // With abortCurrent, a running walk is replaced: it ends on its own and publishes nothing.
+            if (loadElementsTask != null && loadElementsTask.IsAlive && !abortCurrent)
             {
-                if (abortCurrent)
-                {
-                    try
-                    {
-                        loadElementsTask.Abort();
-                        loadElementsTask = null;
-                    }
-                    catch (Exception ex)
-                    {
-                        log.Warn("Exception in aborting thread for ReloadElements. Error: " + ex.Message);
-                    }
-                }
-                else
-                {
-                    return;
-                }
+                return;
             }
 
             loadElementsTask = new System.Threading.Thread(() =>
@@ -68,6 +54,10 @@ namespace WindowTop.UI.Features.ShrinkBox
                     var _currentPipElements = GetShrinkPipElements(root);
                     lock (this)
                     {
+                        if (loadElementsTask != System.Threading.Thread.CurrentThread)
+                        {
+                            return;
+                        }
                         currentPipElements = _currentPipElements;
                     }
                     onLoaded.Invoke();

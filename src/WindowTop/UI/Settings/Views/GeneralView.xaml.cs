@@ -60,7 +60,12 @@ namespace WindowTop.UI.Settings.Views
                 return;
 
             if (!App.AppManager.ConfigureStartWithWindows(StartWithWindowsCheckbox.IsOn, RunAsAdminCheckBox.IsOn))
+            {
+                // The flip-back raises Toggled too; it must not run this handler again.
+                loaded = false;
                 StartWithWindowsCheckbox.IsOn = !StartWithWindowsCheckbox.IsOn;
+                loaded = true;
+            }
         }
 
         private void RunAsAdminCheckBox_OnToggled(object sender, RoutedEventArgs e)
@@ -71,7 +76,9 @@ namespace WindowTop.UI.Settings.Views
             if (App.AppManager.IsInstalled && App.AppManager.IsStartWithWindows
                 && !App.AppManager.ConfigureStartWithWindows(true, RunAsAdminCheckBox.IsOn))
             {
+                loaded = false;
                 RunAsAdminCheckBox.IsOn = !RunAsAdminCheckBox.IsOn;
+                loaded = true;
                 return;
             }
 

@@ -51,6 +51,8 @@ namespace WindowTop.UI.Settings.Views
 
             settingsWindow.Activated -= SettingsWindowOnActivated;
             settingsWindow.Deactivated -= SettingsWindowOnDeactivated;
+
+            HotKeyManager.LoadHotKeys(true);
         }
 
         private void Selector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1,6 +1,7 @@
 /*
  * Describes a window that can be moved aside automatically: its target monitor, preferred dock
- * side, ordered edge priorities, move mode and priority, plus a call that sets up moving.
+ * side, ordered edge priorities, move mode and priority, plus calls that set up and tear down
+ * moving.
  */
 using System;
 using System.Collections.Generic;
@@ -18,5 +19,6 @@ namespace WindowTop.Managers.AutoMoveManager.Common.Types
         bool MinMoveMode { get; }
         int Priority { get; }
         void EnsureInitMoveMode();
+        void UnInitAutoMove();
     }
 }

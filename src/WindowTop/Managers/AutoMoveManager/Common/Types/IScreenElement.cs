@@ -1,16 +1,19 @@
 /*
- * A screen rectangle as four integer properties: position and size.
+ * A screen rectangle as four integer properties with setters, plus a thread-safe step that reloads
+ * them from the element they describe.
  */
 namespace WindowTop.Managers.AutoMoveManager.Common.Types
 {
     public interface IScreenElement
     {
-        int X { get; }
+        int X { get; set; }
 
-        int Y { get; }
+        int Y { get; set; }
 
-        int XSize { get; }
+        int XSize { get; set; }
 
-        int YSize { get; }
+        int YSize { get; set; }
+
+        void ReloadRectThreadSafe();
     }
 }
