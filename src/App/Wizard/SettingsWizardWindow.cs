@@ -110,8 +110,9 @@ public class SettingsWizardWindow : WizardWindows.WizardWindow
   private void OnCloseDialogYesClicked(object sender, EventArgs e)
   {
 	// A checked box stores false so the wizard is not shown again; an unchecked box stores true.
-	WindowTop.Settings.hff().General.ShowSettingsWizard = !closeDialog.GetDontShowAgain();
+	bool showAgain = !closeDialog.GetDontShowAgain();
 	// The wizard is marked finished before Close, so OnClosing lets this close through.
 	FinishAndClose();
+	WindowTop.Settings.hff().General.ShowSettingsWizard = showAgain;
   }
 }
