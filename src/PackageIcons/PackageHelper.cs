@@ -34,6 +34,9 @@ namespace PackageIcons {
 		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 		private static extern int GetCurrentPackageFullName(ref int packageFullNameLength, StringBuilder packageFullName);
 
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern bool DestroyIcon(IntPtr hIcon);
+
 		/// <summary>
 		/// Returns true if the current process is running inside a UWP container
 		/// </summary>
@@ -169,9 +172,17 @@ namespace PackageIcons {
 					return null;
 				}
 
-				System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(match);
-				// Any failure to build the bitmap or icon lands in the catch and yields null.
-				return System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+				using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(match)) {
+					// Any failure to build the bitmap or icon lands in the catch and yields null.
+					IntPtr hicon = bitmap.GetHicon();
+					try {
+						using (System.Drawing.Icon icon = System.Drawing.Icon.FromHandle(hicon)) {
+							return (System.Drawing.Icon)icon.Clone();
+						}
+					} finally {
+						DestroyIcon(hicon);
+					}
+				}
 			} catch (Exception) {
 			}
 			return null;
