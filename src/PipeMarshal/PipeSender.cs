@@ -41,10 +41,11 @@ namespace PipeMarshal
             // set-up pipe here
             pipeServer = new NamedPipeServerStream("MY_PIPE_RESOURCE_KEY", PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            // Blocks here until a client connects, and only one pipe instance is allowed.
-            pipeServer.WaitForConnection();
-
+            try
             {
+                // Blocks here until a client connects, and only one pipe instance is allowed.
+                pipeServer.WaitForConnection();
+
                 // write payload to pipe
 
                 payload.FirstValue = 123;
@@ -56,9 +57,12 @@ namespace PipeMarshal
                 Marshal.Copy(payloadPointer, payloadBytes, 0, payloadSize);
                 pipeServer.Write(payloadBytes, 0, payloadSize);
             }
-
-            // finish up pipe write here
-            pipeServer.Close();
+            finally
+            {
+                Marshal.FreeHGlobal(payloadPointer);
+                // finish up pipe write here
+                pipeServer.Close();
+            }
         }
     }
 }
