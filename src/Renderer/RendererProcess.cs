@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Logging;
 using NLog;
 using WindowTargets;
@@ -125,14 +126,14 @@ namespace Renderer
             {
                 SendCommand((int)RendererExitKind.Exit);
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                // Polls IsRendererRunning without pausing, for at most five seconds, and returns
-                // as soon as the child is gone.
+                // Polls IsRendererRunning without pausing, for at most five seconds, and stops
+                // waiting as soon as the child is gone.
                 while (stopwatch.Elapsed.TotalSeconds <= 5.0)
                 {
                     /* waiting for process to end gracefully */
                     if (!IsRendererRunning())
                     {
-                        return;
+                        break;
                     }
                 }
             }
@@ -149,7 +150,7 @@ namespace Renderer
                 }
                 pipe = null;
             }
-            // Reached when the child was not running at first or did not exit within the wait.
+            // Still running here only when the child did not exit within the wait.
             if (IsRendererRunning())
             {
                 rendererProcess.Kill();
@@ -240,6 +241,10 @@ namespace Renderer
             {
                 return false;
             }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
             return true;
         }
 
@@ -318,7 +323,8 @@ namespace Renderer
 
         /// <summary>
         /// For example, on little-endian x86/x64, SendCommand(5, 1) writes 05 00 00 00 01 00 00 00.
-        /// The result is false only when starting the write throws, for instance when pipe is null.
+        /// The result is false when starting the write throws, for instance when pipe is null,
+        /// when the write fails, or when it does not complete in time.
         /// </summary>
         private bool SendCommand(int messageCode, int arg = 0)
         {
@@ -330,10 +336,12 @@ namespace Renderer
             Marshal.StructureToPtr(command, commandPtr, fDeleteOld: true);
             Marshal.Copy(commandPtr, commandBytes, 0, commandSize);
             var waitEvent = new AutoResetEvent(initialState: false);
+            Task writeTask;
             try
             {
                 // The event is set when the write task completes, whether it succeeded or not.
-                pipe.WriteAsync(commandBytes, 0, commandSize).GetAwaiter().OnCompleted(delegate
+                writeTask = pipe.WriteAsync(commandBytes, 0, commandSize);
+                writeTask.GetAwaiter().OnCompleted(delegate
                 {
                     waitEvent.Set();
                 });
@@ -341,6 +349,7 @@ namespace Renderer
             catch (Exception ex)
             {
                 Log.n5e("Failed to send message to the RendererManager process. Error: {0}", ex.Message);
+                waitEvent.Dispose();
                 return false;
             }
             // If the write has not completed after 10 seconds, the child is killed and the pipe
@@ -357,7 +366,15 @@ namespace Renderer
                     Log.i5A(ex);
                 }
                 Thread.Sleep(500);
+                return false;
             }
+            if (writeTask.IsFaulted || writeTask.IsCanceled)
+            {
+                Log.n5e("Failed to send message to the RendererManager process. Error: {0}", writeTask.Exception != null ? writeTask.Exception.GetBaseException().Message : "canceled");
+                waitEvent.Dispose();
+                return false;
+            }
+            waitEvent.Dispose();
             return true;
         }
 
