@@ -1153,6 +1153,11 @@ namespace ShrinkBox
 		private bool RegisterThumbnail(out string error)
 		{
 			error = null;
+			if (this.thumbnailHandle != IntPtr.Zero)
+			{
+				NativeMethods.VmnO(this.thumbnailHandle);
+				this.thumbnailHandle = IntPtr.Zero;
+			}
 			int result = NativeMethods.Pmnv(this.GetWindowHandle(), this.GetShrinkItem().Uub().s8t(), out this.thumbnailHandle);
 			if (result != 0)
 			{
@@ -1246,13 +1251,11 @@ namespace ShrinkBox
 
 		private void Window_MouseLeave(object sender, MouseEventArgs e)
 		{
-			// Returns early when hover previews are off, which also skips restarting the title-bar
-			// timer.
-			if (!WindowTop.Settings.hff().Features.Shrink.ShowPreviewOnMouseHover)
+			// The hover preview is only dismissed when hover previews are on.
+			if (WindowTop.Settings.hff().Features.Shrink.ShowPreviewOnMouseHover)
 			{
-				return;
+				PreviewCoordinator.pdS().dd0();
 			}
-			PreviewCoordinator.pdS().dd0();
 			if (this.GetShrinkItem().Ic6() && !this.GetShrinkItem().cco())
 			{
 				this.titleBarTimer.Start();
