@@ -65,7 +65,7 @@ namespace UiThread
 
 		public static void RunOnUiThread(Action action, bool wait = true, bool useLock = false)
 		{
-			if (DpiScaler.IsOnUiThread())
+			if (!DpiScaler.IsOnUiThread())
 			{
 				DispatchInvoke(action, wait, useLock);
 				return;
@@ -81,7 +81,7 @@ namespace UiThread
 		{
 			if (DpiScaler.IsOnUiThread())
 			{
-				action?.Invoke();
+				if (action != null) RunAction(action, false);
 				return;
 			}
 
@@ -138,6 +138,7 @@ namespace UiThread
 
 			// Returns because RunAction never throws, so Set always runs after the action.
 			waitHandle.WaitOne();
+			waitHandle.Dispose();
 		}
 
 		#endregion
@@ -171,6 +172,7 @@ namespace UiThread
 			// On timeout the action stays queued on the dispatcher and may still run later.
 			if (completionEvent.WaitOne(timeout))
 			{
+				completionEvent.Dispose();
 				return;
 			}
 

@@ -278,7 +278,7 @@ namespace WindowTop.Helpers
             {
                 // Runs inline and at once on the interface thread; otherwise it is queued at
                 // Normal priority without waiting for it to finish.
-                action?.Invoke();
+                if (action != null) ActionRunThreadFunction(action, false);
             }
             else
             {
