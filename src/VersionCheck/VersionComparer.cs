@@ -53,7 +53,7 @@ namespace VersionCheck {
 					return false;
 				}
 
-				var nowStr = nowVersionSplit[i];
+				var nowStr = i < nowVersionSplit.Length ? nowVersionSplit[i] : "0";
 				if (!int.TryParse(nowStr, out int nowPart)) {
 					Logger.S50("Failed to parse sub version from " + nowStr + ". Sub version: " + nowStr, false);
 					return false;

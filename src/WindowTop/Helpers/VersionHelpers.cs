@@ -25,7 +25,7 @@ namespace WindowTop.Helpers
                 if (!int.TryParse(numbers[i], out var num))
                     return false; //Failed Parsing
 
-                var subVersion = currentNumbers[i]; //Take Only Sub versions
+                var subVersion = i < currentNumbers.Length ? currentNumbers[i] : "0"; //Take Only Sub versions
                 if (!int.TryParse(subVersion, out var currentSubVersion))
                 {
                     log.Error("Failed to parse sub version from " + subVersion + ". Sub version: " + subVersion);
