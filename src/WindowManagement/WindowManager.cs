@@ -429,7 +429,16 @@ namespace WindowManagement
 
             // The target item is found by comparing each item's s8t() with the handle carried in
             // the request.
-            var windowitem = Windows.Find(w => w.s8t() == menuTag.Handle);
+            WindowTargets.AnchorWindowItem windowitem;
+            lock (AppHost.AppContext.cm4())
+            {
+                windowitem = Windows.Find(w => w.s8t() == menuTag.Handle);
+            }
+
+            if (windowitem == null)
+            {
+                return;
+            }
 
             if (menuTag.IsTopmost)
             {
@@ -2476,30 +2485,33 @@ namespace WindowManagement
 
         /// <summary>
         /// Items are skipped when B8Y() is true and KTZ() is false; the first remaining item whose
-        /// bounds contain the cursor is chosen. This loop takes no lock. If no item matches, the
+        /// bounds contain the cursor is chosen. This loop runs under the lock. If no item matches, the
         /// method falls back to GetWindowAtCursor.
         /// </summary>
         public static void FocusWindowUnderCursor()
         {
             WindowTargets.AnchorWindowItem windowItem = null;
-            foreach (var item in Windows)
+            lock (AppHost.AppContext.cm4())
             {
-                if (!item.KTZ()
-                    && item.B8Y())
+                foreach (var item in Windows)
                 {
-                    continue;
-                }
+                    if (!item.KTZ()
+                        && item.B8Y())
+                    {
+                        continue;
+                    }
 
-                if (CursorTracker.GetNativeState().fmau < item.f8j()
-                    || CursorTracker.GetNativeState().fmau > item.f8j() + item.g8i()
-                    || CursorTracker.GetNativeState().wmac < item.F8G()
-                    || CursorTracker.GetNativeState().wmac > item.F8G() + item.o8p())
-                {
-                    continue;
-                }
+                    if (CursorTracker.GetNativeState().fmau < item.f8j()
+                        || CursorTracker.GetNativeState().fmau > item.f8j() + item.g8i()
+                        || CursorTracker.GetNativeState().wmac < item.F8G()
+                        || CursorTracker.GetNativeState().wmac > item.F8G() + item.o8p())
+                    {
+                        continue;
+                    }
 
-                windowItem = item;
-                break;
+                    windowItem = item;
+                    break;
+                }
             }
 
             if (windowItem == null)
