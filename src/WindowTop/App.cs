@@ -219,7 +219,7 @@ namespace WindowTop
                 // check if the program is already started, if it is, show a message to exit it (except if it is started by windows startup)
                 if (AppManager.IsAppAlreadyRunning())
                 {
-                    // A second instance launched at sign-in returns quietly. One launched by hand
+                    // A second instance launched at sign-in shuts down quietly. One launched by hand
                     // shows a warning whose callback shuts it down. Both return before any
                     // subsystem starts.
                     if (!AppManager.IsStartedBySystem)
@@ -227,6 +227,10 @@ namespace WindowTop
                         ToastManager.Show(NotificationType.Warning, "WindowTop", "Some other instance of the application is " +
                             "already running (or starting up).", TimeSpan.FromSeconds(10), "", null, 
                             () => Application.Current.Shutdown());
+                    }
+                    else
+                    {
+                        Application.Current.Shutdown();
                     }
 
                     return;
@@ -258,13 +262,13 @@ namespace WindowTop
                 // thread, so the dispatcher processes nothing until the loop ends.
                 while (AppManager.IsAppAlreadyRunning())
                 {
-                    // After 20 seconds the error toast is shown, shutdown is requested and the
-                    // loop is left.
+                    // After 20 seconds the error toast is shown, shutdown is requested and startup
+                    // ends.
                     if (watch.Elapsed.Seconds >= 20)
                     {
                         ToastManager.ShowError(Unclassified.TxLib.Tx.T("Failed to run WindowTop as Admin_ The original process did not exited in a reasonable time"));
                         Application.Current.Shutdown();
-                        break;
+                        return;
                     }
 
                     Thread.Sleep(500);
@@ -468,6 +472,7 @@ namespace WindowTop
 
             // We don't ask again in 15 days, as we might ask in 3 days for feedback
             Cache.Values.Other.AskedToRate = true;
+            Cache.Values.Other.LastAskRateTime = DateTime.Now;
             // AskedToRate switches later scheduling to the 3-day interval. The don't-show checkbox
             // alone decides DontAskRateAgain, unless the rating request below succeeds.
             Cache.Values.Other.DontAskRateAgain = askRateDialog.DontShowChecked;
@@ -746,6 +751,7 @@ namespace WindowTop
             catch (Exception e)
             {
                 log.Error($"Failed to open fatal error window. Exception: {e}");
+                fatalErrorWindow = null;
                 handled = false;
             }
 
@@ -1258,7 +1264,7 @@ namespace WindowTop
         /// Resolves the system choice from the UI culture's two-letter code. For example, de-AT
         /// gives de and so German, while an unlisted language such as es falls back to English;
         /// explicit choices pass straight through. With save true, the resolved value replaces the
-        /// system choice in settings before SetLanguage runs.
+        /// system choice in settings before SetLanguage runs; with save false the setting keeps it.
         /// </summary>
         public void SetDefinedLanguage(bool save = true)
         {
@@ -1295,7 +1301,12 @@ namespace WindowTop
                 }
             }
 
+            var definedLanguage = Settings.Values.General.Language;
             SetLanguage(language);
+            if (!save)
+            {
+                Settings.Values.General.Language = definedLanguage;
+            }
         }
 
         /// <summary>

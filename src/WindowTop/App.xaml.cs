@@ -201,6 +201,10 @@ namespace WindowTop
                     {
                         ToastManager.Show(Notifications.Wpf.NotificationType.Warning, AppName, "Some other instance of the application is already running (or starting up).", TimeSpan.FromSeconds(10), "", null, () => Application.Current.Shutdown());
                     }
+                    else
+                    {
+                        Application.Current.Shutdown();
+                    }
                     return;
                 }
 
@@ -236,7 +240,7 @@ namespace WindowTop
                         {
                             ToastManager.ShowError(Tx.T("Failed to run WindowTop as Admin_ The original process did not exited in a reasonable time"));
                             Application.Current.Shutdown();
-                            break;
+                            return;
                         }
 
                         Thread.Sleep(500);
@@ -428,6 +432,7 @@ namespace WindowTop
 
             // Save configuration
             Cache.Values.Other.AskedToRate = true;
+            Cache.Values.Other.LastAskRateTime = DateTime.Now;
             // The checkbox state is saved whatever the answer; a successful rating below also sets
             // this flag.
             Cache.Values.Other.DontAskRateAgain = askRateDialog.DontShowChecked;
@@ -665,6 +670,7 @@ namespace WindowTop
                     catch (Exception ex)
                     {
                         log.Error($"Failed to open fatal error window. Exception: {ex}");
+                        fatalErrorWindow = null;
                     }
 
                     try
@@ -1149,7 +1155,12 @@ namespace WindowTop
                 }
             }
 
+            var definedLanguage = Settings.Values.General.Language;
             SetLanguage(langCode);
+            if (!save)
+            {
+                Settings.Values.General.Language = definedLanguage;
+            }
         }
 
         public void SetLanguage(Settings.GeneralType.LanguageType language, bool showNotification = false)
