@@ -91,6 +91,7 @@ namespace WindowTop.Helpers
             else
             {
                 base.Interval = maxInterval - (stopTime - startTime);
+                startTime = DateTime.Now - (stopTime - startTime);
                 stopTime = DateTime.MinValue;
             }
 
