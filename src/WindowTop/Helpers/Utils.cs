@@ -73,7 +73,7 @@ namespace WindowTop.Helpers
             {
                 bmp.Save(stream, ImageFormat.Jpeg);
 
-                var base64 = Convert.ToBase64String(stream.GetBuffer()); //Get Base64
+                var base64 = Convert.ToBase64String(stream.GetBuffer(), 0, (int)stream.Length); //Get Base64
                 return base64;
             }
         }
