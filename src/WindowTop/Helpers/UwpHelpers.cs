@@ -19,6 +19,9 @@ namespace WindowTop.Helpers
             ref int packageFullNameLength,
             StringBuilder packageFullName);
 
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public static bool IsRunningAsUwp()
         {
             if (IsWindows7OrLower())
@@ -133,8 +136,19 @@ namespace WindowTop.Helpers
                 if (logoAbsolutePath == null)
                     return null;
 
-                var originalIcon = new Bitmap(logoAbsolutePath);
-                return Icon.FromHandle(originalIcon.GetHicon());
+                using (var originalIcon = new Bitmap(logoAbsolutePath))
+                {
+                    var hIcon = originalIcon.GetHicon();
+                    try
+                    {
+                        using (var icon = Icon.FromHandle(hIcon))
+                            return (Icon)icon.Clone();
+                    }
+                    finally
+                    {
+                        DestroyIcon(hIcon);
+                    }
+                }
             }
             catch (Exception)
             {
