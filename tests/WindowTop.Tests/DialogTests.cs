@@ -14,8 +14,10 @@ namespace WindowTop.Tests
             executor.Execute(() => runs++);
             executor.SetLoaded();
             executor.Execute(() => { runs++; executor.Execute(() => runs++); });
+            Assert.Throws<System.InvalidOperationException>(() => executor.Execute(() => throw new System.InvalidOperationException()));
+            executor.Execute(() => runs++);
 
-            Assert.Equal(1, runs);
+            Assert.Equal(2, runs);
         }
     }
 }

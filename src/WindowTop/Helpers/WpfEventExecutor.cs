@@ -30,8 +30,14 @@ namespace WindowTop.Helpers
             }
 
             isProcessingEvent = true;
-            action.Invoke();
-            isProcessingEvent = false;
+            try
+            {
+                action.Invoke();
+            }
+            finally
+            {
+                isProcessingEvent = false;
+            }
         }
     }
 }
