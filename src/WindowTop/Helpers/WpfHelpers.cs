@@ -101,15 +101,25 @@ namespace WindowTop.Helpers
             else
             {
                 AutoResetEvent waiter = new AutoResetEvent(false);
+                bool abandoned = false;
                 App.Instance.Dispatcher.BeginInvoke(() =>
                 {
                     ActionRunThreadFunction(action, false);
-                    waiter.Set();
+                    lock (waiter)
+                    {
+                        if (abandoned) waiter.Dispose();
+                        else waiter.Set();
+                    }
                 }, dispatcherPriority);
 
                 // Returns after at most waitTimeout milliseconds, even if the action has not run
                 // or finished by then.
-                waiter.WaitOne(waitTimeout);
+                bool signalled = waiter.WaitOne(waitTimeout);
+                lock (waiter)
+                {
+                    if (signalled || waiter.WaitOne(0)) waiter.Dispose();
+                    else abandoned = true;
+                }
             }
         }
 
