@@ -254,15 +254,17 @@ namespace WindowTop.Managers
             };
 
             // first run - thread is not yet running start the Elements Manager
-            if (wpfScreenElements.Count == 0)
+            lock (threadTaskActions)
             {
-                actionsForAutoMoveThread();
-                StartOrResumeElementsManager();
-            } else
-            {
-                // Elements Manager is running, wait it to move the window and release the resource
-                lock(threadTaskActions)
+                if (wpfScreenElements.Count == 0)
+                {
+                    actionsForAutoMoveThread();
+                    StartOrResumeElementsManager();
+                } else
+                {
+                    // Elements Manager is running, wait it to move the window and release the resource
                     threadTaskActions.Add(actionsForAutoMoveThread);
+                }
             }
 
             return staticScreenElement;
@@ -271,9 +273,10 @@ namespace WindowTop.Managers
 
         private static WpfWindowScreenElement FindWindowScreenElement(IAutoMoveableWindow moveableWindow)
         {
-            WpfWindowScreenElement foundElement
-                = wpfScreenElements.FirstOrDefault((WpfWindowScreenElement wpfScreenElement) =>
-                wpfScreenElement.Element == moveableWindow);
+            WpfWindowScreenElement foundElement;
+            lock (threadTaskActions)
+                foundElement = wpfScreenElements.FirstOrDefault((WpfWindowScreenElement wpfScreenElement) =>
+                    wpfScreenElement.Element == moveableWindow);
 
             return foundElement;
         }
@@ -292,16 +295,18 @@ namespace WindowTop.Managers
             };
 
             // first run - thread is not yet running start the Elements Manager
-            if (wpfScreenElements.Count == 0)
+            lock (threadTaskActions)
             {
-                actionsForAutoMoveThread();
-                StartOrResumeElementsManager();
-            }
-            else
-            {
-                // Elements Manager is running, wait it to move the window and release the resource
-                lock (threadTaskActions)
+                if (wpfScreenElements.Count == 0)
+                {
+                    actionsForAutoMoveThread();
+                    StartOrResumeElementsManager();
+                }
+                else
+                {
+                    // Elements Manager is running, wait it to move the window and release the resource
                     threadTaskActions.Add(actionsForAutoMoveThread);
+                }
             }
         }
 
@@ -470,11 +475,11 @@ namespace WindowTop.Managers
                             else if (tryPosition == thirdBestPositionToTry)
                             {
                                 screenXPosition = screenElement.X - wpfWindowElement.XSize - 1;
-                                screenYPosition = screenElement.Y - wpfWindowElement.YSize - 1;
+                                screenYPosition = screenElement.Y + screenElement.YSize + 1;
                                 if (wpfWindowElement.Element.PreferredLocation == PreferredLocation.Middle)
                                 {
                                     var x = xPos - screenXPosition;
-                                    var y = yPos - screenYPosition;
+                                    var y = screenYPosition - yPos;
                                     screenDistance = (int)Math.Sqrt(x * x + y * y);
                                 }
                             }
@@ -597,7 +602,7 @@ namespace WindowTop.Managers
                 var foundPositionForScreenElement = FindElementAvailablePosition(wpfWindowElement, otherWindowElements, screenElement.X, screenElement.Y, screenElements,
                     out bool undefinedPositionFound, out int otherScreenXPos, out int otherScreenYPos, recursiveCount + 1);
 
-                if (!foundPositionForScreenElement)
+                if (!foundPositionForScreenElement && !undefinedPositionFound)
                 {
                     // For some reason, other window elements were not able to find another position.
                     // My initial idea is that this is because of a shitty recusive implementation.
@@ -652,10 +657,13 @@ namespace WindowTop.Managers
 
                         screenElements.AddRange(wpfScreenElements);
 
-                        foreach (var hwndScreenElement in hwndScreenElements)
+                        lock (hwndScreenElements)
                         {
-                            hwndScreenElement.NativeReloadRect();
-                            screenElements.Add(hwndScreenElement);
+                            foreach (var hwndScreenElement in hwndScreenElements)
+                            {
+                                hwndScreenElement.NativeReloadRect();
+                                screenElements.Add(hwndScreenElement);
+                            }
                         }
                         
                         List<WpfWindowScreenElement> otherScreenElements = new List<WpfWindowScreenElement>(wpfScreenElements);
@@ -866,20 +874,26 @@ namespace WindowTop.Managers
         /// <param name="hwnd"></param>
         public static void AddScreenStaticElementHwnd(IntPtr hwnd)
         {
-            if (FindNativeHwndScreenElement(hwnd) != null)
-                return;
+            lock (hwndScreenElements)
+            {
+                if (FindNativeHwndScreenElement(hwnd) != null)
+                    return;
 
-            hwndScreenElements.Add(new HwndScreenElement(hwnd));
+                hwndScreenElements.Add(new HwndScreenElement(hwnd));
+            }
         }
 
         public static void DeleteStaticScreenElementHwnd(IntPtr hwnd)
         {
-            HwndScreenElement staticScreenElement = FindNativeHwndScreenElement(hwnd);
+            lock (hwndScreenElements)
+            {
+                HwndScreenElement staticScreenElement = FindNativeHwndScreenElement(hwnd);
 
-            if (staticScreenElement == null)
-                return;
+                if (staticScreenElement == null)
+                    return;
 
-            hwndScreenElements.Remove(staticScreenElement);
+                hwndScreenElements.Remove(staticScreenElement);
+            }
         }
     }
 }
