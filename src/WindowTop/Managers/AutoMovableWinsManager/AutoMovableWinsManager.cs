@@ -56,42 +56,49 @@ public class AutoMovableWinsManager
         while (element != null)
         {
             // if visible
-            if (element.CurrentIsOffscreen == 0)
+            try
             {
-                bool acceptableTargetToBranch = false;
-                switch (element.CurrentControlType)
+                if (element.CurrentIsOffscreen == 0)
                 {
-                    case UIA_ControlTypeIds.UIA_GroupControlTypeId:
-                        if (element.CurrentName != string.Empty)
-                        {
-                            acceptableTargetToBranch = true;
-                        }
-                        break;
+                    bool acceptableTargetToBranch = false;
+                    switch (element.CurrentControlType)
+                    {
+                        case UIA_ControlTypeIds.UIA_GroupControlTypeId:
+                            if (element.CurrentName != string.Empty)
+                            {
+                                acceptableTargetToBranch = true;
+                            }
+                            break;
 
-                    case UIA_ControlTypeIds.UIA_ButtonControlTypeId:
-                    case UIA_ControlTypeIds.UIA_CheckBoxControlTypeId:
-                    case UIA_ControlTypeIds.UIA_ComboBoxControlTypeId:
-                    case UIA_ControlTypeIds.UIA_EditControlTypeId:
-                    case UIA_ControlTypeIds.UIA_HyperlinkControlTypeId:
-                    case UIA_ControlTypeIds.UIA_ImageControlTypeId:
-                    case UIA_ControlTypeIds.UIA_ListItemControlTypeId:
-                    case UIA_ControlTypeIds.UIA_TabItemControlTypeId:
-                    case UIA_ControlTypeIds.UIA_TextControlTypeId:
-                    case UIA_ControlTypeIds.UIA_TreeControlTypeId:
-                    case UIA_ControlTypeIds.UIA_TreeItemControlTypeId:
-                    case UIA_ControlTypeIds.UIA_SplitButtonControlTypeId:
-                    case UIA_ControlTypeIds.UIA_TitleBarControlTypeId:
-                        acceptableTargetToBranch = true;
-                        break;
+                        case UIA_ControlTypeIds.UIA_ButtonControlTypeId:
+                        case UIA_ControlTypeIds.UIA_CheckBoxControlTypeId:
+                        case UIA_ControlTypeIds.UIA_ComboBoxControlTypeId:
+                        case UIA_ControlTypeIds.UIA_EditControlTypeId:
+                        case UIA_ControlTypeIds.UIA_HyperlinkControlTypeId:
+                        case UIA_ControlTypeIds.UIA_ImageControlTypeId:
+                        case UIA_ControlTypeIds.UIA_ListItemControlTypeId:
+                        case UIA_ControlTypeIds.UIA_TabItemControlTypeId:
+                        case UIA_ControlTypeIds.UIA_TextControlTypeId:
+                        case UIA_ControlTypeIds.UIA_TreeControlTypeId:
+                        case UIA_ControlTypeIds.UIA_TreeItemControlTypeId:
+                        case UIA_ControlTypeIds.UIA_SplitButtonControlTypeId:
+                        case UIA_ControlTypeIds.UIA_TitleBarControlTypeId:
+                            acceptableTargetToBranch = true;
+                            break;
+                    }
+                    if (acceptableTargetToBranch)
+                    {
+                        elements.Add(element);
+                    }
+                    else
+                    {
+                        elements.AddRange(GetVisibleAutomationElements(element));
+                    }
                 }
-                if (acceptableTargetToBranch)
-                {
-                    elements.Add(element);
-                }
-                else
-                {
-                    elements.AddRange(GetVisibleAutomationElements(element));
-                }
+            }
+            catch (COMException e)
+            {
+                log.Warn($"Failed to read properties of the current element, Exception: {e.Message}. Skipping element");
             }
 
             try
@@ -195,8 +202,8 @@ public class AutoMovableWinsManager
                         for (int j = i - 1; j >= 0; j--)
                         {
                             if (!WindowManager.Windows[j].IsMinimized() && x >= WindowManager.Windows[j].X &&
-                                y <= WindowManager.Windows[j].XSize && xSize >= WindowManager.Windows[j].Y &&
-                                ySize <= WindowManager.Windows[j].YSize)
+                                x + y <= WindowManager.Windows[j].X + WindowManager.Windows[j].XSize && xSize >= WindowManager.Windows[j].Y &&
+                                xSize + ySize <= WindowManager.Windows[j].Y + WindowManager.Windows[j].YSize)
                             {
                                 hasOverlayingWindow = true;
                                 break;
@@ -224,7 +231,10 @@ public class AutoMovableWinsManager
 
     private static WpfWindowScreenElement? FindWindowScreenElement(IAutoMoveableWindow moveableWindow)
     {
-        return wpfScreenElements.FirstOrDefault(wpfScreenElement => wpfScreenElement.Element == moveableWindow);
+        lock (threadTaskActions)
+        {
+            return wpfScreenElements.FirstOrDefault(wpfScreenElement => wpfScreenElement.Element == moveableWindow);
+        }
     }
     public static WpfWindowScreenElement? AddAutoMoveableWindow(IAutoMoveableWindow element,
         IAutoMovePositionResolver? virtualElement, nint nativeHwnd, int xStart, int yStart, bool keepStartXY)
@@ -309,6 +319,7 @@ public class AutoMovableWinsManager
         }
         threadToProcessItemsPositions = new Thread(UpdateDomElementPositionsThread);
         threadToProcessItemsPositions.Start();
+        IsRunning = true;
     }
     public static void SuspendAll()
     {
@@ -462,11 +473,11 @@ public class AutoMovableWinsManager
                             else if (currentStep == direction_left_down)
                             {
                                 tmpXPos = curScrElement.X - wpfWindowElement.XSize - 1;
-                                tmpYPos = curScrElement.Y - wpfWindowElement.YSize - 1;
+                                tmpYPos = curScrElement.Y + curScrElement.YSize + 1;
                                 if (prefferedLocation == PreferredLocation.DontCare)
                                 {
                                     int distanceX = xPos - tmpXPos;
-                                    int distanceY = yPos - tmpYPos;
+                                    int distanceY = tmpYPos - yPos;
                                     additionalDistance = (int)Math.Sqrt(distanceX * distanceX + distanceY * distanceY);
                                 }
                             }
@@ -681,6 +692,7 @@ public class AutoMovableWinsManager
                               exc.Message);
             }
         }
+        if (threadToProcessItemsPositions == Thread.CurrentThread) IsRunning = false;
     }
     #endregion
     #region ElementDestroyHandling
