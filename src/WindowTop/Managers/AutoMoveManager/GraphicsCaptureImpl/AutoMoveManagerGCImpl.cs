@@ -1,12 +1,13 @@
 /*
  * Keeps registered overlay elements away from visible window content on each monitor. Callers
  * queue changes to the moving elements, captures and monitor mappers as actions in a shared list,
- * and one background thread drains that list about once per second; the exception is the first
- * moving element, which is added directly. ManageCaptures, reached through PreProcess, walks the
- * window list in z-order and starts or stops a capture per window. Each pass of the positioning
- * thread draws captures into per-monitor mappers, builds a screenshot, and moves each auto-moving
- * element to a free spot found along its direction priorities, clamped to the monitor work area.
- * When no moving element remains, the loop ends and queues the teardown of mappers and captures.
+ * and one background thread drains that list about once per second; the exception is a moving
+ * element added while no thread runs, which is added directly. ManageCaptures, reached through
+ * PreProcess, walks the window list in z-order and starts or stops a capture per window. Each
+ * pass of the positioning thread draws captures into per-monitor mappers, builds a screenshot, and
+ * moves each auto-moving element to a free spot found along its direction priorities, clamped to
+ * the monitor work area. When no moving element remains, the loop ends and queues the teardown of
+ * mappers and captures.
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +27,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 		/// <summary>
 		/// Elements that get repositioned. They are changed by queued actions on the positioning
-		/// thread, except when the list is empty and an add runs inline.
+		/// thread, except when no thread runs and an add runs inline.
 		/// </summary>
 		private readonly List<MovingElement> movingElements = new List<MovingElement>();
 		/// <summary>
@@ -48,6 +49,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 		private readonly Dictionary<IntPtr, AutoMoveGCImplMonitorMapper> monitorMappers = new Dictionary<IntPtr, AutoMoveGCImplMonitorMapper>();
 
 		private Thread positioningThread;
+		private readonly ManualResetEvent resumeEvent = new ManualResetEvent(true);
 
 		/// <summary>
 		/// Capture items of windows being captured, matched by window handle. The list is re-sorted
@@ -71,9 +73,20 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 		public void Dispose()
 		{
-			// Emptying the list makes the thread's loop condition fail at its next check, so the
-			// thread ends and queues the teardown.
-			movingElements.Clear();
+			// While the thread runs, the list is emptied by a queued action, so its loop never sees
+			// it change mid-iteration; the loop condition then fails, and the thread ends and
+			// queues the teardown.
+			if (positioningThread?.IsAlive == true)
+			{
+				lock (this.threadTaskActions)
+				{
+					this.threadTaskActions.Add(() => movingElements.Clear());
+				}
+			}
+			else
+			{
+				movingElements.Clear();
+			}
 		}
 
 		public MovingElement AddMovingElement(
@@ -83,8 +96,8 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 			int xStart,
 			int yStart)
 		{
-			// A window already registered returns its existing wrapper, so repeated calls yield
-			// the same instance and no duplicate.
+			// A window already registered returns its existing wrapper; a call made while its add
+			// is still queued builds one that replaces it, so the list never holds two.
 			var autoMoveableWindow = FindMovingElement(element);
 			if (autoMoveableWindow != null)
 			{
@@ -95,25 +108,23 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 			var action = new Action(() =>
 			{
+				movingElements.RemoveAll(other => other.Element == element);
 				movingElements.Add(autoMoveableWindow);
 				autoMoveableWindow.MoveToDefinedPositionThreadSafe();
 			});
 
-			// The positioning loop only runs while the list is non-empty, so a queued action would
-			// never be drained here. Instead, the element is added inline and a fresh thread is
-			// started; otherwise the add waits in the queue and the running thread never sees its
-			// list change mid-iteration.
-			if (movingElements.Count == 0)
-			{
-				action();
-				StartOrResumePositioningThread();
-				return autoMoveableWindow;
-			}
-
+			// The positioning loop only runs while the list is non-empty and its thread is alive,
+			// so a queued action would never be drained then. Instead, the element is added inline
+			// and a fresh thread is started; otherwise the add waits in the queue and the running
+			// thread never sees its list change mid-iteration.
+			bool startThread;
 			lock (this.threadTaskActions)
 			{
-				this.threadTaskActions.Add(action);
+				startThread = movingElements.Count == 0 || !IsRunning;
+				if (startThread) action();
+				else this.threadTaskActions.Add(action);
 			}
+			if (startThread) StartOrResumePositioningThread();
 
 			return autoMoveableWindow;
 		}
@@ -153,25 +164,25 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 			var action = new Action(() =>
 			{
+				movingElements.RemoveAll(other => other.Element == movingElement.Element);
 				movingElements.Add(movingElement);
 				movingElement.MoveToDefinedPositionThreadSafe();
 			});
 
-			if (movingElements.Count == 0)
-			{
-				action();
-				StartOrResumePositioningThread();
-				return;
-			}
-
+			bool startThread;
 			lock (this.threadTaskActions)
 			{
-				this.threadTaskActions.Add(action);
+				startThread = movingElements.Count == 0 || !IsRunning;
+				if (startThread) action();
+				else this.threadTaskActions.Add(action);
 			}
+			if (startThread) StartOrResumePositioningThread();
 		}
 
 		public void StartOrResumePositioningThread()
 		{
+			// A new thread starts unpaused.
+			resumeEvent.Set();
 			positioningThread = new Thread(PositioningThreadMethod);
 			positioningThread.Start();
 		}
@@ -179,14 +190,17 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 		public void Restart()
 		{
 			// Captures are stopped but kept in the list. The next ManageCaptures sees Capturing as
-			// false and starts them again without queueing a second add.
+			// false and starts them again; the add it queues finds the entry already there.
 			lock (WindowManager.Windows)
 			{
-				if (captures?.Count > 0)
+				lock (this.captures)
 				{
-					foreach (var capture in this.captures)
+					if (captures?.Count > 0)
 					{
-						capture.StopCapture();
+						foreach (var capture in this.captures)
+						{
+							capture.StopCapture();
+						}
 					}
 				}
 			}
@@ -234,8 +248,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 						{
 							windowItem.AutoMoveGcImplWindowCaptureItem.StartCapture();
 							// StartCapture can leave Capturing false. In that case nothing is
-							// queued, and the next ManageCaptures call tries again.
-							if (windowItem.AutoMoveGcImplWindowCaptureItem.Capturing && !IncludedInCaptures(windowItem))
+							// queued, and the next ManageCaptures call tries again. The add is
+							// queued even while the list still holds the window, so it runs after
+							// a removal queued by an earlier stop and puts the capture back.
+							if (windowItem.AutoMoveGcImplWindowCaptureItem.Capturing)
 							{
 								lock (threadTaskActions)
 								{
@@ -247,7 +263,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 										if (!IncludedInCaptures(windowItem))
 										{
 											log.Debug($"Adding capture item (window {windowItem.Hwnd}) to capture list");
-											captures.Add(windowItem.AutoMoveGcImplWindowCaptureItem);
+											lock (captures)
+											{
+												captures.Add(windowItem.AutoMoveGcImplWindowCaptureItem);
+											}
 										}
 
 										// The first captured window on a monitor creates that
@@ -278,7 +297,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 								if (IncludedInCaptures(windowItem))
 								{
 									log.Debug($"Removing capture item (window {windowItem.Hwnd}) to capture list");
-									captures.Remove(windowItem.AutoMoveGcImplWindowCaptureItem);
+									lock (captures)
+									{
+										captures.Remove(windowItem.AutoMoveGcImplWindowCaptureItem);
+									}
 								}
 							}));
 						}
@@ -290,7 +312,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 		private bool IncludedInCaptures(WindowItem windowItem)
 		{
 			// Matches by window handle, not by capture instance.
-			return this.captures.FirstOrDefault(c => c.WindowItem.Hwnd == windowItem.Hwnd) != null;
+			lock (this.captures)
+			{
+				return this.captures.FirstOrDefault(c => c.WindowItem.Hwnd == windowItem.Hwnd) != null;
+			}
 		}
 
 		public void PreProcess()
@@ -300,13 +325,13 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 		public void SuspendAll()
 		{
-			// Both calls do nothing when no thread exists.
-			positioningThread?.Suspend();
+			// The thread pauses at the start of its next pass, while it holds no lock.
+			resumeEvent.Reset();
 		}
 
 		public void ResumeAll()
 		{
-			positioningThread?.Resume();
+			resumeEvent.Set();
 		}
 
 		public void AbortPositioningThread()
@@ -326,47 +351,56 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 			}
 
 			OnPositioningThreadStopped();
+			// A paused thread is released so that it can end.
+			resumeEvent.Set();
 		}
 
 		public void DeleteMovingElement(IAutoMoveWindow windowElement)
 		{
-			var foundedElement = FindMovingElement(windowElement);
-
-			if (foundedElement == null)
-			{
-				return;
-			}
-
 			lock (this.threadTaskActions)
 			{
+				// An element whose add is still queued is looked up again when the removal runs.
+				var foundedElement = FindMovingElement(windowElement);
+
+				if (foundedElement == null && this.threadTaskActions.Count == 0)
+				{
+					return;
+				}
+
 				// Removal is queued. If it empties the list, the loop exits after that pass and
 				// tears down mappers and captures.
-				this.threadTaskActions.Add(() => { movingElements.Remove(foundedElement); });
+				this.threadTaskActions.Add(() => { movingElements.Remove(foundedElement ?? FindMovingElement(windowElement)); });
 			}
 		}
 
 		public void AddNonMovingElement(IntPtr hwnd)
 		{
-			if (FindNonMovingElement(hwnd) != null)
+			lock (nonMovingElements)
 			{
-				return;
-			}
+				if (FindNonMovingElement(hwnd) != null)
+				{
+					return;
+				}
 
-			// Obstacles are keyed by window handle, so a second add for the same handle is
-			// ignored.
-			nonMovingElements.Add(new HwndScreenElement(hwnd));
+				// Obstacles are keyed by window handle, so a second add for the same handle is
+				// ignored.
+				nonMovingElements.Add(new HwndScreenElement(hwnd));
+			}
 		}
 
 		public void DeleteNonMovingElement(IntPtr hwnd)
 		{
-			var foundedElement = FindNonMovingElement(hwnd);
-
-			if (foundedElement == null)
+			lock (nonMovingElements)
 			{
-				return;
-			}
+				var foundedElement = FindNonMovingElement(hwnd);
 
-			nonMovingElements.Remove(foundedElement);
+				if (foundedElement == null)
+				{
+					return;
+				}
+
+				nonMovingElements.Remove(foundedElement);
+			}
 		}
 
 		public void OnWindowItemRemoved(WindowItem windowItem)
@@ -384,7 +418,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 				{
 					if (IncludedInCaptures(windowItem))
 					{
-						captures.Remove(windowItem.AutoMoveGcImplWindowCaptureItem);
+						lock (captures)
+						{
+							captures.Remove(windowItem.AutoMoveGcImplWindowCaptureItem);
+						}
 					}
 				}));
 			}
@@ -397,7 +434,11 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 		private MovingElement FindMovingElement(IAutoMoveWindow moveWindow)
 		{
-			return movingElements.FirstOrDefault(wpfScreenElement => wpfScreenElement.Element == moveWindow);
+			// The list changes only under this lock.
+			lock (this.threadTaskActions)
+			{
+				return movingElements.FirstOrDefault(wpfScreenElement => wpfScreenElement.Element == moveWindow);
+			}
 		}
 
 		private HwndScreenElement FindNonMovingElement(IntPtr hwnd)
@@ -444,7 +485,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 
 			lock (threadTaskActions)
 			{
-				threadTaskActions.Add(() => { captures.Clear(); });
+				threadTaskActions.Add(() => { lock (captures) { captures.Clear(); } });
 			}
 		}
 
@@ -458,6 +499,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 				{
 					// Paces the loop: one drain-and-map pass roughly every second.
 					Thread.Sleep(1000);
+					resumeEvent.WaitOne();
 
 					lock (threadTaskActions)
 					{
@@ -485,9 +527,12 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 						continue;
 					}
 
-					foreach (var element in this.nonMovingElements)
+					lock (this.nonMovingElements)
 					{
-						element.ReloadRectThreadSafe();
+						foreach (var element in this.nonMovingElements)
+						{
+							element.ReloadRectThreadSafe();
+						}
 					}
 
 					// Failing mappers are collected first and removed afterwards, because the
@@ -521,7 +566,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 					
 					// Orders captures by descending ZOrder, so items with higher values are drawn
 					// first.
-					captures.Sort((item1, item2) => item2.WindowItem.ZOrder.CompareTo(item1.WindowItem.ZOrder));
+					lock (captures)
+					{
+						captures.Sort((item1, item2) => item2.WindowItem.ZOrder.CompareTo(item1.WindowItem.ZOrder));
+					}
 					
 					if (!monitorMappers.Any())
 					{
@@ -1112,9 +1160,12 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl
 					return element1;
 				}
 
-				return nonMovingElements.FirstOrDefault(element => element.Hwnd != movableElement.Hwnd &&
-				                                                   IsElementOverElement(targetX, targetY, element.X, element.Y,
-					                                                   element.X + element.XSize, element.Y + element.YSize));
+				lock (nonMovingElements)
+				{
+					return nonMovingElements.FirstOrDefault(element => element.Hwnd != movableElement.Hwnd &&
+					                                                   IsElementOverElement(targetX, targetY, element.X, element.Y,
+						                                                   element.X + element.XSize, element.Y + element.YSize));
+				}
 			}
 
 			bool IsValueInRange(int value, int min, int max) => (value >= min) && (value <= max);
