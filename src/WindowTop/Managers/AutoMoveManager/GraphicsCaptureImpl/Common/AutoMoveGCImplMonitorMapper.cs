@@ -140,36 +140,53 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
                 return;
             }
 
+            // WindowItem.X and Y are pulled into the work area, so the window's own origin is read
+            // here.
+            var windowRect = new Win32Native.RECT();
+            if (!Win32Native.GetWindowRect(capItem.WindowItem.Hwnd, ref windowRect))
+            {
+                return;
+            }
+
             int srcWidth, dstLeft;
-            if (capItem.WindowItem.X >= MonitorInfoEx.rcWork.Left)
+            if (windowRect.Left >= MonitorInfoEx.rcWork.Left)
             {
                 srcWidth = capItem.BufferSize.Width;
-                dstLeft = capItem.WindowItem.X - MonitorInfoEx.rcWork.Left;
+                dstLeft = windowRect.Left - MonitorInfoEx.rcWork.Left;
             }
             else
             {
                 // Example: with work area Left 0, window X -50 and buffer width 800, srcWidth
-                // becomes 750 and dstLeft becomes 0. The source region still starts at its own
-                // column 0.
-                srcWidth = capItem.BufferSize.Width - Math.Abs(MonitorInfoEx.rcWork.Left - capItem.WindowItem.X);
-                dstLeft = MonitorInfoEx.rcWork.Left;
+                // becomes 750 and dstLeft becomes 0. The source region then starts at its own
+                // column 50.
+                srcWidth = capItem.BufferSize.Width - Math.Abs(MonitorInfoEx.rcWork.Left - windowRect.Left);
+                dstLeft = 0;
             }
 
             int srcHeight, dstTop;
-            if (capItem.WindowItem.Y >= MonitorInfoEx.rcWork.Top)
+            if (windowRect.Top >= MonitorInfoEx.rcWork.Top)
             {
                 srcHeight = capItem.BufferSize.Height;
-                dstTop = capItem.WindowItem.Y - MonitorInfoEx.rcWork.Top;
+                dstTop = windowRect.Top - MonitorInfoEx.rcWork.Top;
             }
             else
             {
-                srcHeight = capItem.BufferSize.Height - Math.Abs(MonitorInfoEx.rcWork.Top - capItem.WindowItem.Y);
-                dstTop = MonitorInfoEx.rcWork.Top;
+                srcHeight = capItem.BufferSize.Height - Math.Abs(MonitorInfoEx.rcWork.Top - windowRect.Top);
+                dstTop = 0;
+            }
+
+            int srcLeft = capItem.BufferSize.Width - srcWidth;
+            int srcTop = capItem.BufferSize.Height - srcHeight;
+            srcWidth = Math.Min(srcWidth, CapturedTexture.Description.Width - dstLeft);
+            srcHeight = Math.Min(srcHeight, CapturedTexture.Description.Height - dstTop);
+            if (srcWidth <= 0 || srcHeight <= 0)
+            {
+                return;
             }
 
             // ResourceRegion takes left, top, front, right, bottom and back, so this copies the
-            // source rectangle from (0,0) to (srcWidth, srcHeight).
-            sharpDxDevice.ImmediateContext.CopySubresourceRegion(capItem.CapturedTexture, 0, new ResourceRegion(0, 0, 0, srcWidth, srcHeight, 1), CapturedTexture, 0, dstLeft, dstTop, 0);
+            // visible source rectangle from (srcLeft, srcTop), srcWidth by srcHeight in size.
+            sharpDxDevice.ImmediateContext.CopySubresourceRegion(capItem.CapturedTexture, 0, new ResourceRegion(srcLeft, srcTop, 0, srcLeft + srcWidth, srcTop + srcHeight, 1), CapturedTexture, 0, dstLeft, dstTop, 0);
         }
 
         public void BuildScreenshotFromCaptures()
@@ -291,6 +308,9 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
             int line = pxBuffer[rowPipeline + 2];
             line = (line << 8) + pxBuffer[rowPipeline + 1];
             line = (line << 8) + pxBuffer[rowPipeline];
+            pxBuffer[rowPipeline] = curLineShapeColor.B;
+            pxBuffer[rowPipeline + 1] = curLineShapeColor.G;
+            pxBuffer[rowPipeline + 2] = curLineShapeColor.R;
 
             
 
@@ -340,6 +360,10 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
                         // 0, G 1, B 2.
                         curLineShapeColor = Color.FromArgb(curLineShape); //Init next line number
                         result = new Line();
+                    }
+                    else if (i == 1)
+                    {
+                        pxBuffer[rowPipeline] = pxBuffer[rowPipeline + 1] = pxBuffer[rowPipeline + 2] = 0;
                     }
                     result.P1 = result.P2 = i;
                 }
