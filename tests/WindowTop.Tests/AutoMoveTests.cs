@@ -28,19 +28,20 @@ namespace WindowTop.Tests
         }
 
         [Theory]
-        [InlineData(PreferredLocation.Right, 500, 651)]
-        [InlineData(PreferredLocation.Left, 500, 349)]
-        [InlineData(PreferredLocation.Right, 1750, 1599)]
-        public void ElementCoveringContent_MovesBesideItOnThePreferredSideThatFits(PreferredLocation preferred, int x, int expectedX)
+        [InlineData(PreferredLocation.Right, 500, 450, 200, 651, 500)]
+        [InlineData(PreferredLocation.Left, 500, 450, 200, 349, 500)]
+        [InlineData(PreferredLocation.Right, 1750, 1700, 200, 1599, 500)]
+        [InlineData(PreferredLocation.Any, 500, 480, 300, 500, 429)]
+        public void ElementCoveringContent_MovesBesideItOnThePreferredSideThatFits(PreferredLocation preferred, int x, int contentX, int contentXSize, int expectedX, int expectedY)
         {
             var element = new MovingElement(new Box(preferred), new Area(x, 500, 100, 50), IntPtr.Zero, x, 500);
-            var content = new HwndScreenElement(new IntPtr(1)) { X = x - 50, Y = 480, XSize = 200, YSize = 100 };
+            var content = new HwndScreenElement(new IntPtr(1)) { X = contentX, Y = 480, XSize = contentXSize, YSize = 100 };
 
             var args = new object[] { element, new List<MovingElement> { element }, new List<IScreenElement> { content, element }, 0, 0 };
             var found = (bool)typeof(AutoMoveManagerUIAutImpl).GetMethod("FindElementAvailablePosition", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
             Assert.True(found);
-            Assert.Equal((expectedX, 500), ((int)args[3], (int)args[4]));
+            Assert.Equal((expectedX, expectedY), ((int)args[3], (int)args[4]));
         }
 
         [Theory]

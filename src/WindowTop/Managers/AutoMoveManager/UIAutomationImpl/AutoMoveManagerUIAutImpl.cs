@@ -4,8 +4,8 @@
  * moves each auto-moving element so it no longer overlaps those controls, the fixed handle-based
  * rectangles, or moving elements of equal or higher priority. Callers queue additions and removals
  * of moving elements in threadTaskActions, and the worker applies them at the start of its next
- * cycle. The very first element is added directly, just before the thread starts. The worker exits
- * once no moving elements remain, and the next addition starts a new one.
+ * cycle. An element is added directly when no worker is running, just before a new one starts.
+ * The worker exits once no moving elements remain, and the next addition starts a new one.
  */
 using System;
 using System.Collections.Generic;
@@ -47,8 +47,8 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
         private IUIAutomationTreeWalker domTreeWalker;
 
         /// <summary>
-        /// Read by the worker's loop condition. After the first element, it is changed only by
-        /// queued actions that run on the worker thread.
+        /// Read by the worker's loop condition. It is changed only under the threadTaskActions lock:
+        /// directly while no worker runs, otherwise by queued actions on the worker thread.
         /// </summary>
         private readonly List<MovingElement> movingElements = new List<MovingElement>();
         /// <summary>
@@ -62,6 +62,7 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
         /// </summary>
         private readonly List<HwndScreenElement> nonMovingElements = new List<HwndScreenElement>();
         private Thread threadToProcessItemsPositions;
+        private readonly ManualResetEvent resumeEvent = new ManualResetEvent(true);
 
         private void InitIUIAutomationIfNeeded()
         {
@@ -99,22 +100,24 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
             // worker thread.
             void AddMovingElementAction()
             {
+                // A wrapper built while an earlier add for the same window was still queued
+                // replaces that one, because callers keep the wrapper returned last.
+                movingElements.RemoveAll(other => ReferenceEquals(other.Element, element));
                 movingElements.Add(moveElement);
                 moveElement.MoveToDefinedPositionThreadSafe();
             }
             
-            // The worker loop stops once the list is empty, so an empty list means the element is
-            // added here and a fresh thread is started. Otherwise the step is queued and takes
+            // The worker loop stops once the list is empty or the worker is gone; then the element
+            // is added here and a fresh thread is started. Otherwise the step is queued and takes
             // effect on the worker's next cycle, up to about a second later.
-            if (movingElements.Count == 0)
+            bool startThread;
+            lock (threadTaskActions)
             {
-                AddMovingElementAction();
-                StartOrResumePositioningThread();
+                startThread = movingElements.Count == 0 || !IsRunning;
+                if (startThread) AddMovingElementAction();
+                else threadTaskActions.Add(AddMovingElementAction);
             }
-            else
-            {
-                lock(threadTaskActions) threadTaskActions.Add(AddMovingElementAction);
-            }
+            if (startThread) StartOrResumePositioningThread();
 
             return moveElement;
         }
@@ -131,19 +134,19 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
 
             void AddMovingElementAction()
             {
+                movingElements.RemoveAll(other => ReferenceEquals(other.Element, movingElement.Element));
                 movingElements.Add(movingElement);
                 movingElement.MoveToDefinedPositionThreadSafe();
             }
             
-            if (movingElements.Count == 0)
+            bool startThread;
+            lock (threadTaskActions)
             {
-                AddMovingElementAction();
-                StartOrResumePositioningThread();
+                startThread = movingElements.Count == 0 || !IsRunning;
+                if (startThread) AddMovingElementAction();
+                else threadTaskActions.Add(AddMovingElementAction);
             }
-            else
-            {
-                lock(threadTaskActions) threadTaskActions.Add(AddMovingElementAction);
-            }
+            if (startThread) StartOrResumePositioningThread();
         }
 
         public void StartOrResumePositioningThread()
@@ -157,6 +160,8 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                 UpdateDomElementPositionsThread();
             }
 
+            // A new worker starts unpaused.
+            resumeEvent.Set();
             threadToProcessItemsPositions = new Thread(StartThread);
             threadToProcessItemsPositions.Start();
         }
@@ -191,13 +196,13 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
 
         public void SuspendAll()
         {
-            // No effect when no worker thread has been created.
-            threadToProcessItemsPositions?.Suspend();
+            // The worker pauses at the start of its next cycle, while it holds no lock.
+            resumeEvent.Reset();
         }
 
         public void ResumeAll()
         {
-            threadToProcessItemsPositions?.Resume();
+            resumeEvent.Set();
         }
 
         public void AbortPositioningThread()
@@ -216,8 +221,10 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                 }
             }
 
-            // Always clears the thread reference, so IsRunning reports false afterwards.
+            // Always clears the thread reference, so IsRunning reports false afterwards, and
+            // releases a paused worker so that it can end.
             OnElementManagerStopped();
+            resumeEvent.Set();
         }
         
         private void OnElementManagerStopped()
@@ -228,16 +235,19 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
 
         /// <summary>
         /// Removal is queued like an addition and takes effect on the worker's next cycle. If the
-        /// window has no moving element, nothing is queued.
+        /// window has no moving element and no change is pending, nothing is queued.
         /// </summary>
         public void DeleteMovingElement(IAutoMoveWindow windowElement)
         {
-            var foundedElement = FindWindowScreenElement(windowElement);
-            if (foundedElement == null) return;
+            lock (threadTaskActions)
+            {
+                var foundedElement = FindWindowScreenElement(windowElement);
+                if (foundedElement == null && threadTaskActions.Count == 0) return;
 
-            void DeleteMovingElementAction() { movingElements.Remove(foundedElement); }
+                void DeleteMovingElementAction() { movingElements.Remove(foundedElement ?? FindWindowScreenElement(windowElement)); }
 
-            lock(threadTaskActions) threadTaskActions.Add(DeleteMovingElementAction);
+                threadTaskActions.Add(DeleteMovingElementAction);
+            }
         }
 
         /// <summary>
@@ -254,15 +264,21 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
         /// </summary>
         public void AddNonMovingElement(IntPtr hwnd)
         {
-            if(FindNativeHwndScreenElement(hwnd) != null) return;
-            nonMovingElements.Add(new HwndScreenElement(hwnd));
+            lock (nonMovingElements)
+            {
+                if(FindNativeHwndScreenElement(hwnd) != null) return;
+                nonMovingElements.Add(new HwndScreenElement(hwnd));
+            }
         }
 
         public void DeleteNonMovingElement(IntPtr hwnd)
         {
-            var element = FindNativeHwndScreenElement(hwnd);
-            if (element == null) return;
-            nonMovingElements.Remove(element);
+            lock (nonMovingElements)
+            {
+                var element = FindNativeHwndScreenElement(hwnd);
+                if (element == null) return;
+                nonMovingElements.Remove(element);
+            }
         }
 
         public void OnWindowItemRemoved(WindowItem windowItem)
@@ -275,7 +291,10 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
         /// </summary>
         private MovingElement FindWindowScreenElement(IAutoMoveWindow moveableWindow)
         {
-            return movingElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.Element, moveableWindow));
+            lock (threadTaskActions)
+            {
+                return movingElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.Element, moveableWindow));
+            }
         }
 
         private void UpdateDomElementPositionsThread()
@@ -286,6 +305,7 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                 // second after it was added. The initial placement happens when the element is
                 // added.
                 Thread.Sleep(1000);
+                resumeEvent.WaitOne();
 
                 try
                 {
@@ -307,12 +327,17 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                         // moving element including the one being placed, then non-moving elements
                         // with fresh rectangles.
                         var screenElements = new List<IScreenElement>(GetRequestedUiaScreenElements(out var aborted));
+                        // A partial scan is not used, and the next cycle scans again.
+                        if (aborted) continue;
                         screenElements.AddRange(movingElements);
                         
-                        foreach (var staticElement in nonMovingElements)
+                        lock (nonMovingElements)
                         {
-                            staticElement.ReloadRectThreadSafe();
-                            screenElements.Add(staticElement);
+                            foreach (var staticElement in nonMovingElements)
+                            {
+                                staticElement.ReloadRectThreadSafe();
+                                screenElements.Add(staticElement);
+                            }
                         }
 
                         // Copy handed to the search as fallback starting points. When nothing is
@@ -394,43 +419,52 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
 
             while (element != null)
             {
-                // The COM interop exposes IsOffscreen as an int, where 0 means false.
-                if (element.CurrentIsOffscreen == 0)
+                try
                 {
-                    var add = false;
+                    // The COM interop exposes IsOffscreen as an int, where 0 means false.
+                    if (element.CurrentIsOffscreen == 0)
+                    {
+                        var add = false;
 
-                    switch (element.CurrentControlType)
-                    {
-                        case 50026:
-                            // This type is added only when it has a non-empty name. Otherwise its
-                            // children are searched instead.
-                            if (element.CurrentName != string.Empty) add = true;
-                            break;
-                        case 50000: //Button
-                        case 50002: //CheckBox
-                        case 50003: //ComboBox
-                        case 50004: //Edit
-                        case 50005: //Hyperlink
-                        case 50006: //Image
-                        case 50007: //ListItem
-                        case 50019:
-                        case 50020: //Text
-                        case 50023:
-                        case 50024:
-                        case 50031:
-                        case 50037:
-                            add = true;
-                            break;
-                    }
+                        switch (element.CurrentControlType)
+                        {
+                            case 50026:
+                                // This type is added only when it has a non-empty name. Otherwise its
+                                // children are searched instead.
+                                if (element.CurrentName != string.Empty) add = true;
+                                break;
+                            case 50000: //Button
+                            case 50002: //CheckBox
+                            case 50003: //ComboBox
+                            case 50004: //Edit
+                            case 50005: //Hyperlink
+                            case 50006: //Image
+                            case 50007: //ListItem
+                            case 50019:
+                            case 50020: //Text
+                            case 50023:
+                            case 50024:
+                            case 50031:
+                            case 50037:
+                                add = true;
+                                break;
+                        }
 
-                    if (add)
-                    {
-                        elementsToReturn.Add(element);
+                        if (add)
+                        {
+                            elementsToReturn.Add(element);
+                        }
+                        else
+                        {
+                            elementsToReturn.AddRange(GetVisibleAutomationElements(element));
+                        }
                     }
-                    else
-                    {
-                        elementsToReturn.AddRange(GetVisibleAutomationElements(element));
-                    }
+                }
+                catch (COMException exception)
+                {
+                    // An element that vanished during the walk is skipped, and the walk goes on
+                    // with its next sibling.
+                    log.Warn($"Failed to read properties of the current element, Exception: {exception.Message}. Skipping element");
                 }
 
                 try
@@ -508,10 +542,20 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
             // tests.
             wpfWindowElement.ReloadRectThreadSafe();
 
+            var bestX = xPos;
+            var bestY = yPos;
+
             // Start points: first the element's own X and Y, then each other moving element's
             // position, until a spot is found.
-            foreach (var otherWindowElement in otherWindowElements)
+            foreach (var otherWindowElement in new[] { wpfWindowElement }.Concat(otherWindowElements.Where(other => !ReferenceEquals(other, wpfWindowElement))))
             {
+                // The element's own position is already held in xPos and yPos, so only other
+                // elements' positions are loaded here.
+                if (!ReferenceEquals(wpfWindowElement, otherWindowElement))
+                {
+                    xPos = otherWindowElement.X;
+                    yPos = otherWindowElement.Y;
+                }
                 var shortestDistance = -1;
                 // Each direction restarts from the current start point held in xPos and yPos.
                 for (var position = 1; position <= 8; position++)
@@ -586,11 +630,11 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                                 else if (position == posNorth)
                                 {
                                     curPosX = element.X - wpfWindowElement.XSize - 1;
-                                    curPosY = element.Y - wpfWindowElement.YSize - 1;
+                                    curPosY = element.Y + element.YSize + 1;
                                     if (wpfWindowElement.Element.PreferredLocation == PreferredLocation.Any)
                                     {
                                         var deltaX = xPos - curPosX;
-                                        var deltaY = yPos - curPosY;
+                                        var deltaY = curPosY - yPos;
 
                                         distance = (int)Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
                                     }
@@ -678,31 +722,36 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                     {
                         locationFound = true;
 
-                        // The next direction starts from the xPos and yPos set here and re-finds
-                        // this same free spot. In effect, the first direction that succeeds
-                        // decides the result.
+                        // The spot is kept in bestX and bestY, and the next direction again starts
+                        // from xPos and yPos. Under Any, a spot replaces the kept one only when it
+                        // is nearer.
                         if (shortestDistance != -1 && !(currentShortestDistance < shortestDistance)) continue;
                         if (wpfWindowElement.Element.PreferredLocation == PreferredLocation.Any)
                             shortestDistance = currentShortestDistance;
 
-                        xPos = curPosX;
-                        yPos = curPosY;
+                        bestX = curPosX;
+                        bestY = curPosY;
 
-                        // A zero distance under Any cannot be beaten, so the search stops at once.
-                        if (shortestDistance == 0 && wpfWindowElement.Element.PreferredLocation == PreferredLocation.Any)
+                        // Other than under Any, the first direction that succeeds decides the
+                        // result. A zero distance under Any cannot be beaten, so the search stops
+                        // at once.
+                        if (wpfWindowElement.Element.PreferredLocation != PreferredLocation.Any || shortestDistance == 0)
+                        {
+                            xPos = bestX;
+                            yPos = bestY;
                             return true;
+                        }
                     }
                 }
                 
                 // All eight directions have been tried from this start point. On success the
                 // result is returned, otherwise the next start point is taken.
-                if (locationFound) return true;
-
-                // The element's own position was already the first start point, so its entry is
-                // skipped.
-                if (ReferenceEquals(wpfWindowElement, otherWindowElement)) continue;
-                xPos = otherWindowElement.X;
-                yPos = otherWindowElement.Y;
+                if (locationFound)
+                {
+                    xPos = bestX;
+                    yPos = bestY;
+                    return true;
+                }
             }
 
             return false;
@@ -797,15 +846,15 @@ namespace WindowTop.Managers.AutoMoveManager.UIAutomationImpl
                         }
 
                         // Checks the windows earlier in the sorted list. The control is dropped
-                        // when its X and Y are not smaller than a window's X and Y and its width
-                        // and height are not larger than that window's. Example: window 0,0 sized
+                        // when its X and Y are not smaller than a window's X and Y and its right
+                        // and bottom edges are not beyond that window's. Example: window 0,0 sized
                         // 800x600 and control 100,100 sized 50x20 gives windowOnTop true.
                         for (var up = index - 1; up >= 0; up--)
                         {
                             if (WindowManager.Windows[up].IsMinimized) continue;
 
-                            if (x < WindowManager.Windows[up].X || xs > WindowManager.Windows[up].XSize ||
-                                y < WindowManager.Windows[up].Y || ys > WindowManager.Windows[up].YSize) continue;
+                            if (x < WindowManager.Windows[up].X || x + xs > WindowManager.Windows[up].X + WindowManager.Windows[up].XSize ||
+                                y < WindowManager.Windows[up].Y || y + ys > WindowManager.Windows[up].Y + WindowManager.Windows[up].YSize) continue;
 
                             windowOnTop = true;
                             break;
