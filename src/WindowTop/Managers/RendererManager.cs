@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using WindowTop.Helpers;
 
@@ -105,7 +106,7 @@ namespace WindowTop.Managers
             var stopwatch = Stopwatch.StartNew();
             while (stopwatch.Elapsed.TotalSeconds <= 5)
             {
-                if (!IsStillRunning()) return; // Not running stop waiting
+                if (!IsStillRunning()) break; // Not running stop waiting
             }
 
             //If pipe is exist, close it
@@ -161,6 +162,7 @@ namespace WindowTop.Managers
             var connectEvent = new AutoResetEvent(false); // Connection event flag
 
             bool success = true;
+            bool timedOut = false;
             pipeServer.BeginWaitForConnection((ar) =>
             {
                 // Received connection from rendering process
@@ -171,8 +173,11 @@ namespace WindowTop.Managers
                 catch (Exception ex)
                 {
                     success = false;
-                    log.Fatal(ex);
-                    App.ToastManager.ShowFatalError(ex);
+                    if (!timedOut)
+                    {
+                        log.Fatal(ex);
+                        App.ToastManager.ShowFatalError(ex);
+                    }
                 }
 
                 connectEvent.Set(); // Signal that the connection event has occurred
@@ -181,6 +186,7 @@ namespace WindowTop.Managers
             // Wait for connection for 4 seconds
             if (!connectEvent.WaitOne(4 * 1000))
             {
+                timedOut = true;
                 pipeServer.Close(); // Waiting for connection from rendering process failed
                 return false;
             }
@@ -301,14 +307,16 @@ namespace WindowTop.Managers
 
             var writeEvent = new AutoResetEvent(false); // Write event flag
 
+            Task writeTask;
             try
             {
-                pipeServer.WriteAsync(requestCommandBuffer, 0, requestCommandBufferSize)
-                .GetAwaiter().OnCompleted(() => writeEvent.Set()); // Signal that the write event has occurred
+                writeTask = pipeServer.WriteAsync(requestCommandBuffer, 0, requestCommandBufferSize);
+                writeTask.GetAwaiter().OnCompleted(() => writeEvent.Set()); // Signal that the write event has occurred
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
                 log.Warn("Failed to send message to the RendererManager process. Error: {0}", ex.Message);
+                writeEvent.Dispose();
                 return false;
             }
 
@@ -327,6 +335,14 @@ namespace WindowTop.Managers
                 }
 
                 Thread.Sleep(500);
+                return false;
+            }
+
+            writeEvent.Dispose();
+            if (writeTask.IsFaulted || writeTask.IsCanceled)
+            {
+                log.Warn("Failed to send message to the RendererManager process. Error: {0}", writeTask.Exception?.GetBaseException().Message);
+                return false;
             }
 
             return true;
