@@ -390,9 +390,9 @@ namespace WindowTop.Managers
                         if (!IsFullscreen)
                         {
                             if (top < MonitorInfo.rcWork.Top) top = MonitorInfo.rcWork.Top;
-                            if ((top + height) > MonitorInfo.rcWork.Bottom) height = MonitorInfo.rcWork.Bottom - MonitorInfo.rcWork.Top;
+                            if ((top + height) > MonitorInfo.rcWork.Bottom) height = MonitorInfo.rcWork.Bottom - top;
                             if (left < MonitorInfo.rcWork.Left) left = MonitorInfo.rcWork.Left;
-                            if ((left + width) > MonitorInfo.rcWork.Right) width = MonitorInfo.rcWork.Right - MonitorInfo.rcWork.Left;
+                            if ((left + width) > MonitorInfo.rcWork.Right) width = MonitorInfo.rcWork.Right - left;
                         }
                         else
                         {
@@ -1607,7 +1607,7 @@ namespace WindowTop.Managers
         private void UpdateCaptionButtonsSysMetrics()
         {
             CaptionButtonDefaultWidth = Win32Native.GetSystemMetricsForDpi(
-                Win32Native.SysMetric.SM_CXSIZE, (uint)WpfHelpers.Dpi) * 1.26;
+                Win32Native.SysMetric.SM_CXSIZE, (uint)Win32Native.GetDpiForWindow(Hwnd)) * 1.26;
         }
         
         private void UpdateTitlebarMinimizeButtonHeightProperty()
@@ -1836,7 +1836,7 @@ namespace WindowTop.Managers
 
                     if (RendererCrashCount < 5)
                     {
-                        EnableGlassMode(null, null, force: false, resetCrashCount: false);
+                        EnableGlassMode(null, null, force: true, resetCrashCount: false);
                     }
                     else
                     {

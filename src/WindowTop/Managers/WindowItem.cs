@@ -553,18 +553,18 @@ public class WindowItem
           // Ensure the position and size fit in the screen
           if (!IsFullscreen)
           {
-            // The origin is pulled into the work area, and an overflowing size is replaced by the
-            // full work-area span rather than trimmed. For example, with a work area from 0 to
-            // 1040, y = -10 and sy = 1100 become y = 0 and sy = 1040.
+            // The origin is pulled into the work area, and an overflowing size is trimmed at the
+            // work area's edge. For example, with a work area from 0 to 1040, y = -10 and sy = 1100
+            // become y = 0 and sy = 1040, and y = 500 with sy = 600 keeps y and gives sy = 540.
             if (y < MonitorInfo.rcWork.Top)
               y = MonitorInfo.rcWork.Top;
             if (y + sy > MonitorInfo.rcWork.Bottom)
-              sy = MonitorInfo.rcWork.Bottom - MonitorInfo.rcWork.Top;
+              sy = MonitorInfo.rcWork.Bottom - y;
 
             if (x < MonitorInfo.rcWork.Left)
               x = MonitorInfo.rcWork.Left;
             if (x + sx > MonitorInfo.rcWork.Right)
-              sx = MonitorInfo.rcWork.Right - MonitorInfo.rcWork.Left;
+              sx = MonitorInfo.rcWork.Right - x;
           }
           else
           {
@@ -2074,9 +2074,9 @@ public class WindowItem
 
   private void UpdateCaptionButtonsSysMetrics()
   {
-    // Based on SM_CXSIZE at the app's DPI, scaled by a fixed factor; for example, a metric of 36
-    // gives 45.36.
-    CaptionButtonDefaultWidth = GetSystemMetricsForDpi(SM_CXSIZE, (uint)WpfHelpers.Dpi) * 1.26;
+    // Based on SM_CXSIZE at the window's DPI, scaled by a fixed factor; for example, a metric of
+    // 36 gives 45.36.
+    CaptionButtonDefaultWidth = GetSystemMetricsForDpi(SM_CXSIZE, (uint)GetDpiForWindow(Hwnd)) * 1.26;
   }
 
   /// <summary>
@@ -2311,8 +2311,8 @@ public class WindowItem
   }
 
   /// <summary>
-  /// Only the glass renderer is watched. The retry keeps the crash count instead of resetting it.
-  /// Once the limit is reached, the window's alpha is restored, glass is flagged off and the count
+  /// Only the glass renderer is watched. The retry is forced, because glass is still flagged on,
+  /// and keeps the crash count instead of resetting it. Once the limit is reached, the window's alpha is restored, glass is flagged off and the count
   /// goes back to zero.
   /// </summary>
   public void HandleFailuresEvents()
@@ -2323,7 +2323,7 @@ public class WindowItem
       if (RendererCrashCount < RENDERER_MANAGER_CRASH_LIMIT)
       {
         // Retry
-        EnableGlassMode(null, null, false, false);
+        EnableGlassMode(null, null, true, false);
       }
       else
       {
