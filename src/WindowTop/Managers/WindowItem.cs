@@ -804,7 +804,7 @@ public class WindowItem
     }
     else
     {
-      if ((WindowStyle & (WS_MINIMIZEBOX | WS_SYSMENU)) != 0) // If minimize button is visible
+      if ((WindowStyle & (WS_MINIMIZEBOX | WS_SYSMENU)) == (WS_MINIMIZEBOX | WS_SYSMENU)) // If minimize button is visible
       {
         if (mousePos.Y <= Y + TitleBarMinimizeButtonHeight)
         {
@@ -2586,7 +2586,7 @@ public class WindowItem
 
             // An anchor pushed past the bottom of the work area is pinned so that its lower edge
             // sits at the bottom.
-            if (anchorY > MonitorInfo.rcWork.Bottom)
+            if (anchorY + anchorHeight > MonitorInfo.rcWork.Bottom)
             {
               anchorY = MonitorInfo.rcWork.Bottom - anchorHeight;
             }
