@@ -194,6 +194,14 @@ namespace WindowTop.Managers
 
         private static void CleanWindows()
         {
+            foreach (IntPtr unlistedHwnd in unlistedWindows.Keys.ToList())
+            {
+                if (!Win32Wrapper.WinExists(unlistedHwnd))
+                {
+                    unlistedWindows.Remove(unlistedHwnd);
+                }
+            }
+
             int i = 0;
             while (i < Windows.Count)
             {
@@ -669,7 +677,7 @@ namespace WindowTop.Managers
                         watch_hoverArrow.Restart();
                         isArrowHoverTimeReset = true;
                     }
-                    if (watch_hoverArrow.Elapsed.Milliseconds >= 500) // Delay for 0.5 seconds then show toolbar (so user will not see it when he is just passing the mouse by)
+                    if (watch_hoverArrow.Elapsed.TotalMilliseconds >= 500) // Delay for 0.5 seconds then show toolbar (so user will not see it when he is just passing the mouse by)
                     {
                         if (!ToolBarMenu.IsShown || ToolBarMenu.WindowItem != CurrentWindow)
                         {
@@ -704,7 +712,7 @@ namespace WindowTop.Managers
                 {
                     if (watch_showToolbar.IsRunning && !ToolBarMenu.IsShown)
                     {
-                        if (watch_showToolbar.Elapsed.Milliseconds >= 500)
+                        if (watch_showToolbar.Elapsed.TotalMilliseconds >= 500)
                         {
                             watch_showToolbar.Stop();
 
