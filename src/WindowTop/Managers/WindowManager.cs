@@ -453,6 +453,16 @@ namespace WindowTop.Managers
         /// </summary>
         private static void CleanWindows()
         {
+            // release parked items whose window no longer exists
+            foreach (IntPtr parkedHwnd in unlistedWindows.Keys.ToList()) {
+                if (!Win32Wrapper.WinExists(parkedHwnd)) {
+                    WindowItem parkedItem = unlistedWindows[parkedHwnd];
+                    unlistedWindows.Remove(parkedHwnd);
+                    log.Info($"Removing unlisted WindowItem {parkedItem.GetTitleWithProcessName()}");
+                    parkedItem.OnWindowUnlisted(true);
+                }
+            }
+
             // remove any windows that don't still exist
             for (int i = 0; i < Windows.Count;) {
                 WindowItem item = Windows[i];
@@ -949,7 +959,7 @@ namespace WindowTop.Managers
                         isArrowHoverTimeReset = true;
                     }
                     // if the mouse hovers the arrow for long enough, show the menu
-                    if (watch_hoverArrow.Elapsed.Milliseconds >= 500) {
+                    if (watch_hoverArrow.Elapsed.TotalMilliseconds >= 500) {
                         // After 500 ms on the arrow, the toolbar is opened or moved to
                         // CurrentWindow. If it is already shown for that window, nothing is
                         // posted.
@@ -980,7 +990,7 @@ namespace WindowTop.Managers
                 // the start of a new hover restarts it.
                 if (watch_showToolbar.IsRunning && !ToolBarMenu.IsShown) {
                     // found it above a normal window
-                    if (watch_showToolbar.Elapsed.Milliseconds >= 500) {
+                    if (watch_showToolbar.Elapsed.TotalMilliseconds >= 500) {
                         watch_showToolbar.Stop();
                         // get the CurrentWindow as that is updated on a thread w/ a higher cycle time
                         WpfHelpers.RunInUiThread(() => {
