@@ -320,6 +320,8 @@ namespace WindowTop.UI.Features.Anchor
                 return;
             }
             
+            MinMoveMode = false;
+            
             switch (Values.Features.Anchor.PreferredLocation)
             {
                 case PreferredLocation.Right:
