@@ -163,6 +163,7 @@ namespace WindowTop.UI.Features.HoverPreview
             }
             showExtraPreviewTimer = Stopwatch.StartNew();
             previewAnimationThread = new Thread(new ThreadStart(PreviewAnimationTask));
+            previewAnimationThread.IsBackground = true;
             previewAnimationThread.Start();
         }
 
