@@ -51,7 +51,8 @@ namespace WindowTop.UI.Features.ShrinkBox
 		private Win32Native.RECT currentShrinkBoxRect;
 		private bool posChanging = false;
 		private bool isUserDraggingOrResizing = false;
-		private readonly Win32Native.MONITORINFO currentMonitorInfoEx;
+		private readonly Win32Native.MONITORINFO currentMonitorInfoEx = new Win32Native.MONITORINFO();
+		private int lastThumbnailUpdateHresult = 0;
 		private ShrinkPIPElementsMapper elementsMapper;
 		private bool temporarilyDisableDragging = false;
 		private readonly DispatcherTimer timerShowToolbarPopup = new();
@@ -241,7 +242,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 							if (DraggingEnabled)
 							{
 								ResizeMode = ResizeMode.CanResize;
-								if (lastXPos == (int)WpfHelpers.DpiYConvertToReal(Left) && 
+								if (lastXPos == (int)WpfHelpers.DpiXConvertToReal(Left) && 
 								    lastYPos == (int)WpfHelpers.DpiYConvertToReal(Top))
 								{
 									// _lastClickTime variable prevent unshrink when draggingEnabled = true and mouse up
@@ -401,7 +402,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 										UpdateClonedCursorIcon(cursorScreenPos.X, cursorScreenPos.Y);
 
 										//We have some time between the messages, so we can use it to reload the elements.
-										if (!reloadElementsTimer.IsRunning || reloadElementsTimer.Elapsed.TotalMilliseconds >= 500)
+										if (reloadElementsTimer != null && (!reloadElementsTimer.IsRunning || reloadElementsTimer.Elapsed.TotalMilliseconds >= 500))
 										{
 											elementsMapper.ReloadElements(() =>
 											{
@@ -782,6 +783,11 @@ namespace WindowTop.UI.Features.ShrinkBox
 		private bool ReRegisterDwmPreview(out string errorMessage)
 		{
 			errorMessage = null;
+			if (phThumbnailId != IntPtr.Zero)
+			{
+				Win32Native.DwmUnregisterThumbnail(phThumbnailId);
+				phThumbnailId = IntPtr.Zero;
+			}
 			int hresult = Win32Native.DwmRegisterThumbnail(Hwnd, ShrinkManager.WindowItem.Hwnd, out phThumbnailId);
 			if (hresult != 0)
 			{
@@ -796,7 +802,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 			if (!DwmResizeThumbnail())
 			{
 				// Report HRESULT as error code
-				errorMessage = $"DwmUpdateThumbnailProperties failed with error {hresult}";
+				errorMessage = $"DwmUpdateThumbnailProperties failed with error {lastThumbnailUpdateHresult}";
 				return false;
 			}
 
@@ -822,6 +828,7 @@ namespace WindowTop.UI.Features.ShrinkBox
 
 			// Register preview again to resize our preview/thumbnail size
 			int hresult = Win32Native.DwmUpdateThumbnailProperties(phThumbnailId, ref props);
+			lastThumbnailUpdateHresult = hresult;
 			if (hresult != 0)
 			{
 				return false;
@@ -882,9 +889,10 @@ namespace WindowTop.UI.Features.ShrinkBox
 			ShrinkManager.OnPosChangeFinished();
 			
 			// Hide hover preview
-			if (!Settings.Values.Features.Shrink.ShowPreviewOnMouseHover) return;
-			
-			HoverPreviewItem.Instance.Hide();
+			if (Settings.Values.Features.Shrink.ShowPreviewOnMouseHover)
+			{
+				HoverPreviewItem.Instance.Hide();
+			}
 			
 			if(ShrinkManager.IsEnableTitlebar && !ShrinkManager.AlwaysShowTitlebar)
 			{
