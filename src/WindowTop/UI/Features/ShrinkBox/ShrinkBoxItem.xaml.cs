@@ -462,7 +462,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                                 ResizeMode = ResizeMode.CanResize;
                                 // An unchanged position since the press means this was a click,
                                 // not a drag.
-                                if (lastXPos == (int)Left.DpiYConvertToReal() && lastYPos == (int)Top.DpiYConvertToReal())
+                                if (lastXPos == (int)Left.DpiXConvertToReal() && lastYPos == (int)Top.DpiYConvertToReal())
                                 {
                                     // In interaction mode the click is rewritten as a press. The
                                     // forwarding block below posts it, followed by a WM_LBUTTONUP
@@ -656,7 +656,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                                 cursorScreenPosForClonedWin_x = tmpLocalClonedPoint.X;
                                 cursorScreenPosForClonedWin_y = tmpLocalClonedPoint.Y;
 
-                                if (ShrinkManager.IsLivePreviewMode && ShrinkManager.IsMouseInteract)
+                                if (ShrinkManager.IsLivePreviewMode && ShrinkManager.IsMouseInteract && reloadElementsTimer != null && elementsMapper != null)
                                 {
                                     // Wheel messages reload the element map every time,
                                     // unthrottled and with true passed. The cursor is then updated
@@ -1143,6 +1143,11 @@ namespace WindowTop.UI.Features.ShrinkBox
         private bool ReRegisterDwmPreview(out string errorMessage)
         {
             errorMessage = null;
+            if (phThumbnailId != IntPtr.Zero)
+            {
+                Win32Native.DwmUnregisterThumbnail(phThumbnailId);
+                phThumbnailId = IntPtr.Zero;
+            }
             int res = Win32Native.DwmRegisterThumbnail(Hwnd, ShrinkManager.WindowItem.Hwnd, out phThumbnailId);
             if (res != 0) // != S_OK
             {
@@ -1233,14 +1238,12 @@ namespace WindowTop.UI.Features.ShrinkBox
 
         private void ShrinkBoxRender_OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Returns before the title bar timer when hover preview is off, so in that case
-            // leaving the box does not restart it.
-            if (!ShrinkSettings.ShowPreviewOnMouseHover)
+            // The hover preview is hidden only when it is on; the title bar timer starts either
+            // way.
+            if (ShrinkSettings.ShowPreviewOnMouseHover)
             {
-                return;
+                HoverPreviewItem.Instance.Hide();
             }
-
-            HoverPreviewItem.Instance.Hide();
 
             if (ShrinkManager.IsEnableTitlebar && !ShrinkManager.AlwaysShowTitlebar)
             {
@@ -1324,7 +1327,7 @@ namespace WindowTop.UI.Features.ShrinkBox
             int dpi = Win32Native.GetDpiForWindow(Hwnd);
 
             // Fix titlebar width if it is near the monitor edges
-            bool itemCurrentlyInAnotherscreen = currentShrinkBoxRect.Left < CurrentMonitorInfoEx.rcWork.Left || currentShrinkBoxRect.Right < CurrentMonitorInfoEx.rcWork.Right;
+            bool itemCurrentlyInAnotherscreen = currentShrinkBoxRect.Left < CurrentMonitorInfoEx.rcWork.Left || currentShrinkBoxRect.Right > CurrentMonitorInfoEx.rcWork.Right;
             // Case 1: the popup starts on the current monitor, but its natural width measured from
             // the box's left edge falls off it. The width is clipped to the work area's right
             // edge. Example: box Left 1700, natural width 400 and work Right 1920 give 220 px,
