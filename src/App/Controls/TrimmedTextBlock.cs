@@ -6,6 +6,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace App.Controls;
 
@@ -15,12 +16,16 @@ public class TrimmedTextBlock : TextBlock
   {
 	var textBlock = new TextBlock();
 	textBlock.TextWrapping = TextWrapping.Wrap;
-	// Only a binding already set on Text at initialization is copied; literal text leaves the
-	// tooltip copy empty.
+	// A binding already set on Text at initialization is copied; otherwise the copy is bound to
+	// this Text, so literal text reaches the tooltip too.
 	var bindingExpression = this.GetBindingExpression(TextProperty);
 	if (bindingExpression != null)
 	{
 	  textBlock.SetBinding(TextProperty, bindingExpression.ParentBinding);
+	}
+	else
+	{
+	  textBlock.SetBinding(TextProperty, new Binding(nameof(Text)) { Source = this });
 	}
 	var stackPanel = new StackPanel();
 	stackPanel.Children.Add(textBlock);

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace WindowTop.UI.GenericControls;
 
@@ -20,6 +21,8 @@ public class TextBlockWithAutoToolTip : TextBlock
         var textBinding = GetBindingExpression(TextBlock.TextProperty);
         if (textBinding != null)
             textBlock.SetBinding(TextBlock.TextProperty, textBinding.ParentBinding);
+        else
+            textBlock.SetBinding(TextBlock.TextProperty, new Binding(nameof(Text)) { Source = this });
 
         var stackPanel = new StackPanel();
         stackPanel.Children.Add(textBlock);
