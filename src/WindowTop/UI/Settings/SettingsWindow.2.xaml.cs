@@ -178,6 +178,8 @@ namespace WindowTop.UI.Settings
                     Thread.Sleep(delay);
                     WpfHelpers.RunInUiThread(() =>
                     {
+                        if (WTToolBar == null)
+                            return;
                         WTToolBar.Show();
                         UpdateToolbarPosition();
                     });
@@ -243,6 +245,7 @@ namespace WindowTop.UI.Settings
                         {
                             if (currentPageName == "ToolBarView")
                             {
+                                WTToolBar?.Close();
                                 WTToolBar = new WTToolBar(true)
                                 {
                                     Owner = this,
@@ -282,7 +285,8 @@ namespace WindowTop.UI.Settings
 
         private void NavView_OnPaneClosed(NavigationView sender, object args)
         {
-            WTToolBar?.Show();
+            if (Values.ToolBar.Enabled)
+                WTToolBar?.Show();
         }
 
         private void SettingsWindow_OnClosed(object sender, EventArgs e)
