@@ -760,6 +760,7 @@ public partial class FeaturesView
     #region OpacityMode
 
     private void OpacityOnMouseAwayCheckbox_OnToggled(object sender, RoutedEventArgs e) {
+        if(!loaded) return;
         Values.Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
         WindowManager.OnOpacityDisableWhenAboveChanged();
     }
