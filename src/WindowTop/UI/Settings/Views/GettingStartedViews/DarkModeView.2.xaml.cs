@@ -44,9 +44,9 @@ namespace WindowTop.UI.Settings.Views.GettingStartedViews
 
         private void SetDarkView_OnLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            // Kept so the hotkey field can be put back from the red error colour after a valid key
-            // is entered or the key is removed.
-            defaultHotKeyForeground = HotKeyEditControl.Foreground;
+            // Kept from the first Loaded, so the hotkey field can be put back from the red error
+            // colour after a valid key is entered or the key is removed.
+            defaultHotKeyForeground ??= HotKeyEditControl.Foreground;
         }
 
         private void ShowInToolbarCheckbox_OnToggled(object sender, System.Windows.RoutedEventArgs e)

@@ -27,7 +27,7 @@ namespace WindowTop.UI.Settings.Views.GettingStartedViews
     {
         private readonly bool loaded;
         /// <summary>
-        /// Captured again on every Loaded, unlike the shrink page which keeps the first value; used
+        /// Captured on the first Loaded only, like the shrink page which keeps the first value; used
         /// to clear the red conflict colour.
         /// </summary>
         private Brush defaultHotKeyForeground;
@@ -51,7 +51,10 @@ namespace WindowTop.UI.Settings.Views.GettingStartedViews
 
         private void SetDarkView_OnLoaded(object sender, RoutedEventArgs e)
         {
-            defaultHotKeyForeground = HotKeyEditControl.Foreground;
+            if (defaultHotKeyForeground == null)
+            {
+                defaultHotKeyForeground = HotKeyEditControl.Foreground;
+            }
         }
 
         private void ShowInToolbarCheckbox_OnToggled(object sender, RoutedEventArgs e)
