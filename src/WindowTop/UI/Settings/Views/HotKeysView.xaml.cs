@@ -283,7 +283,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Glass");
 
-            this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyGlassEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
         }
 
@@ -291,7 +295,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Set dark");
 
-            this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeySetDarkEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
         }
 
@@ -299,7 +307,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Disable click-through for all windows");
 
-            this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyDisableAllClickThroughEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.AllWinsDisableClickThrough = this.HotKeyDisableAllClickThroughEditControl.HotKey;
         }
 
@@ -307,7 +319,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Enable set-top mode for all windows");
 
-            this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyDisableAllSetTopEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.AllWinsDisableSetTop = this.HotKeyDisableAllSetTopEditControl.HotKey;
         }
 
@@ -315,7 +331,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Disable shrink mode for all windows");
 
-            this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyDisableAllShrinkEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.AllWinsDisableShrink = this.HotKeyDisableAllShrinkEditControl.HotKey;
         }
 
@@ -323,7 +343,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Minimize all shrink windows");
 
-            this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyMinimizeAllShrinkEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.AllWinsMinimizeShrinkWins = this.HotKeyMinimizeAllShrinkEditControl.HotKey;
         }
 
@@ -331,7 +355,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Minimize all windows");
 
-            this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl);
+            if (this.OnHotKeyChangedEvent(this.HotKeyAllWinsMinimizeEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.AllWinsMinimize = this.HotKeyAllWinsMinimizeEditControl.HotKey;
         }
 
@@ -339,7 +367,11 @@ namespace WindowTop.UI.Settings.Views
         {
             log.Info("HotKey - Enable/disable toolbar");
 
-            this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl);
+            if (this.OnHotKeyChangedEvent(this.EnableDisableToolbarEditControl) == false)
+            {
+                return;
+            }
+
             HotKeys.EnableDisableToolbar = this.EnableDisableToolbarEditControl.HotKey;
         }
 
