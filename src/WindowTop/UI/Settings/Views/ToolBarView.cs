@@ -280,11 +280,13 @@ namespace WindowTop.UI.Settings.Views {
 		}
 
 		/// <summary>
-		/// Expects _toolbarWindow to be set; the message hook and the scroll handler check that
-		/// before calling. Nothing happens while the toolbar is disabled or when the frame shows
-		/// another page.
+		/// Nothing happens while _toolbarWindow is null, while the toolbar is disabled or when the
+		/// frame shows another page.
 		/// </summary>
 		public void UpdateToolBarPosition() {
+			if (_toolbarWindow == null) {
+				return;
+			}
 			if (!WindowTop.Settings.Get().ToolBar.Enabled) {
 				return;
 			}
@@ -337,12 +339,13 @@ namespace WindowTop.UI.Settings.Views {
 					Thread.Sleep(delay);
 
 					UiThread.UiDispatcher.RunInUiThread2(() => {
+						if (_toolbarWindow == null) return;
 						_toolbarWindow.Show();
 						UpdateToolBarPosition();
 					}, false, 1000, DispatcherPriority.ApplicationIdle, null);
 				}
 			});
-			_toolbarWindow.Hide();
+			_toolbarWindow?.Hide();
 			thread.Start();
 		}
 		/// <summary>
