@@ -281,7 +281,7 @@ namespace WindowTop.UI.Settings.Views
         /// </summary>
         public void UpdateToolbarPosition()
         {
-            if (!Values.ToolBar.Enabled)
+            if (!Values.ToolBar.Enabled || wtToolBar == null)
                 return;
 
             // sometimes parentFrame content would be
@@ -329,7 +329,7 @@ namespace WindowTop.UI.Settings.Views
         /// </summary>
         public void ResetToolbarPosition(int delay = 800)
         {
-            wtToolBar.Hide();
+            wtToolBar?.Hide();
 
             var th = new Thread(() =>
             {
@@ -341,7 +341,7 @@ namespace WindowTop.UI.Settings.Views
 
                     WpfHelpers.RunInUiThread(() =>
                     {
-                        wtToolBar.Show();
+                        wtToolBar?.Show();
                         UpdateToolbarPosition();
                     }, false, 1000);
                 }
