@@ -17,7 +17,7 @@ public class ToastManager : NotificationManager
                     Message = message,
                     Type = type
                 }
-                , areaName: string.Empty, expirationTime, onClick, onClose);
+                , areaName: areaName, expirationTime, onClick, onClose);
         });
     }
     
