@@ -752,12 +752,12 @@ namespace WindowTop.UI
 			setOpacityButtonSelected = stateEnabled;
 			if (this.setGlassButtonSelected)
 			{
-				SetButtonSelectedStyle(this.glassButton, false);
+				EnableGlassButton(false);
 			}
 
 			if (this.setDarkButtonSelected)
 			{
-				SetButtonSelectedStyle(this.setDarkButton, false);
+				EnableSetDarkButton(false);
 			}
 
 			this.windowItem?.SetOpacityLevel(level);
