@@ -128,7 +128,8 @@ namespace WindowTop.UI
 
         private void OnMouseUp()
         {
-            if (WindowItem == null) return;
+            IsDragging = false;
+            if (WindowItem == null || WindowItem.WindowSettings == null) return;
             if (Values.ToolBar.Arrow.Placement == ToolBarType.ArrowType.PlacementOptionType.Center)
             {
                 WindowItem.WindowSettings.ToolBar.ArrowCenterRatio = (WindowManager.MousePos.X - WindowItem.X - xyMouseClientPos.X + XSize / 2) / WindowItem.XSize;
@@ -139,7 +140,7 @@ namespace WindowTop.UI
                 if (Values.ToolBar.Arrow.Placement == ToolBarType.ArrowType.PlacementOptionType.Left)
                     WindowItem.WindowSettings.ToolBar.SideOffset = WindowManager.MousePos.X - WindowItem.X - xyMouseClientPos.X;
                 else
-                    WindowItem.WindowSettings.ToolBar.SideOffset = WindowItem.X + WindowItem.XSize - WindowManager.MousePos.X + xyMouseClientPos.X;
+                    WindowItem.WindowSettings.ToolBar.SideOffset = WindowItem.X + WindowItem.XSize - (int)XSize - WindowManager.MousePos.X + xyMouseClientPos.X;
                 WindowItem.WindowSettings.ToolBar.HaveOffset = true;
             }
             WindowItem.SaveSettings();

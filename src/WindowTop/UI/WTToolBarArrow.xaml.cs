@@ -253,7 +253,10 @@ namespace WindowTop.UI {
         }
 
         private void OnMouseUp() {
-            if (WindowItem == null) return;
+            if (WindowItem == null || WindowItem.WindowSettings == null) {
+                IsDragging = false;
+                return;
+            }
 
             // Save Offset to selected window values
             if (Values.ToolBar.Arrow.Placement == ToolBarType.ArrowType.PlacementOptionType.Center) {
