@@ -24,24 +24,24 @@ public class ToastManager : NotificationManager
     public void ShowError(string message, Action onClick = null, Action onClose = null, TimeSpan? expirationTime = null)
     {
         expirationTime ??= TimeSpan.FromSeconds(10);
-        Show(NotificationType.Error, "WindowTop Error", message, expirationTime, "", onClick != null ? onClick : (Action)null, onClose != null ? onClose : (Action)null);
+        Show(NotificationType.Error, "WindowTop Error", message, expirationTime, "", onClick, onClose);
     }
     
     public void ShowWarning(string message, Action onClick = null, Action onClose = null, TimeSpan? expirationTime = null)
     {
         expirationTime ??= TimeSpan.FromSeconds(10);
-        Show(NotificationType.Warning, "WindowTop", message, expirationTime, "", onClick != null ? onClick : (Action)null, onClose != null ? onClose : (Action)null);
+        Show(NotificationType.Warning, "WindowTop", message, expirationTime, "", onClick, onClose);
     }
 
     public void ShowNotification(string message, string title = "WindowTop", Action onClick = null, Action onClose = null, TimeSpan? expirationTime = null)
     {
-        Show(NotificationType.Notification, title, message, expirationTime, "" , onClick != null ? onClick : (Action)null, onClose != null ? onClose : (Action)null);
+        Show(NotificationType.Notification, title, message, expirationTime, "" , onClick, onClose);
     }
     
     public void ShowSuccess(string message, string title = "WindowTop", Action onClick = null, Action onClose = null, TimeSpan? expirationTime = null)
     {
         Show(NotificationType.Success, title, message, expirationTime, "" ,
-            onClick != null ? onClick : (Action)null, onClose != null ? onClose : (Action)null);
+            onClick, onClose);
     }
 
     public void ShowFatalError(Exception e, string operationName = null)
