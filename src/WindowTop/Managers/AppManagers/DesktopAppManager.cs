@@ -284,7 +284,7 @@ namespace WindowTop.Managers.AppManagers
 			}
 			catch (Exception ex)
 			{
-				App.ToastManager.ShowError("Failed to enable/disable the option to start the program with windows. Error: " + ex.Message, null, null, default(TimeSpan?));
+				App.ToastManager.ShowError("Failed to enable/disable the option to start the program with windows. Error: " + ex.Message);
 				return false;
 			}
 		}
@@ -312,7 +312,7 @@ namespace WindowTop.Managers.AppManagers
 			}
 			catch (Exception ex)
 			{
-				App.ToastManager.ShowError("Failed to enable/disable the option to start the program with windows. Error: " + ex.Message, null, null, default(TimeSpan?));
+				App.ToastManager.ShowError("Failed to enable/disable the option to start the program with windows. Error: " + ex.Message);
 				return false;
 			}
 		}
@@ -330,7 +330,7 @@ namespace WindowTop.Managers.AppManagers
 		{
 			if (!IsInstalled)
 			{
-				App.ToastManager.Show(NotificationType.Error, Tx.T("Not allowed in portable mode"), Tx.T("WindowTop must be installed to make it start with Windows"), default(TimeSpan?), "", null, null);
+				App.ToastManager.Show(NotificationType.Error, Tx.T("Not allowed in portable mode"), Tx.T("WindowTop must be installed to make it start with Windows"));
 				return false;
 			}
 			// Any startup-folder shortcut is removed first so that only the registry value or the
@@ -491,7 +491,7 @@ namespace WindowTop.Managers.AppManagers
 			{
 				if (!proc.Start())
 				{
-					App.ToastManager.ShowError("Operation \"" + taskName + "\" Failed", null, null, default(TimeSpan?));
+					App.ToastManager.ShowError("Operation \"" + taskName + "\" Failed");
 					return false;
 				}
 			}
