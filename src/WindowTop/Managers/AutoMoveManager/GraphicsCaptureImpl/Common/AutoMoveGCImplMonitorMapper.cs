@@ -245,7 +245,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
         /// not 1 was never stamped and gives null. Otherwise its B, G and R bytes are packed back
         /// into the id; for example, B=2, G=0, R=0 gives 2.
         /// </summary>
-        private Line GetRowX1X2FromPoint2(int xPoint, int yPoint)
+        private Line GetScannedRowX1X2FromPoint(int xPoint, int yPoint)
         {
             int pos = yPoint * pxBufferPitch + xPoint * 4;
             if (pos >= pxBufferLength || pos < 0)
@@ -293,7 +293,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
 
             if (pxBuffer[rowPipeline + 3] == 1)
             {
-                return GetRowX1X2FromPoint2(xPoint, yPoint);
+                return GetScannedRowX1X2FromPoint(xPoint, yPoint);
             }
 
             // The row is marked before the x check below, so it is flagged even when xPoint is out
@@ -373,7 +373,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
             // Advances past the row's last run so the next scanned row starts with a fresh id.
             curLineShape++;
             curLineShapeColor = Color.FromArgb(curLineShape); //Init next line number
-            return GetRowX1X2FromPoint2(xPoint, yPoint);
+            return GetScannedRowX1X2FromPoint(xPoint, yPoint);
         }
     }
 }
