@@ -2312,8 +2312,8 @@ public class WindowItem
 
   /// <summary>
   /// Only the glass renderer is watched. The retry is forced, because glass is still flagged on,
-  /// and keeps the crash count instead of resetting it. Once the limit is reached, the window's alpha is restored, glass is flagged off and the count
-  /// goes back to zero.
+  /// and keeps the crash count instead of resetting it. Once the limit is reached, the window's
+  /// alpha is restored, glass is flagged off and the count goes back to zero.
   /// </summary>
   public void HandleFailuresEvents()
   {
