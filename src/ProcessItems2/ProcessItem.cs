@@ -115,7 +115,7 @@ namespace ProcessItems2
 			// if the process changes.
 			if (false == _IsElevated.HasValue)
 			{
-				_IsElevated = WindowUtilities.IsProcessRunning(ProcessId);
+				_IsElevated = WindowUtilities.IsProcessElevated(ProcessId);
 			}
 
 			return _IsElevated.Value;
