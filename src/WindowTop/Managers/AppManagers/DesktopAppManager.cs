@@ -252,7 +252,7 @@ namespace WindowTop.Managers.AppManagers
 				if (runAsAdmin)
 				{
 					if (!RunSchTasks(
-						$"/create /sc onlogon /tn \"{TaskNameStartupAdmin}\" /tr \"{Application.ExecutablePath} runby_schtasks \" /rl highest /f", 
+						$"/create /sc onlogon /tn \"{TaskNameStartupAdmin}\" /tr \"\\\"{Application.ExecutablePath}\\\" runby_schtasks \" /rl highest /f", 
 						Tx.T("Set WindowTop to start with Windows")))
 					{
 						return false;
