@@ -36,8 +36,8 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
         private static readonly AppLogger log = new AppLogger();
 
         /// <summary>
-        /// Runs from a failed StartCapture until an attempt made more than 10 seconds later; while
-        /// it runs, retries return early.
+        /// Runs from a failed StartCapture, or a failed start on the capture thread, until an
+        /// attempt made more than 10 seconds later; while it runs, retries return early.
         /// </summary>
         private Stopwatch startCaptureErrorTimeout = new Stopwatch();
         private IDirect3DDevice device;
@@ -102,7 +102,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
                     }
                 }
 
-                var image_src = GetTexture2DFromCaptureFrame(frame);
+                using var image_src = GetTexture2DFromCaptureFrame(frame);
                 // CopyResource needs source and destination of equal size and format, so the
                 // staging texture is rebuilt when it is missing or no longer matches the frame.
                 if (CapturedTexture == null || CapturedTexture.Description.Width != image_src.Description.Width || CapturedTexture.Description.Height != image_src.Description.Height)
@@ -211,7 +211,7 @@ namespace WindowTop.Managers.AutoMoveManager.GraphicsCaptureImpl.Common
                 log.Error("Failed to start capturing", false);
                 log.Error(err);
                 Cleanup();
-                Capturing = true;
+                startCaptureErrorTimeout.Start();
                 return;
             }
 
