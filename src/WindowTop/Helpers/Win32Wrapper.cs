@@ -659,8 +659,8 @@ namespace WindowTop.Helpers
 
         public static bool IsPopup(IntPtr hWnd)
         {
-            // Tests style bit 0x20000000 only.
-            return (GetWindowStyle(hWnd) & 0x20000000u) != 0;
+            // Tests style bit 0x80000000 (WS_POPUP) only.
+            return (GetWindowStyle(hWnd) & 0x80000000u) != 0;
         }
 
         public static bool IsInvisibleWin10BackgroundAppWindow(IntPtr hWnd)
