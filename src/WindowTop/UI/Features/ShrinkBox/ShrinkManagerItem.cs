@@ -139,7 +139,7 @@ namespace WindowTop.UI.Features.ShrinkBox
                 Win32Native.SetProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
             }
 
-            Win32Native.SetProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_IS_LIVE_PREVIEW", new IntPtr(1));
+            Win32Native.SetProp(WindowItem.Hwnd, "PROP_WINDOWTOP_SHRINK_IS_LIVE_PREVIEW", new IntPtr(IsLivePreviewMode ? 1 : 0));
 
             if (wasMaximized)
             {
