@@ -45,7 +45,6 @@ namespace WindowTop.UI.Settings.Views
                 process.StartInfo.FileName = e.Uri.AbsoluteUri;
                 process.StartInfo.UseShellExecute = true;
                 process.Start();
-                process.WaitForExit();
             }
 
             e.Handled = true;
