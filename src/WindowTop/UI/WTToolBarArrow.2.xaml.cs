@@ -124,10 +124,12 @@ namespace WindowTop.UI
             xyMouseClientPos.Y = WindowManager.MousePos.Y;
             Win32Native.ScreenToClient(Hwnd, ref xyMouseClientPos);
             IsDragging = true;
+            CaptureMouse();
         }
 
         private void OnMouseUp()
         {
+            ReleaseMouseCapture();
             IsDragging = false;
             if (WindowItem == null || WindowItem.WindowSettings == null) return;
             if (Values.ToolBar.Arrow.Placement == ToolBarType.ArrowType.PlacementOptionType.Center)

@@ -248,11 +248,14 @@ namespace WindowTop.UI {
             xyMouseClientPos.Y = WindowManager.MousePos.Y;
             ScreenToClient(Hwnd, ref xyMouseClientPos);
 
-            // Set IsDragging to true
+            // Set IsDragging to true; the capture keeps the button-up coming when it is released
+            // outside the arrow.
             IsDragging = true;
+            CaptureMouse();
         }
 
         private void OnMouseUp() {
+            ReleaseMouseCapture();
             if (WindowItem == null || WindowItem.WindowSettings == null) {
                 IsDragging = false;
                 return;
