@@ -659,8 +659,8 @@ namespace WindowTop.Helpers
 
         public static bool IsPopup(IntPtr hWnd)
         {
-            // Tests style bit 0x80000000 (WS_POPUP) only.
-            return (GetWindowStyle(hWnd) & 0x80000000u) != 0;
+            // Tests the WS_POPUP style bit only.
+            return (GetWindowStyle(hWnd) & WS_POPUP) != 0;
         }
 
         public static bool IsInvisibleWin10BackgroundAppWindow(IntPtr hWnd)
